@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace CreateDirectShapes
+{
+    internal static partial class LiraCombinationForcesReader
+    {
+        public static LiraForcesExportData ReadRsu(
+            string modelPath,
+            ISet<int> selectedElementNumbers,
+            bool includeBars,
+            bool includePlates)
+        {
+            ForceComponent[] willBeUsed = includeBars ? BarComponents : PlateComponents;
+            LiraForcesExportData result = CreateResult(
+                new[] { "Таблица сочетаний", "Предельное состояние", "Сочетание РСУ", "Расчетное сечение", "Определяющие загружения", "Критерий", "Столбец", "Внутренняя группа" },
+                willBeUsed);
+            if (!CanRead(selectedElementNumbers, includeBars, includePlates))
+                return result;
+
+            using (ComScope scope = new ComScope())
+            {
+                dynamic results = scope.Track(LiraComApi.CreateResultsAccess());
+                dynamic analysis = scope.Track<object>(results.CreateNewRequest(7));
+                analysis.DocumentName = Path.GetFileNameWithoutExtension(modelPath);
+                analysis.DesignCombinationTable = 1;
+                analysis.Elements.AddFromString(ToLiraNumberList(selectedElementNumbers));
+                FillLimitStates(analysis.DesignCombinationLimitState);
+
+                dynamic response = scope.Track<object>(results.DesignCombinationForces(analysis));
+                List<int> responseElements = ReadResponseElements(response, selectedElementNumbers);
+
+                foreach (LimitStateInfo limitState in LimitStates)
+                {
+                    foreach (int elementNumber in responseElements)
+                    {
+                        LiraElementFamilyEnum family = GetFamilySafe(response, elementNumber);
+                        if (!MatchesFamily(family, includeBars, includePlates))
+                            continue;
+
+                        int sectionCount = GetSectionCountSafe(response, elementNumber);
+                        for (int section = 1; section <= sectionCount; section++)
+                        {
+                            int dclCount = GetDclCountSafe(response, elementNumber, section, limitState.Value);
+                            for (int internalGroup = 1; internalGroup <= dclCount; internalGroup++)
+                                AddRsuRow(result, response, willBeUsed, elementNumber, section, internalGroup, limitState);
+                        }
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        private static LiraForcesExportData CreateResult(
+            IEnumerable<string> metadataColumns,
+            IEnumerable<ForceComponent> components)
+        {
+            ForceComponent[] columns = components.ToArray();
+            return new LiraForcesExportData(
+                metadataColumns
+                    .Concat(columns.Select(component => component.Name))
+                    .Concat(new[] { "Ошибки усилий" })
+                    .Concat(columns.Select(component => component.Name)));
+        }
+
+        private static bool CanRead(
+            ISet<int> selectedElementNumbers,
+            bool includeBars,
+            bool includePlates)
+        {
+            return (includeBars || includePlates)
+                && selectedElementNumbers != null
+                && selectedElementNumbers.Count > 0;
+        }
+    }
+}

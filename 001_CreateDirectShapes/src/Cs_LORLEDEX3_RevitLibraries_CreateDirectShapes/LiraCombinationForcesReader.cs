@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.IO;
+
+namespace CreateDirectShapes
+{
+    /// <summary>
+    /// Читает усилия из файлов комплекса Лира САПР.
+    /// </summary>
+    internal static partial class LiraCombinationForcesReader
+    {
+        private const int DefaultCombinationTable = 1;
+
+        public static LiraForcesExportData ReadRsn(
+            string modelPath,
+            ISet<int> selectedElementNumbers,
+            bool includeBars,
+            bool includePlates)
+        {
+            ForceComponent[] components = includeBars ? BarComponents : PlateComponents;
+            LiraForcesExportData result = CreateResult(
+                new[] { "Таблица сочетаний", "Сочетание", "Наименование", "Номер формулы", "Предельное состояние", "Расчетное сечение" },
+                components);
+
+            if (!CanRead(selectedElementNumbers, includeBars, includePlates))
+            {
+                return result;
+            }
+
+            using (var scope = new ComScope())
+            {
+                dynamic resultsAccess = scope.Track<object>(LiraComApi.CreateResultsAccess());
+                dynamic model = scope.Track<object>((object)resultsAccess.CreateNewRequest(5));
+                model.DocumentName = Path.GetFileNameWithoutExtension(modelPath);
+                model.LoadCombinationTable = DefaultCombinationTable;
+                model.Elements.AddFromString(ToLiraNumberList(selectedElementNumbers));
+                FillLimitStates((object)model.LoadCombinationLimitState);
+
+                dynamic response = scope.Track<object>((object)resultsAccess.LoadCombinationForces(model));
+                List<int> loadedElements = ReadResponseElements(response, selectedElementNumbers);
+                List<CombinationInfo> combinations = ReadCombinationInfos((object)response.LoadCombinations);
+                result.LoadCaseCount = combinations.Count;
+
+                foreach (CombinationInfo combination in combinations)
+                {
+                    foreach (LimitStateInfo limitState in LimitStates)
+                    {
+                        AddRows(result, response, loadedElements, components, includeBars, includePlates,
+                            false, combination.Number, combination.Name, combination.FormulaNumber, limitState);
+                    }
+                }
+            }
+
+            return result;
+        }
+    }
+}
