@@ -289,7 +289,7 @@ namespace QuaviBex
             };
 
             int statusCode;
-            var baseUrl = DefaultLicenseServiceBaseUrl;
+            var baseUrl = ResolveBaseUrl(clientSettings);
             var result = PostLicenseRequest(
                 $"{baseUrl}/api/trial/start",
                 payload,

@@ -1,0 +1,211 @@
+// Замена Revit API (хост недоступен): View, ViewPlan, ViewSection, View3D — виды с подрезкой и скрытием элементов
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
+        ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115,
+        AreaPlan = 116, Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121,
+        ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemsAnalysisReport = 126, Internal = 214,
+    }
+
+    /// <summary>
+    /// Вид. Система координат вида — Transform его CropBox: BasisX = RightDirection, BasisY = UpDirection,
+    /// BasisZ = ViewDirection (к зрителю), Origin = Origin. Элемент виден на виде (ShowsElement), если он не скрыт
+    /// на виде и, при активной подрезке, его габарит пересекает CropBox (для планов — только по X и Y).
+    /// </summary>
+    public partial class View : Element
+    {
+        private BoundingBoxXYZ _cropBox;
+        private bool _cropBoxActive;
+        private bool _cropBoxVisible;
+        private int _scale = 100;
+        private ViewDetailLevel _detailLevel = ViewDetailLevel.Medium;
+        private readonly HashSet<long> _hidden = new HashSet<long>();
+
+        /// <summary>Вид с системой координат frame (null — мировая) и подрезкой по нему (сторона хоста).</summary>
+        public View(Document document, ViewType viewType, string name, BoundingBoxXYZ frame = null, bool isTemplate = false)
+            : base(document, BuiltInCategory.OST_Views, name)
+        {
+            ViewType = viewType;
+            IsTemplate = isTemplate;
+            _cropBox = frame?.Copy() ?? new BoundingBoxXYZ();
+            AddParameter(BuiltInParameter.VIEW_NAME, StorageType.String, name, true);
+        }
+
+        public ViewType ViewType { get; }
+        public bool IsTemplate { get; }
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public bool IsAssemblyView => false;
+
+        public XYZ Origin => _cropBox.Transform.Origin;
+        public XYZ RightDirection => _cropBox.Transform.BasisX;
+        public XYZ UpDirection => _cropBox.Transform.BasisY;
+        public XYZ ViewDirection => _cropBox.Transform.BasisZ;
+
+        /// <summary>Копия рамки подрезки (в координатах вида, Transform — в модель).</summary>
+        public BoundingBoxXYZ CropBox
+        {
+            get => _cropBox.Copy();
+            set
+            {
+                if (value == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(value));
+                Document.CheckModifiable();
+                _cropBox = value.Copy();
+            }
+        }
+
+        public bool CropBoxActive
+        {
+            get => _cropBoxActive;
+            set { Document.CheckModifiable(); _cropBoxActive = value; }
+        }
+
+        public bool CropBoxVisible
+        {
+            get => _cropBoxVisible;
+            set { Document.CheckModifiable(); _cropBoxVisible = value; }
+        }
+
+        public int Scale
+        {
+            get => _scale;
+            set
+            {
+                if (value < 1 || value > 24000) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(value));
+                Document.CheckModifiable();
+                _scale = value;
+            }
+        }
+
+        public ViewDetailLevel DetailLevel
+        {
+            get => _detailLevel;
+            set { Document.CheckModifiable(); _detailLevel = value; }
+        }
+
+        /// <summary>Уровень вида (для планов).</summary>
+        public Level GenLevel { get; protected internal set; }
+
+        public bool CanBePrinted => !IsTemplate && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser && ViewType != ViewType.Internal && ViewType != ViewType.Undefined;
+
+        public void HideElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(elementIds));
+            Document.CheckModifiable();
+            foreach (var id in elementIds)
+            {
+                var e = Document.GetElement(id);
+                if (e == null || !e.CanBeHidden(this)) throw new Autodesk.Revit.Exceptions.ArgumentException("One or more of the elements cannot be hidden in the view.", nameof(elementIds));
+            }
+            foreach (var id in elementIds) _hidden.Add(id.Value);
+        }
+
+        public void UnhideElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(elementIds));
+            Document.CheckModifiable();
+            foreach (var id in elementIds) _hidden.Remove(id.Value);
+        }
+
+        /// <summary>Включение подрезки без транзакции (сторона хоста и наследников).</summary>
+        protected internal void SetCropActiveCore(bool active) { _cropBoxActive = active; }
+
+        internal bool IsHiddenInView(ElementId id) => id != null && _hidden.Contains(id.Value);
+
+        /// <summary>Учитывать ли Z при проверке подрезки (у планов подрезка плоская).</summary>
+        protected internal virtual bool CropUsesDepth => true;
+
+        /// <summary>Видим ли элемент на этом виде (основа коллектора по виду).</summary>
+        protected internal virtual bool ShowsElement(Element element)
+        {
+            if (!element.IsValidObject || element is View || element is ElementType || element.Category == null) return false;
+            if (IsHiddenInView(element.Id)) return false;
+            if (element.ViewSpecific) return element.OwnerViewId == Id;
+            if (!_cropBoxActive) return true;
+            return BoxMeetsCrop(element.get_BoundingBox(null));
+        }
+
+        internal bool BoxMeetsCrop(BoundingBoxXYZ box)
+        {
+            if (box == null) return false;
+            var inverse = _cropBox.Transform.Inverse;
+            var local = BoundingBoxXYZ.FromPoints(box.GetWorldCorners().Select(inverse.OfPoint));
+            const double eps = 1e-9;
+            var min = _cropBox.Min; var max = _cropBox.Max;
+            var xy = local.Min.X <= max.X + eps && local.Max.X >= min.X - eps && local.Min.Y <= max.Y + eps && local.Max.Y >= min.Y - eps;
+            return xy && (!CropUsesDepth || (local.Min.Z <= max.Z + eps && local.Max.Z >= min.Z - eps));
+        }
+
+        protected internal override BoundingBoxXYZ ComputeBoundingBox(View view) => null;
+    }
+
+    public partial class ViewPlan : View
+    {
+        /// <summary>План уровня (сторона хоста). Подрезка по умолчанию выключена.</summary>
+        public ViewPlan(Document document, string name, Level level, ViewType viewType = ViewType.FloorPlan, bool isTemplate = false)
+            : base(document, viewType, name, null, isTemplate)
+        {
+            GenLevel = level;
+            LevelId = level?.Id ?? ElementId.InvalidElementId;
+        }
+
+        protected internal override bool CropUsesDepth => false;
+    }
+
+    public partial class ViewSection : View
+    {
+        /// <summary>Разрез по рамке sectionBox (как ViewSection.CreateSection): подрезка включена.</summary>
+        public ViewSection(Document document, string name, BoundingBoxXYZ sectionBox, ViewType viewType = ViewType.Section, bool isTemplate = false)
+            : base(document, viewType, name, sectionBox, isTemplate)
+        {
+            SetCropActiveCore(true);
+        }
+    }
+
+    public partial class View3D : View
+    {
+        private BoundingBoxXYZ _sectionBox;
+        private bool _sectionBoxActive;
+
+        /// <summary>3D-вид (сторона хоста); frame задаёт направление взгляда.</summary>
+        public View3D(Document document, string name, BoundingBoxXYZ frame = null, bool isPerspective = false, bool isTemplate = false)
+            : base(document, ViewType.ThreeD, name, frame, isTemplate)
+        {
+            IsPerspective = isPerspective;
+        }
+
+        public bool IsPerspective { get; }
+
+        public bool IsSectionBoxActive
+        {
+            get => _sectionBoxActive;
+            set { Document.CheckModifiable(); _sectionBoxActive = value; }
+        }
+
+        public BoundingBoxXYZ GetSectionBox() => (_sectionBox ?? new BoundingBoxXYZ()).Copy();
+
+        public void SetSectionBox(BoundingBoxXYZ boundingBoxXYZ)
+        {
+            Document.CheckModifiable();
+            _sectionBox = boundingBoxXYZ?.Copy();
+            _sectionBoxActive = _sectionBox != null;
+        }
+
+        protected internal override bool ShowsElement(Element element)
+        {
+            if (!base.ShowsElement(element)) return false;
+            if (!_sectionBoxActive || _sectionBox == null || element.ViewSpecific) return true;
+            var box = element.get_BoundingBox(null);
+            if (box == null) return false;
+            var inv = _sectionBox.Transform.Inverse;
+            var local = BoundingBoxXYZ.FromPoints(box.GetWorldCorners().Select(inv.OfPoint));
+            return local.Min.X <= _sectionBox.Max.X && local.Max.X >= _sectionBox.Min.X && local.Min.Y <= _sectionBox.Max.Y &&
+                   local.Max.Y >= _sectionBox.Min.Y && local.Min.Z <= _sectionBox.Max.Z && local.Max.Z >= _sectionBox.Min.Z;
+        }
+    }
+}
