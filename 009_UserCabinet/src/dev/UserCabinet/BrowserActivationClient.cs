@@ -277,7 +277,7 @@ namespace UserCabinet
 
         private static string GetPluginVersion()
         {
-            var version = typeof(UserCabinetControl).Assembly.GetName().Version;
+            var version = typeof(BrowserActivationClient).Assembly.GetName().Version;
             return version != null ? "UserCabinet/" + version : "UserCabinet/0.0.0";
         }
 
