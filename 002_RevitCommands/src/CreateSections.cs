@@ -105,7 +105,7 @@ namespace CreateSections
             _modelessWindow.Show();
         }
 
-        internal static Result RunCreation(UIApplication uiapp, CreateSectionsWindow.UserSelection opts, out string message)
+        internal static Result RunCreation(UIApplication uiapp, UserSelection opts, out string message)
         {
             message = string.Empty;
             if (uiapp == null || uiapp.ActiveUIDocument == null)
@@ -464,8 +464,8 @@ namespace CreateSections
         private static List<ViewSchedule> MakeSchedulesForElement(
             Document doc,
             Element element,
-            IEnumerable<CreateSectionsWindow.ScheduleRule> rules,
-            IEnumerable<CreateSectionsWindow.ScheduleParameterValue> scheduleParameters,
+            IEnumerable<ScheduleRule> rules,
+            IEnumerable<ScheduleParameterValue> scheduleParameters,
             IDictionary<string, ViewSchedule> sourceSchedules)
         {
             var created = new List<ViewSchedule>();
@@ -505,7 +505,7 @@ namespace CreateSections
 
         private static Dictionary<string, ViewSchedule> ResolveScheduleTemplates(
             Document doc,
-            IEnumerable<CreateSectionsWindow.ScheduleRule> rules)
+            IEnumerable<ScheduleRule> rules)
         {
             var result = new Dictionary<string, ViewSchedule>(StringComparer.OrdinalIgnoreCase);
             if (doc == null || rules == null)

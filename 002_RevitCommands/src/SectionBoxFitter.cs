@@ -75,8 +75,8 @@ namespace CreateSections
             var maxPt = new XYZ(halfSizeX, halfSizeY, 0);
             if (offsets != null)
             {
-                minPt = new XYZ(minX - cutCenter.X - offsets.Right, minY - cutCenter.Y - offsets.Bottom, 0);
-                maxPt = new XYZ(maxX - cutCenter.X + offsets.Left, maxY - cutCenter.Y + offsets.Top, 0);
+                minPt = new XYZ(minX - cutCenter.X - offsets.Left, minY - cutCenter.Y - offsets.Bottom, 0);
+                maxPt = new XYZ(maxX - cutCenter.X + offsets.Right, maxY - cutCenter.Y + offsets.Top, 0);
             }
 
             double backAlongView;

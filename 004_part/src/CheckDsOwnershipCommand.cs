@@ -12,6 +12,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QuaviBex.Abstractions;
 using QuaviBex.RevitCommon;
+using TextBox = System.Windows.Controls.TextBox;
+using Transform = Autodesk.Revit.DB.Transform;
 
 namespace Intersection
 {
@@ -978,7 +980,7 @@ namespace Intersection
 
             if (gObj is GeometryInstance gi)
             {
-                var combinedTransform = transform.Multiply(gi.Transform);
+                var combinedTransform = transform; // GetInstanceGeometry() уже в координатах модели
                 var instGeom = gi.GetInstanceGeometry();
                 if (instGeom != null)
                 {

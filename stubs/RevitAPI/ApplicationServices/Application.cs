@@ -16,6 +16,10 @@ namespace Autodesk.Revit.ApplicationServices
         public LanguageType Language { get; set; } = LanguageType.Russian;
         public string Username { get; set; } = Environment.UserName;
         public string SharedParametersFilename { get; set; } = string.Empty;
+        public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+
+        /// <summary>Файл общих параметров SharedParametersFilename; null, если файл не задан или его нет.</summary>
+        public Autodesk.Revit.DB.DefinitionFile OpenSharedParameterFile() => Autodesk.Revit.DB.DefinitionFile.Open(SharedParametersFilename);
         public double ShortCurveTolerance => 0.00256026;
         public double VertexTolerance => 0.0005233832795;
         public bool IsValidObject => true;

@@ -25,8 +25,14 @@ namespace Autodesk.Revit.DB
         OST_StructuralFraming = -2001320,
         OST_StructuralColumns = -2001330,
         OST_Entourage = -2001370,
+        OST_ProjectInformation = -2003101,
+        OST_IOSModelGroups = -2000095,
         OST_Sheets = -2003100,
         OST_Rebar = -2009000,
         OST_Sections = -2000200,
+        OST_ScheduleGraphics = -2000570,
+        OST_RebarTags = -2009009,
+        OST_SpotElevations = -2000263,
+        OST_DetailComponents = -2002000,
     }
 }

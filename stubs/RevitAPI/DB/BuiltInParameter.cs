@@ -23,6 +23,8 @@ namespace Autodesk.Revit.DB
         VIEW_SCALE = -1005113,
         FLOOR_HEIGHTABOVELEVEL_PARAM = -1001529,
         FLOOR_ATTR_THICKNESS_PARAM = -1001537,
+        SHEET_WIDTH = -1007301,
+        SHEET_HEIGHT = -1007302,
     }
 
     /// <summary>Имена встроенных параметров, как их показывает русская версия Revit.</summary>
@@ -44,6 +46,8 @@ namespace Autodesk.Revit.DB
             { BuiltInParameter.VIEW_SCALE, "Масштаб вида" },
             { BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, "Смещение от уровня" },
             { BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, "Толщина" },
+            { BuiltInParameter.SHEET_WIDTH, "Ширина листа" },
+            { BuiltInParameter.SHEET_HEIGHT, "Высота листа" },
         };
 
         public static string Get(BuiltInParameter p) => Names.TryGetValue(p, out var n) ? n : p.ToString();

@@ -31,12 +31,16 @@ namespace Autodesk.Revit.DB
             { BuiltInCategory.OST_Sheets, "Листы" },
             { BuiltInCategory.OST_Rebar, "Несущая арматура" },
             { BuiltInCategory.OST_Sections, "Разрезы" },
+            { BuiltInCategory.OST_RebarTags, "Марки несущей арматуры" },
+            { BuiltInCategory.OST_SpotElevations, "Высотные отметки" },
+            { BuiltInCategory.OST_DetailComponents, "Элементы узлов" },
         };
 
         private static readonly HashSet<BuiltInCategory> Annotation = new HashSet<BuiltInCategory>
         {
             BuiltInCategory.OST_Dimensions, BuiltInCategory.OST_TextNotes, BuiltInCategory.OST_Viewports,
             BuiltInCategory.OST_TitleBlocks, BuiltInCategory.OST_Sections, BuiltInCategory.OST_Levels, BuiltInCategory.OST_Grids,
+            BuiltInCategory.OST_RebarTags, BuiltInCategory.OST_SpotElevations, BuiltInCategory.OST_DetailComponents,
         };
 
         internal Category(BuiltInCategory builtInCategory)

@@ -26,6 +26,8 @@ namespace Autodesk.Revit.DB
         [NoUndo] internal readonly Queue<object> _pickAnswers = new Queue<object>();
         [NoUndo] private View _activeView;
         [NoUndo] private Application _application;
+        [NoUndo] private BindingMap _parameterBindings;
+        [NoUndo] private ProjectInfo _projectInformation;
 
         public Document() : this("Проект1") { }
 
@@ -59,6 +61,16 @@ namespace Autodesk.Revit.DB
             set => _activeView = value;
         }
 
+        /// <summary>Привязки параметров проекта к категориям.</summary>
+        public BindingMap ParameterBindings => _parameterBindings ??= new BindingMap(this);
+
+        /// <summary>Сведения о проекте (один элемент на документ проекта; у семейства — null).</summary>
+        public ProjectInfo ProjectInformation => IsFamilyDocument ? null : _projectInformation ??= new ProjectInfo(this);
+
+        /// <summary>Создание элементов (группы и т. п.).</summary>
+        public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
+        [NoUndo] private Autodesk.Revit.Creation.Document _create;
+
         public void Dispose() { }
         public bool Close() => true;
         public bool Close(bool saveModified) => true;
@@ -73,6 +85,7 @@ namespace Autodesk.Revit.DB
             element.UniqueId = _episode.ToString("D") + "-" + id.ToString("x8");
             _elements[id] = element;
             _byUniqueId[element.UniqueId] = element;
+            _parameterBindings?.ApplyTo(element);
             if (_activeTransaction != null) IsModified = true;
         }
 
@@ -86,6 +99,10 @@ namespace Autodesk.Revit.DB
             uniqueId != null && _byUniqueId.TryGetValue(uniqueId, out var e) && e.IsValidObject ? e : null;
 
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+
+        /// <summary>Тип по умолчанию группы: первый такой тип документа.</summary>
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) =>
+            (defaultTypeId == ElementTypeGroup.TextNoteType ? _elements.Values.OfType<TextNoteType>().FirstOrDefault(t => t.IsValidObject)?.Id : null) ?? ElementId.InvalidElementId;
 
         internal Category GetCategoryObject(BuiltInCategory category)
         {

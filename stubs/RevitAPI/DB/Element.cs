@@ -66,6 +66,19 @@ namespace Autodesk.Revit.DB
         protected internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public ElementId GetTypeId() => TypeId;
 
+        /// <summary>Типы той же категории, что и элемент (их можно назначить через ChangeTypeId).</summary>
+        public ISet<ElementId> GetValidTypes() =>
+            new HashSet<ElementId>(Document.AllElements.OfType<ElementType>().Where(t => t.IsValidObject && Category != null && t.Category == Category).Select(t => t.Id));
+
+        public ElementId ChangeTypeId(ElementId typeId)
+        {
+            if (!(Document.GetElement(typeId) is ElementType) || !GetValidTypes().Contains(typeId))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not valid for this element.", nameof(typeId));
+            Document.CheckModifiable();
+            TypeId = typeId;
+            return Id;
+        }
+
         public Location Location
         {
             get => _location;
@@ -102,6 +115,13 @@ namespace Autodesk.Revit.DB
             var existing = get_Parameter(builtInParameter);
             if (existing != null) return existing;
             return AddParameter(new InternalDefinition(builtInParameter, null, dataType), storageType, value, isReadOnly);
+        }
+
+        /// <summary>Убирает параметр (снятие привязки параметра проекта).</summary>
+        internal void RemoveParameter(Definition definition)
+        {
+            _parameters.RemoveAll(p => p.Definition == definition);
+            _parameterValues.Remove(definition);
         }
 
         private static object NormalizeValue(StorageType storageType, object value)

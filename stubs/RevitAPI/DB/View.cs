@@ -13,6 +13,8 @@ namespace Autodesk.Revit.DB
         ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemsAnalysisReport = 126, Internal = 214,
     }
 
+    public enum ViewDuplicateOption { Duplicate = 0, WithDetailing = 1, AsDependent = 2 }
+
     /// <summary>
     /// Вид. Система координат вида — Transform его CropBox: BasisX = RightDirection, BasisY = UpDirection,
     /// BasisZ = ViewDirection (к зрителю), Origin = Origin. Элемент виден на виде (ShowsElement), если он не скрыт
@@ -26,6 +28,7 @@ namespace Autodesk.Revit.DB
         private int _scale = 100;
         private ViewDetailLevel _detailLevel = ViewDetailLevel.Medium;
         private readonly HashSet<long> _hidden = new HashSet<long>();
+        private readonly Dictionary<long, OverrideGraphicSettings> _overrides = new Dictionary<long, OverrideGraphicSettings>();
 
         /// <summary>Вид с системой координат frame (null — мировая) и подрезкой по нему (сторона хоста).</summary>
         public View(Document document, ViewType viewType, string name, BoundingBoxXYZ frame = null, bool isTemplate = false)
@@ -117,6 +120,17 @@ namespace Autodesk.Revit.DB
 
         internal bool IsHiddenInView(ElementId id) => id != null && _hidden.Contains(id.Value);
 
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            if (elementId == null || overrideGraphicSettings == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(elementId == null ? nameof(elementId) : nameof(overrideGraphicSettings));
+            if (Document.GetElement(elementId) == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.", nameof(elementId));
+            Document.CheckModifiable();
+            _overrides[elementId.Value] = new OverrideGraphicSettings(overrideGraphicSettings);
+        }
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
+            elementId != null && _overrides.TryGetValue(elementId.Value, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+
         /// <summary>Учитывать ли Z при проверке подрезки (у планов подрезка плоская).</summary>
         protected internal virtual bool CropUsesDepth => true;
 
@@ -142,6 +156,46 @@ namespace Autodesk.Revit.DB
         }
 
         protected internal override BoundingBoxXYZ ComputeBoundingBox(View view) => null;
+
+        /// <summary>Подходит ли шаблон: существующий шаблон вида того же типа.</summary>
+        public bool IsValidViewTemplate(ElementId templateId) =>
+            Document.GetElement(templateId) is View template && template.IsTemplate && template.ViewType == ViewType && template != this;
+
+        /// <summary>Размер вида на бумаге (футы): рамка подрезки в масштабе вида, с центром в начале координат.</summary>
+        public virtual BoundingBoxUV Outline
+        {
+            get
+            {
+                var w = (_cropBox.Max.X - _cropBox.Min.X) / _scale;
+                var h = (_cropBox.Max.Y - _cropBox.Min.Y) / _scale;
+                return new BoundingBoxUV(-w / 2, -h / 2, w / 2, h / 2);
+            }
+        }
+
+        public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) => !IsTemplate && CanDuplicate(duplicateOption);
+
+        /// <summary>Копия вида (наследник решает, какие варианты копирования допустимы).</summary>
+        public ElementId Duplicate(ViewDuplicateOption duplicateOption)
+        {
+            if (!CanViewBeDuplicated(duplicateOption))
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot be duplicated with this option.");
+            Document.CheckModifiable();
+            return DuplicateCore(duplicateOption).Id;
+        }
+
+        protected internal virtual bool CanDuplicate(ViewDuplicateOption duplicateOption) => false;
+
+        protected internal virtual View DuplicateCore(ViewDuplicateOption duplicateOption) =>
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot be duplicated.");
+
+        /// <summary>Имя копии, как у Revit: «Имя Копия 1», «Имя Копия 2»…</summary>
+        protected internal string DuplicateName()
+        {
+            var names = new HashSet<string>(Document.AllElements.OfType<View>().Select(v => v.Name), StringComparer.OrdinalIgnoreCase);
+            var i = 1;
+            while (names.Contains(Name + " Копия " + i)) i++;
+            return Name + " Копия " + i;
+        }
     }
 
     public partial class ViewPlan : View
@@ -164,6 +218,32 @@ namespace Autodesk.Revit.DB
             : base(document, viewType, name, sectionBox, isTemplate)
         {
             SetCropActiveCore(true);
+        }
+
+        /// <summary>
+        /// Разрез, объём которого — sectionBox (BasisZ — направление взгляда к зрителю, BasisY — вверх); подрезка и дальняя
+        /// граница включены. Имя — «Разрез N», первое свободное.
+        /// </summary>
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
+        {
+            if (document == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(document));
+            if (viewFamilyTypeId == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(viewFamilyTypeId));
+            if (sectionBox == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(sectionBox));
+            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.Section)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The ViewFamilyType must be a Section ViewFamily.", nameof(viewFamilyTypeId));
+            var t = sectionBox.Transform;
+            const double eps = 1e-9;
+            if (Math.Abs(t.BasisX.GetLength() - 1) > eps || Math.Abs(t.BasisY.GetLength() - 1) > eps || Math.Abs(t.BasisZ.GetLength() - 1) > eps ||
+                Math.Abs(t.BasisX.DotProduct(t.BasisY)) > eps || Math.Abs(t.BasisY.DotProduct(t.BasisZ)) > eps || Math.Abs(t.BasisZ.DotProduct(t.BasisX)) > eps)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The basis vectors of sectionBox must be unit length and orthonormal.", nameof(sectionBox));
+            if (sectionBox.Max.Z - sectionBox.Min.Z < 1.0 / 304.8 || sectionBox.Max.X <= sectionBox.Min.X || sectionBox.Max.Y <= sectionBox.Min.Y)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The near and far bound offsets cannot be reversed or too close to each other.", nameof(sectionBox));
+            document.CheckModifiable();
+
+            var names = new HashSet<string>(document.AllElements.OfType<View>().Select(v => v.Name), StringComparer.OrdinalIgnoreCase);
+            var n = 1;
+            while (names.Contains("Разрез " + n)) n++;
+            return new ViewSection(document, "Разрез " + n, sectionBox) { TypeId = viewFamilyTypeId };
         }
     }
 

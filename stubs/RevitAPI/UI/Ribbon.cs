@@ -48,6 +48,8 @@ namespace Autodesk.Revit.UI
 
         public RibbonPanel CreateRibbonPanel(string panelName) => CreatePanel(AddInsTab, panelName);
 
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => DockablePane.Register(id, title, provider);
+
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             lock (Tabs)

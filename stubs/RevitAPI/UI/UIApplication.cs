@@ -16,6 +16,7 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
         public bool IsValidObject => true;
+        public DockablePane GetDockablePane(DockablePaneId id) => new DockablePane(id);
         public void Dispose() { }
     }
 

@@ -18,7 +18,7 @@ namespace CreateSections
 {
     public partial class CreateSectionsWindow : Window
     {
-        public CreateSectionsWindow.UserSelection Result { get; private set; }
+        public UserSelection Result { get; private set; }
 
         private readonly Document _doc;
         private readonly List<CreateSectionsWindow.ConfigItem> _configs = new List<ConfigItem>();
@@ -26,15 +26,15 @@ namespace CreateSections
         private readonly List<CreateSectionsWindow.ViewFamilyTypeItem> _viewFamilyTypes;
         private readonly List<CreateSectionsWindow.ViewportTypeItem> _viewportTypes;
         private readonly string _configDir;
-        private readonly ObservableCollection<CreateSectionsWindow.ScheduleRule> _scheduleRules = new ObservableCollection<ScheduleRule>();
+        private readonly ObservableCollection<ScheduleRule> _scheduleRules = new ObservableCollection<ScheduleRule>();
         private readonly List<CreateSectionsWindow.SheetParameterItem> _sheetParameters;
         private readonly List<CreateSectionsWindow.ScheduleParameterItem> _scheduleParameters;
-        private readonly Func<CreateSectionsWindow.UserSelection, bool> _createRequested;
+        private readonly Func<UserSelection, bool> _createRequested;
 
         private static readonly PropertyInfo DefinitionParameterTypeProperty = typeof(Definition).GetProperty("ParameterType", BindingFlags.Instance | BindingFlags.Public);
         private static readonly MethodInfo DefinitionGetDataTypeMethod = typeof(Definition).GetMethod("GetDataType", Type.EmptyTypes);
 
-        public CreateSectionsWindow(Document doc, Func<CreateSectionsWindow.UserSelection, bool> createRequested = null)
+        public CreateSectionsWindow(Document doc, Func<UserSelection, bool> createRequested = null)
         {
             InitializeComponent();
             _createRequested = createRequested;
@@ -272,9 +272,9 @@ namespace CreateSections
             SetOffsets(offsets, FormworkPlanTop, FormworkPlanBottom, FormworkPlanLeft, FormworkPlanRight);
         }
 
-        private bool TryBuildSelection(out CreateSectionsWindow.UserSelection res, bool validate)
+        private bool TryBuildSelection(out UserSelection res, bool validate)
         {
-            res = new CreateSectionsWindow.UserSelection();
+            res = new UserSelection();
             res.Common.DoFormwork = Universal_FormworkCheck.IsChecked == true;
 
             res.Common.FW.Along = BuildTemplateWithOffsets(
@@ -335,7 +335,7 @@ namespace CreateSections
             return true;
         }
 
-        private bool AnyTemplateEnabled(CreateSectionsWindow.TripleTemplates templates)
+        private bool AnyTemplateEnabled(TripleTemplates templates)
         {
             if (templates == null)
                 return false;
@@ -491,7 +491,7 @@ namespace CreateSections
             ScheduleParam3Value.Text = data.ScheduleParam3Value ?? string.Empty;
 
             _scheduleRules.Clear();
-            foreach (CreateSectionsWindow.ScheduleRule rule in data.ScheduleRules ?? Enumerable.Empty<CreateSectionsWindow.ScheduleRule>())
+            foreach (ScheduleRule rule in data.ScheduleRules ?? Enumerable.Empty<ScheduleRule>())
             {
                 _scheduleRules.Add(rule);
             }
@@ -603,7 +603,7 @@ namespace CreateSections
             }
         }
 
-        private void SaveConfig(CreateSectionsWindow.UserSelection selection, string path)
+        private void SaveConfig(UserSelection selection, string path)
         {
             CreateSectionsWindow.ConfigData data = new ConfigData
             {
@@ -828,7 +828,7 @@ namespace CreateSections
         }
 
         private void AddSheetParameter(
-            List<CreateSectionsWindow.SheetParameterValue> target,
+            List<SheetParameterValue> target,
             ComboBox combo,
             TextBox valueBox
         )
@@ -852,7 +852,7 @@ namespace CreateSections
         }
 
         private void AddScheduleParameter(
-            List<CreateSectionsWindow.ScheduleParameterValue> target,
+            List<ScheduleParameterValue> target,
             ComboBox combo,
             TextBox valueBox
         )
@@ -964,56 +964,10 @@ namespace CreateSections
             public string Display => string.IsNullOrWhiteSpace(Name) ? "(не задавать)" : Name;
         }
 
-        public class SheetParameterValue
-        {
-            public string Name { get; set; }
-            public string Value { get; set; }
-        }
-
         public class ScheduleParameterItem
         {
             public string Name { get; set; }
             public string Display => string.IsNullOrWhiteSpace(Name) ? "(не задавать)" : Name;
-        }
-
-        public class ScheduleParameterValue
-        {
-            public string Name { get; set; }
-            public string Value { get; set; }
-        }
-
-        [Serializable]
-        public class ScheduleRule
-        {
-            public string SourceName { get; set; }
-            public string ViewNameTemplate { get; set; }
-            public string FilterFieldName { get; set; }
-            public string FilterValue { get; set; }
-        }
-
-        public class TripleTemplates
-        {
-            public TemplateWithOffsets Along = new TemplateWithOffsets();
-            public TemplateWithOffsets Across = new TemplateWithOffsets();
-            public TemplateWithOffsets Plan = new TemplateWithOffsets();
-        }
-
-        public class ElementMode
-        {
-            public bool DoFormwork;
-            public CreateSectionsWindow.TripleTemplates FW = new TripleTemplates();
-        }
-
-        public class UserSelection
-        {
-            public CreateSectionsWindow.ElementMode Common = new ElementMode();
-            public bool CreateSheets { get; set; }
-            public ElementId TitleblockTypeId { get; set; } = ElementId.InvalidElementId;
-            public string SheetNameTemplate { get; set; }
-            public List<CreateSectionsWindow.ScheduleRule> ScheduleRules { get; set; } = new List<CreateSectionsWindow.ScheduleRule>();
-            public List<CreateSectionsWindow.SheetParameterValue> SheetParameters { get; set; } = new List<CreateSectionsWindow.SheetParameterValue>();
-            public List<CreateSectionsWindow.ScheduleParameterValue> ScheduleParameters { get; set; } = new List<CreateSectionsWindow.ScheduleParameterValue>();
-            public bool CreateSchedules { get; set; }
         }
 
         private class ConfigItem
@@ -1057,7 +1011,7 @@ namespace CreateSections
             public int TitleblockTypeId { get; set; }
             public string SheetNameTemplate { get; set; }
             public bool CreateSchedules { get; set; }
-            public List<CreateSectionsWindow.ScheduleRule> ScheduleRules { get; set; } = new List<CreateSectionsWindow.ScheduleRule>();
+            public List<ScheduleRule> ScheduleRules { get; set; } = new List<ScheduleRule>();
             public string SheetParam1Name { get; set; }
             public string SheetParam1Value { get; set; }
             public string SheetParam2Name { get; set; }

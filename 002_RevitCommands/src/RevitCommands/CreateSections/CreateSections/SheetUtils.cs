@@ -72,6 +72,7 @@ namespace CreateSections
             var existingNumbers = new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewSheet))
                 .Cast<ViewSheet>()
+                .Where(vs => vs.Id != sheet.Id)
                 .Select(vs => vs.SheetNumber)
                 .ToHashSet(System.StringComparer.OrdinalIgnoreCase);
             while (string.IsNullOrWhiteSpace(number) || existingNumbers.Contains(number))
@@ -84,6 +85,7 @@ namespace CreateSections
             var existingNames = new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewSheet))
                 .Cast<ViewSheet>()
+                .Where(vs => vs.Id != sheet.Id)
                 .Select(vs => vs.Name)
                 .ToHashSet(System.StringComparer.OrdinalIgnoreCase);
             while (existingNames.Contains(name))

@@ -104,12 +104,12 @@ namespace CreateSections
             var bb = SectionBoxFitter.BuildBoxFromVertices(
                 verts,
                 T,
-                offS: null,
-                offU: null,
-                strict: true,
-                vRel: null,
-                vAboveMax: null,
-                vBelowMax: null,
+                paddingOverride: null,
+                minHalfSizesOverride: null,
+                lockCutAtOrigin: true,
+                overrideHalfAlongView: null,
+                overrideFrontAlongView: null,
+                overrideBackAlongView: null,
                 offsets: tpl?.Offsets?.ToFeet());
 
             var vs = ViewSection.CreateSection(doc, sectionTypeId, bb);
@@ -155,12 +155,12 @@ namespace CreateSections
             var bb = SectionBoxFitter.BuildBoxFromVertices(
                 verts,
                 T,
-                offS: overrideOffU,
-                offU: overrideMinHalfS,
-                strict: true,
-                vRel: null,
-                vAboveMax: 0.0,
-                vBelowMax: halfAlong + extraDepth,
+                paddingOverride: overrideOffU,
+                minHalfSizesOverride: overrideMinHalfS,
+                lockCutAtOrigin: true,
+                overrideHalfAlongView: null,
+                overrideFrontAlongView: 0.0,
+                overrideBackAlongView: halfAlong + extraDepth,
                 offsets: tpl?.Offsets?.ToFeet());
 
             var vs = ViewSection.CreateSection(doc, sectionTypeId, bb);
@@ -195,10 +195,10 @@ namespace CreateSections
             var bb = SectionBoxFitter.BuildHorizontalBoxFromVertices(
                 verts,
                 T,
-                padU: SectionBoxFitter.DefaultPadding.X,
-                padW: SectionBoxFitter.DefaultPadding.Y,
+                padX: SectionBoxFitter.DefaultPadding.X,
+                padY: SectionBoxFitter.DefaultPadding.Y,
                 totalZDepth: totalZDepthFt,
-                peggedAtBottom: true,
+                lockCutAtOrigin: true,
                 offsets: tpl?.Offsets?.ToFeet());
 
             var vs = ViewSection.CreateSection(doc, sectionTypeId, bb);

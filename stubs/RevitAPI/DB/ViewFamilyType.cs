@@ -1,0 +1,23 @@
+// Замена Revit API (хост недоступен): ViewFamily, ViewFamilyType — семейство вида и тип вида (разрез, план, лист…)
+namespace Autodesk.Revit.DB
+{
+    public enum ViewFamily
+    {
+        Invalid = 0, ThreeDimensional = 102, Walkthrough = 103, ImageView = 104, Schedule = 105, CostReport = 106,
+        LoadsReport = 107, PressureLossReport = 108, Legend = 109, PanelSchedule = 110, GraphicalColumnSchedule = 111,
+        StructuralPlan = 112, FloorPlan = 113, CeilingPlan = 114, AreaPlan = 115, Elevation = 116, Section = 117,
+        Detail = 118, Drafting = 119, Sheet = 120, SystemsAnalysisReport = 121,
+    }
+
+    public partial class ViewFamilyType : ElementType
+    {
+        /// <summary>Тип вида семейства viewFamily (сторона хоста).</summary>
+        public ViewFamilyType(Document document, string name, ViewFamily viewFamily)
+            : base(document, name)
+        {
+            ViewFamily = viewFamily;
+        }
+
+        public ViewFamily ViewFamily { get; }
+    }
+}
