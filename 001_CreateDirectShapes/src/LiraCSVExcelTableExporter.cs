@@ -522,6 +522,15 @@ namespace CreateDirectShapes
                    string.Equals(columnName, "Индекс формы", StringComparison.Ordinal) ||
                    string.Equals(columnName, "История", StringComparison.Ordinal) ||
                    string.Equals(columnName, "Расчетное сечение", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Таблица сочетаний", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Сочетание", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Сочетание РСУ", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Номер формулы", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Предельное состояние", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Определяющие загружения", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Критерий", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Столбец", StringComparison.Ordinal) ||
+                   string.Equals(columnName, "Внутренняя группа", StringComparison.Ordinal) ||
                    IsNodeCoordinateColumn(columnName) ||
                    columnName.EndsWith(" Загружение", StringComparison.Ordinal) ||
                    columnName.EndsWith(" Форма", StringComparison.Ordinal) ||

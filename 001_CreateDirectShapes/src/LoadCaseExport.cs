@@ -19,8 +19,8 @@ namespace CreateDirectShapes
                 : PlateComponents;
             var data = new LiraForcesExportData(CommonColumns
                 .Concat(components.Select(component => component.Name))
-                .Concat(new[] { "Ошибки усилий" })
-                .Concat(components.Select(component => component.Name)));
+                .Concat(new[] { "Ошибки усилий" }),
+                components.Select(component => component.Name));
 
             if ((!includeBars && !includePlates) ||
                 selectedElementNumbers == null ||

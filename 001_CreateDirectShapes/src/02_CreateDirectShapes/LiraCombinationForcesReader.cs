@@ -61,8 +61,8 @@ namespace CreateDirectShapes
             return new LiraForcesExportData(
                 metadataColumns
                     .Concat(columns.Select(component => component.Name))
-                    .Concat(new[] { "Ошибки усилий" })
-                    .Concat(columns.Select(component => component.Name)));
+                    .Concat(new[] { "Ошибки усилий" }),
+                columns.Select(component => component.Name));
         }
 
         private static bool CanRead(

@@ -4,8 +4,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using CreateDirectShapes.Application;
-using CreateDirectShapes.UI;
 using QuaviBex.Abstractions;
 using System;
 using System.Collections.Generic;

@@ -98,6 +98,10 @@ namespace CreateDirectShapes
                 }
                 else if (importOptions.Action == LiraImportWindowAction.DeleteElements)
                 {
+                    if (_alignmentWindow != null && _alignmentWindow.IsVisible)
+                    {
+                        _alignmentWindow.Close();
+                    }
                     int deletedCount = DeleteCreatedDirectShapes(uiDocument.Document);
                     TaskDialog.Show(
                         "LIRA DirectShape",
@@ -112,7 +116,7 @@ namespace CreateDirectShapes
                 }
                 else if (importOptions.Action == LiraImportWindowAction.WriteResults)
                 {
-                    if (importOptions.DataSource == LiraImportDataSource.Model
+                    if (importOptions.DataSource == LiraImportDataSource.LiraScheme
                         && string.IsNullOrWhiteSpace(importOptions.ModelPath))
                     {
                         return Result.Cancelled;
@@ -130,7 +134,7 @@ namespace CreateDirectShapes
                     return Result.Succeeded;
                 }
 
-                if (importOptions.DataSource == LiraImportDataSource.Model
+                if (importOptions.DataSource == LiraImportDataSource.LiraScheme
                     && string.IsNullOrWhiteSpace(importOptions.ModelPath))
                 {
                     return Result.Cancelled;
@@ -299,7 +303,7 @@ namespace CreateDirectShapes
                 {
                     // The user only canceled the pick. Return to the same window.
                 }
-                catch (InvalidOperationException ex)
+                catch (Autodesk.Revit.Exceptions.InvalidOperationException ex)
                 {
                     TaskDialog.Show(
                         "Привязка LIRA",
@@ -557,10 +561,6 @@ namespace CreateDirectShapes
 
         private static int DeleteCreatedDirectShapes(Document document)
         {
-            if (_alignmentWindow != null && _alignmentWindow.IsVisible)
-            {
-                _alignmentWindow.Close();
-            }
             LiraSchemeAligner.CancelPendingAlignment();
 
             List<ElementId> elementIds = new List<ElementId>();

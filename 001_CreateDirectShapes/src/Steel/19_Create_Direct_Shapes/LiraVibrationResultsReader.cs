@@ -376,7 +376,7 @@ namespace CreateDirectShapes
             catch (DecoderFallbackException)
             {
                 // Older LIRA CSV exports can use the Windows ANSI code page.
-                text = Encoding.GetEncoding(1251).GetString(bytes);
+                text = CodePagesEncodingProvider.Instance.GetEncoding(1251).GetString(bytes);
             }
             return text.TrimEnd('\0', '\r', '\n').Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
         }

@@ -80,7 +80,7 @@ namespace CreateDirectShapes
             }
             catch (DecoderFallbackException)
             {
-                return ReadText(path, Encoding.GetEncoding(1251));
+                return ReadText(path, CodePagesEncodingProvider.Instance.GetEncoding(1251));
             }
         }
 

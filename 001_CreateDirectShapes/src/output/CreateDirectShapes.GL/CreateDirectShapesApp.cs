@@ -81,12 +81,18 @@ namespace CreateDirectShapes
         {
             try
             {
-                pushButton.Image = LoadImage("Resources/" + resourceName + "16.png");
-                pushButton.LargeImage = LoadImage("Resources/" + resourceName + "32.png");
+                SetButtonImages(pushButton, resourceName);
             }
             catch
             {
             }
+        }
+
+        // Отдельный метод: сбой загрузки WPF (его типов) ловится в TrySetButtonImages и не мешает создать кнопки.
+        private static void SetButtonImages(PushButton pushButton, string resourceName)
+        {
+            pushButton.Image = LoadImage("Resources/" + resourceName + "16.png");
+            pushButton.LargeImage = LoadImage("Resources/" + resourceName + "32.png");
         }
 
         private static BitmapImage LoadImage(string resourcePath)

@@ -16,7 +16,7 @@ namespace CreateDirectShapes
                 "Узлы",
                 new[] { "Узел", "X, м", "Y, м", "Z, м" });
 
-            foreach (var nodeNumber in elements.SelectMany(element => element.Element.NodeNumbers).Distinct().OrderBy(nodeNumber => nodeNumber))
+            foreach (var nodeNumber in elements.SelectMany(element => element.Element.NodeNumbers).Where(nodeNumber => nodeNumber != 0).Distinct().OrderBy(nodeNumber => nodeNumber))
             {
                 var cells = new List<string> { nodeNumber.ToString(CultureInfo.InvariantCulture) };
                 if (nodes.TryGetValue(nodeNumber, out var node))
