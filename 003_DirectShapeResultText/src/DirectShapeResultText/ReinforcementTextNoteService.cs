@@ -171,7 +171,7 @@ namespace DirectShapeResultText
                 }
                 report.DirectShapesWithValue++;
 
-                if (!DirectShapeOrientationService.IsParallelToView(source, _view))
+                if (!ResultsTextNoteOrientationService.IsParallelToView(source, _view))
                 {
                     report.SkippedNotParallel++;
                     continue;

@@ -157,7 +157,7 @@ namespace DirectShapeResultText
             };
 
             StackPanel checkBoxPanel = new StackPanel();
-            foreach (LiraLoadCaseOption loadCase in catalog.LoadCases.Where(lc => lc.Kind == LiraLoadCaseKind.Case))
+            foreach (LiraLoadCaseOption loadCase in catalog.LoadCases.Where(lc => lc.Kind == LiraLoadCaseKind.Ordinary))
             {
                 CheckBox checkBox = new CheckBox
                 {
@@ -858,7 +858,7 @@ namespace DirectShapeResultText
                 return null;
             }
 
-            foreach (LiraResultComponentOption component in family == LiraResultFamily.Bar
+            foreach (LiraResultComponentOption component in family == LiraResultFamily.BarForces
                 ? LiraResultComponentOption.BarComponents
                 : LiraResultComponentOption.PlateComponents)
             {
@@ -888,7 +888,7 @@ namespace DirectShapeResultText
                     continue;
                 }
 
-                if (kind != LiraLoadCaseKind.Case
+                if (kind != LiraLoadCaseKind.Ordinary
                     || string.Equals(loadCase.StorageValue, settings.LoadCaseValue, StringComparison.OrdinalIgnoreCase))
                 {
                     return index;
