@@ -140,7 +140,7 @@ namespace Autodesk.Revit.DB
             if (_context.OnViewBegin(new ViewNode(view)) == RenderNodeAction.Proceed)
             {
                 var options = new Options { View = view, ComputeReferences = true };
-                foreach (var element in new FilteredElementCollector(_document, view.Id).ToList())
+                foreach (var element in new FilteredElementCollector(_document, view.Id).WhereElementIsNotElementType().ToList())
                 {
                     if (_context.IsCanceled()) break;
                     if (!Export2DIncludingAnnotationObjects && element.Category?.CategoryType == CategoryType.Annotation) continue;

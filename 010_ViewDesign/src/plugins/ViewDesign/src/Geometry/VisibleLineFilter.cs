@@ -271,7 +271,7 @@ namespace QuaviBex.Geometry
                 double along1    = endU   * dirU   + endV   * dirV;
                 double minAlong  = Math.Min(along0, along1);
                 double maxAlong  = Math.Max(along0, along1);
-                double depth     = 0.5 * (start + end).DotProduct(viewDirection);
+                double depth     = -0.5 * (start + end).DotProduct(viewDirection); // ViewDirection смотрит на зрителя: глубина растёт от него
 
                 prepared.Add((
                     items[i],
