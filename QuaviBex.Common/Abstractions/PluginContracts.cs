@@ -32,19 +32,15 @@ namespace QuaviBex.Abstractions
     public interface ILicenseContext
     {
         LicenseState State { get; }
-        string StatusCode { get; }
         string Message { get; }
         bool IsValid { get; }
         string LicenseId { get; }
         string CustomerName { get; }
         string Plan { get; }
-        string DeviceId { get; }
         DateTimeOffset? ExpiresAtUtc { get; }
         DateTimeOffset? GraceUntilUtc { get; }
-        int? ActiveDevices { get; }
         int? MaxDevices { get; }
         System.Collections.Generic.IReadOnlyList<string> Plugins { get; }
-        System.Collections.Generic.IReadOnlyList<string> Features { get; }
         bool HasPluginAccess(string pluginId);
         bool HasFeature(string featureId);
     }

@@ -21,10 +21,8 @@ namespace QuaviBex.Licensing
         public string LicenseId { get; internal set; }
         public string CustomerName { get; internal set; }
         public string Plan { get; internal set; }
-        public string DeviceId { get; internal set; }
         public DateTimeOffset? ExpiresAtUtc { get; internal set; }
         public DateTimeOffset? GraceUntilUtc { get; internal set; }
-        public int? ActiveDevices { get; internal set; }
         public int? MaxDevices { get; internal set; }
         public IReadOnlyList<string> Plugins { get; internal set; } = Array.Empty<string>();
         public IReadOnlyList<string> Features { get; internal set; } = Array.Empty<string>();

@@ -84,10 +84,8 @@ namespace QuaviBex.Licensing
                 LicenseId = ticket.LicenseId,
                 CustomerName = ticket.CustomerName,
                 Plan = ticket.Plan,
-                DeviceId = deviceId,
                 ExpiresAtUtc = expiresAt,
                 GraceUntilUtc = graceUntil,
-                ActiveDevices = activeDevices,
                 MaxDevices = ticket.MaxDevices,
                 Plugins = (ticket.Plugins ?? new List<string>()).ToArray(),
                 Features = (ticket.Features ?? new List<string>()).ToArray()

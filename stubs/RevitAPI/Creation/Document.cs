@@ -33,8 +33,6 @@ namespace Autodesk.Revit.Creation
             return new Dimension(_document, view, line, references.Cast<Reference>(), typeId);
         }
 
-        public Dimension NewDimension(View view, Line line, ReferenceArray references) => NewDimension(view, line, references, null);
-
         /// <summary>Высотная отметка по ссылке на грань; тип — первый тип высотных отметок документа.</summary>
         public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
         {

@@ -26,8 +26,6 @@ namespace Autodesk.Revit.DB
     public partial class CategorySet : IEnumerable
     {
         private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Contains(Category item) => _items.Contains(item);
         public bool Insert(Category item) { if (item == null || _items.Contains(item)) return false; _items.Add(item); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
@@ -43,9 +41,6 @@ namespace Autodesk.Revit.DB
         private readonly Document _document;
         private readonly List<KeyValuePair<Definition, Binding>> _items = new List<KeyValuePair<Definition, Binding>>();
         internal BindingMap(Document document) { _document = document; }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Contains(Definition key) => Find(key) != null;
         public Binding get_Item(Definition key) { var d = Find(key); return d == null ? null : _items.First(i => i.Key == d).Value; }
 
         [System.Runtime.CompilerServices.IndexerName("Binding")]

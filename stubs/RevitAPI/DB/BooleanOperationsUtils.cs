@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum BooleanOperationsType { Union = 0, Difference = 1, Intersect = 2 }
+    public enum BooleanOperationsType { Union = 0, Intersect = 2 }
 
     public static partial class BooleanOperationsUtils
     {

@@ -28,9 +28,6 @@ namespace Autodesk.Revit.DB
 
         public SortingOrder SortingOrder { get; set; } = SortingOrder.Ascending;
 
-        /// <summary>Папки вида сверху вниз (сторона хоста).</summary>
-        public void SetFolderItems(ElementId viewId, IList<FolderItemInfo> items) => _folders[viewId.Value] = new List<FolderItemInfo>(items);
-
         public IList<FolderItemInfo> GetFolderItems(ElementId elementId) =>
             _folders.TryGetValue(elementId.Value, out var items) ? new List<FolderItemInfo>(items) : new List<FolderItemInfo>();
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3 }
 
     public partial class Category
     {
@@ -57,10 +57,6 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; }
-        public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
-        public bool IsCuttable => CategoryType == CategoryType.Model;
-        public bool HasMaterialQuantities => CategoryType == CategoryType.Model;
-        public Category Parent => null;
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.GetCategoryObject(categoryId);
         public static Category GetCategory(Document document, ElementId categoryId) =>

@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         public byte Green { get; set; }
         public byte Blue { get; set; }
         public bool IsValid => true;
-        public bool IsValidObject => true;
 
         public void Dispose() { }
 

@@ -8,8 +8,6 @@ namespace Autodesk.Revit.DB
     {
         public abstract bool IsBound { get; }
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
-        public bool IsCyclic => false;
 
         /// <summary>Точка по параметру: normalized — доля 0..1 между концами, иначе сырой параметр.</summary>
         public abstract XYZ Evaluate(double parameter, bool normalized);
@@ -25,25 +23,9 @@ namespace Autodesk.Revit.DB
             if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(index));
             return Evaluate(GetEndParameter(index), false);
         }
-
-        public Reference GetEndPointReference(int index) => new Reference(OwnerId, ElementReferenceType.REFERENCE_TYPE_NONE, index);
         public Reference Reference => new Reference(OwnerId, ElementReferenceType.REFERENCE_TYPE_LINEAR);
 
-        public double ComputeNormalizedParameter(double rawParameter)
-        {
-            var p0 = GetEndParameter(0); var p1 = GetEndParameter(1);
-            return (rawParameter - p0) / (p1 - p0);
-        }
-
-        public double ComputeRawParameter(double normalizedParameter)
-        {
-            var p0 = GetEndParameter(0); var p1 = GetEndParameter(1);
-            return p0 + normalizedParameter * (p1 - p0);
-        }
-
         public abstract IntersectionResult Project(XYZ point);
-
-        public double Distance(XYZ point) => Project(point)?.Distance ?? double.PositiveInfinity;
 
         public abstract IList<XYZ> Tessellate();
 
@@ -170,7 +152,5 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; internal set; }
         public double Parameter { get; internal set; }
         public double Distance { get; internal set; }
-        public Edge EdgeObject { get; internal set; }
-        public double EdgeParameter { get; internal set; }
     }
 }

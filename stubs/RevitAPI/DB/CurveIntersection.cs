@@ -5,14 +5,13 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public enum SetComparisonResult { Disjoint = 4, Overlap = 8, Subset = 16, Superset = 32, Equal = 64, BothEmpty = 2, LeftEmpty = 1, RightEmpty = 0 }
+    public enum SetComparisonResult { Disjoint = 4, Overlap = 8, Subset = 16, Superset = 32, Equal = 64 }
 
     public partial class IntersectionResultArray : IEnumerable
     {
         private readonly List<IntersectionResult> _items = new List<IntersectionResult>();
         public IntersectionResultArray() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IntersectionResult this[int index] => _items[index];
         public void Append(IntersectionResult item) => _items.Add(item);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
@@ -20,7 +19,6 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class Curve
     {
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
 
         /// <summary>
         /// Пересечение прямых/отрезков (кривые другого вида — по их разбиению на отрезки): Overlap с точками пересечения,

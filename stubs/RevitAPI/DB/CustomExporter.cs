@@ -58,7 +58,6 @@ namespace Autodesk.Revit.DB
     {
         internal InstanceNode(GeometryInstance instance) { _instance = instance; }
         private readonly GeometryInstance _instance;
-        public Transform GetTransform() => _instance.Transform;
     }
 
     public partial class LinkNode : RenderNode { }
@@ -67,7 +66,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Face _face;
         internal FaceNode(Face face) { _face = face; }
-        public Face GetFace() => _face;
     }
 
     public partial class FaceEdgeNode : RenderNode

@@ -45,7 +45,5 @@ namespace Autodesk.Revit.DB
 
         public BuiltInParameter BuiltInParameter { get; }
         public ElementId Id { get; }
-        public bool VariesAcrossGroups => false;
-        public bool Visible => true;
     }
 }

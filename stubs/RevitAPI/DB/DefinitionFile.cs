@@ -77,7 +77,6 @@ namespace Autodesk.Revit.DB
 
         public string Filename { get; }
         public DefinitionGroups Groups { get; }
-        public bool IsValidObject => true;
 
         internal static DefinitionFile Open(string path)
         {
@@ -121,13 +120,9 @@ namespace Autodesk.Revit.DB
         private readonly DefinitionFile _file;
         private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
         internal DefinitionGroups(DefinitionFile file) { _file = file; }
-
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
         [System.Runtime.CompilerServices.IndexerName("Named")]
         public DefinitionGroup this[string name] => get_Item(name);
-        public bool Contains(DefinitionGroup group) => _items.Contains(group);
 
         public DefinitionGroup Create(string name)
         {
@@ -166,13 +161,9 @@ namespace Autodesk.Revit.DB
         private readonly DefinitionGroup _group;
         private readonly List<Definition> _items = new List<Definition>();
         internal Definitions(DefinitionFile file, DefinitionGroup group) { _file = file; _group = group; }
-
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
         [System.Runtime.CompilerServices.IndexerName("Named")]
         public Definition this[string name] => get_Item(name);
-        public bool Contains(Definition definition) => _items.Contains(definition);
 
         /// <summary>Как Revit: имя должно быть новым в группе.</summary>
         public Definition Create(ExternalDefinitionCreationOptions options)

@@ -7,8 +7,7 @@ namespace Autodesk.Revit.DB
 {
     public enum DimensionStyleType
     {
-        Linear = 0, Angular = 1, Radial = 2, ArcLength = 3, SpotElevation = 4, SpotCoordinate = 5, SpotSlope = 6,
-        Diameter = 7, LinearFixed = 8, DiameterLinked = 9, AlignmentStationLabel = 10,
+        Linear = 0, SpotElevation = 4, SpotSlope = 6,
     }
 
     public partial class DimensionType : ElementType
@@ -38,10 +37,8 @@ namespace Autodesk.Revit.DB
         private readonly List<Reference> _items = new List<Reference>();
         public ReferenceArray() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public Reference this[int index] => _items[index];
         public void Append(Reference reference) => _items.Add(reference);
-        public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -61,7 +58,6 @@ namespace Autodesk.Revit.DB
 
         public Curve Curve { get; }
         public View View => Document.GetElement(OwnerViewId) as View;
-        public DimensionType DimensionType => Document.GetElement(TypeId) as DimensionType;
         public ReferenceArray References
         {
             get
@@ -71,7 +67,6 @@ namespace Autodesk.Revit.DB
                 return array;
             }
         }
-        public int NumberOfSegments => _references.Count > 2 ? _references.Count - 1 : 0;
 
         protected internal override BoundingBoxXYZ ComputeBoundingBox(View view) =>
             Curve != null && Curve.IsBound ? BoundingBoxXYZ.FromPoints(Curve.Tessellate()) : null;

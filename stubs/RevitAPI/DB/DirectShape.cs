@@ -48,15 +48,6 @@ namespace Autodesk.Revit.DB
             _shape.AddRange(shape);
         }
 
-        public void AppendShape(IList<GeometryObject> shape)
-        {
-            Validate(shape);
-            Document.CheckModifiable();
-            _shape.AddRange(shape);
-        }
-
-        public void SetName(string name) { Name = name; }
-
         private void Validate(IList<GeometryObject> shape)
         {
             if (shape == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(shape));

@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB
         [NoUndo] private long _nextId = 100000;
         [NoUndo] internal Transaction _activeTransaction;
         [NoUndo] internal readonly Stack<SubTransaction> _subTransactions = new Stack<SubTransaction>();
-        [NoUndo] internal readonly Stack<TransactionGroup> _transactionGroups = new Stack<TransactionGroup>();
         [NoUndo] internal readonly List<ElementId> _selection = new List<ElementId>();
         [NoUndo] internal readonly Queue<object> _pickAnswers = new Queue<object>();
         [NoUndo] private View _activeView;
@@ -40,8 +39,6 @@ namespace Autodesk.Revit.DB
         public string Title { get; set; }
         public string PathName { get; set; }
         public bool IsFamilyDocument { get; set; }
-        public bool IsWorkshared => false;
-        public bool IsReadOnly => false;
         public bool IsModified { get; internal set; }
         public bool IsValidObject => true;
 
@@ -72,9 +69,6 @@ namespace Autodesk.Revit.DB
         [NoUndo] private Autodesk.Revit.Creation.Document _create;
 
         public void Dispose() { }
-        public bool Close() => true;
-        public bool Close(bool saveModified) => true;
-        public void Regenerate() { }
 
         // ---------- Элементы ----------
 
@@ -94,9 +88,6 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
-
-        public Element GetElement(string uniqueId) =>
-            uniqueId != null && _byUniqueId.TryGetValue(uniqueId, out var e) && e.IsValidObject ? e : null;
 
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 

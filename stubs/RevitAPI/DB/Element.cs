@@ -57,10 +57,6 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; protected internal set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; protected internal set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-        public bool Pinned { get; set; }
-        public ElementId GroupId => ElementId.InvalidElementId;
-        public ElementId CreatedPhaseId => ElementId.InvalidElementId;
-        public ElementId DemolishedPhaseId => ElementId.InvalidElementId;
 
         /// <summary>Тип элемента (ElementType); задаёт наследник или хост.</summary>
         protected internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
@@ -149,17 +145,9 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
             parameterId == BuiltInParameter.INVALID ? null : _parameters.FirstOrDefault(p => (p.Definition as InternalDefinition)?.BuiltInParameter == parameterId);
 
-        public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.Definition.SharedGuid == guid);
-
-        public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition);
-
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
-        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
-
         public ParameterSet Parameters => new ParameterSet(_parameters);
-
-        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
 
         // ---------- Геометрия ----------
 
@@ -270,8 +258,6 @@ namespace Autodesk.Revit.DB
 
         public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
 
-        internal void RemoveEntities(Guid schemaGuid) => _entities.Remove(schemaGuid);
-
         public override string ToString() => $"{GetType().Name} {Id} \"{_name}\"";
     }
 
@@ -286,8 +272,6 @@ namespace Autodesk.Revit.DB
         }
 
         public virtual string FamilyName { get; protected internal set; }
-        public bool CanBeDeleted => true;
-        public bool CanBeRenamed => true;
     }
 
     /// <summary>Набор элементов (аргумент IExternalCommand.Execute).</summary>
@@ -295,12 +279,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Element> _items = new List<Element>();
         public ElementSet() { }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Contains(Element item) => _items.Contains(item);
-        public bool Insert(Element item) { if (_items.Contains(item)) return false; _items.Add(item); return true; }
-        public bool Erase(Element item) => _items.Remove(item);
-        public void Clear() => _items.Clear();
         public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -14,9 +14,6 @@ namespace Autodesk.Revit.DB
 
         public long Value { get; }
 
-        [Obsolete("Используйте Value.")]
-        public int IntegerValue => (int)Value;
-
         public int CompareTo(ElementId other) => other is null ? 1 : Value.CompareTo(other.Value);
         public bool Equals(ElementId other) => !(other is null) && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);

@@ -16,11 +16,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Category FamilyCategory { get; }
-        public bool IsInPlace => false;
-        public bool IsEditable => true;
-
-        public ISet<ElementId> GetFamilySymbolIds() =>
-            new HashSet<ElementId>(Document.AllElements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
     }
 
     public partial class FamilySymbol : ElementType
@@ -89,13 +84,6 @@ namespace Autodesk.Revit.DB
 
         public StructuralType StructuralType { get; private set; }
         public Element Host { get; private set; }
-        public Element SuperComponent => null;
-        public bool Mirrored => false;
-        public bool HandFlipped => false;
-        public bool FacingFlipped => false;
-        public XYZ HandOrientation => GetTransform().BasisX;
-        public XYZ FacingOrientation => GetTransform().BasisY;
-        public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
 
         /// <summary>Из координат символа в модель: для точки — поворот и перенос, для кривой — ось X вдоль кривой от её начала.</summary>
         public Transform GetTransform()
@@ -119,8 +107,6 @@ namespace Autodesk.Revit.DB
             }
             return Transform.Identity;
         }
-
-        public Transform GetTotalTransform() => GetTransform();
 
         protected internal override bool DependsOn(ElementId id) => Host != null && Host.Id == id;
 

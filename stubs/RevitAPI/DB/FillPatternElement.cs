@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; set; }
         public bool IsSolidFill { get; }
-        public bool IsValidObject => true;
 
         public void Dispose() { }
     }

@@ -31,16 +31,6 @@ namespace Autodesk.Revit.DB
             if (view.IsTemplate) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is a view template.", nameof(viewId));
             _source = () => document.AllElements.Where(view.ShowsElement);
         }
-
-        public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)
-        {
-            _document = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(document));
-            if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The input element set is empty.", nameof(elementIds));
-            var ids = new HashSet<long>(elementIds.Select(i => i.Value));
-            _source = () => document.AllElements.Where(e => ids.Contains(e.Id.Value));
-        }
-
-        public bool IsValidObject => true;
         public void Dispose() { }
 
         private FilteredElementCollector Add(Func<Element, bool> predicate, bool countsAsFilter = true)
@@ -59,30 +49,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
         public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
-        public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter(false));
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
-        public FilteredElementCollector WhereElementIsViewIndependent() => Add(e => !e.ViewSpecific);
-        public FilteredElementCollector OwnedByView(ElementId viewId) => WherePasses(new ElementOwnerViewFilter(viewId));
-
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-        {
-            var ids = new HashSet<long>(idsToExclude.Select(i => i.Value));
-            return Add(e => !ids.Contains(e.Id.Value), false);
-        }
-
-        public FilteredElementCollector IntersectWith(FilteredElementCollector other)
-        {
-            var ids = new HashSet<long>(other.Run().Select(e => e.Id.Value));
-            return Add(e => ids.Contains(e.Id.Value));
-        }
-
-        public FilteredElementCollector UnionWith(FilteredElementCollector other)
-        {
-            var mine = Run().Select(e => e.Id.Value).ToList();
-            var ids = new HashSet<long>(mine.Concat(other.Run().Select(e => e.Id.Value)));
-            _filters.Clear();
-            return Add(e => ids.Contains(e.Id.Value));
-        }
 
         private IEnumerable<Element> Run()
         {
@@ -93,25 +60,8 @@ namespace Autodesk.Revit.DB
 
         public IList<Element> ToElements() => Run().ToList();
         public ICollection<ElementId> ToElementIds() => Run().Select(e => e.Id).ToList();
-        public Element FirstElement() => Run().FirstOrDefault();
-        public ElementId FirstElementId() => Run().FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => Run().Count();
-        public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(ToElementIds());
         public IEnumerator<Element> GetEnumerator() => Run().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class FilteredElementIdIterator : IEnumerator<ElementId>
-    {
-        private readonly List<ElementId> _ids;
-        private int _index = -1;
-        internal FilteredElementIdIterator(IEnumerable<ElementId> ids) { _ids = ids.ToList(); }
-        public ElementId Current => _ids[_index];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_index < _ids.Count;
-        public void Reset() { _index = -1; }
-        public bool IsDone() => _index >= _ids.Count;
-        public ElementId GetCurrentElementId() => Current;
-        public void Dispose() { }
     }
 }

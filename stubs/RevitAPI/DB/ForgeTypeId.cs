@@ -56,7 +56,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Area => S("area");
         public static ForgeTypeId Volume => S("volume");
         public static ForgeTypeId Angle => S("angle");
-        public static ForgeTypeId Force => new ForgeTypeId("autodesk.spec.aec.structural:force-2.0.0");
 
         public static partial class Int
         {
@@ -109,8 +108,6 @@ namespace Autodesk.Revit.DB
 
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
-        public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
-            ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
         public static bool IsUnit(ForgeTypeId unitTypeId) => !(unitTypeId is null) && InternalPerUnit.ContainsKey(unitTypeId);
     }
 }

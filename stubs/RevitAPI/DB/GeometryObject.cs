@@ -8,13 +8,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
 
-    public enum Visibility { Invisible = 0, Visible = 1 }
-
     public abstract partial class GeometryObject
     {
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public Visibility Visibility { get; set; } = Visibility.Visible;
-        public bool IsElementGeometry => true;
 
         /// <summary>Копия объекта, перенесённая преобразованием (для экземпляров и GetTransformed).</summary>
         internal abstract GeometryObject TransformedBy(Transform transform);
@@ -73,13 +69,6 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetInstanceGeometry() => GetInstanceGeometry(Transform.Identity);
         public GeometryElement GetInstanceGeometry(Transform transform) => Own(new GeometryElement(_symbolGeometry).GetTransformed(transform.Multiply(Transform)));
 
-        /// <summary>Геометрия символа в его собственных координатах.</summary>
-        public GeometryElement GetSymbolGeometry() => Own(new GeometryElement(_symbolGeometry));
-        public GeometryElement GetSymbolGeometry(Transform transform) => Own(new GeometryElement(_symbolGeometry).GetTransformed(transform));
-
-        public ElementId GetSymbolGeometryId() => _symbol?.Id ?? ElementId.InvalidElementId;
-        public Element Symbol => _symbol;
-
         private GeometryElement Own(GeometryElement g) { g.SetOwner(OwnerId); return g; }
 
         internal override GeometryObject TransformedBy(Transform transform) =>
@@ -91,7 +80,6 @@ namespace Autodesk.Revit.DB
         private Point(XYZ coord) { Coord = coord; }
         public XYZ Coord { get; }
         public Reference Reference => new Reference(OwnerId);
-        public static Point Create(XYZ coord) => new Point(coord);
         internal override GeometryObject TransformedBy(Transform transform) => new Point(transform.OfPoint(Coord)) { OwnerId = OwnerId };
     }
 
@@ -99,15 +87,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<XYZ> _points;
         private PolyLine(IEnumerable<XYZ> points) { _points = points.ToList(); }
-        public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
         public IList<XYZ> GetCoordinates() => _points.ToList();
-        public int NumberOfCoordinates => _points.Count;
-        public XYZ GetCoordinate(int index) => _points[index];
-        public Outline GetOutline()
-        {
-            var b = BoundingBoxXYZ.FromPoints(_points);
-            return new Outline(b.Min, b.Max);
-        }
         internal override GeometryObject TransformedBy(Transform transform) => new PolyLine(_points.Select(transform.OfPoint)) { OwnerId = OwnerId };
     }
 }

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         }
 
         public GroupType GroupType => Document.GetElement(TypeId) as GroupType;
-        public IList<ElementId> GetMemberIds() => _members.ToList();
     }
 
     public partial class GroupType : ElementType

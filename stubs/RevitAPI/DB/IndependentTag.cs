@@ -1,7 +1,7 @@
 // Замена Revit API (хост недоступен): IndependentTag, TagOrientation — марка элемента на виде
 namespace Autodesk.Revit.DB
 {
-    public enum TagOrientation { Horizontal = 0, Vertical = 1, AnyModelDirection = 2 }
+    public enum TagOrientation { Horizontal = 0, Vertical = 1 }
 
     /// <summary>Марка на виде: ссылка на элемент, точка головки, тип марки (FamilySymbol категории марок).</summary>
     public partial class IndependentTag : Element
@@ -36,8 +36,6 @@ namespace Autodesk.Revit.DB
         public bool HasLeader { get; set; }
         public TagOrientation TagOrientation { get; set; }
         public XYZ TagHeadPosition { get; set; }
-
-        public Reference GetTaggedReference() => _reference;
 
         protected internal override BoundingBoxXYZ ComputeBoundingBox(View view) => BoundingBoxXYZ.FromPoints(new[] { TagHeadPosition });
     }

@@ -16,8 +16,6 @@ namespace Autodesk.Revit.DB
             set => get_Parameter(BuiltInParameter.LEVEL_ELEV).Set(value);
         }
 
-        public double ProjectElevation => Elevation;
-
         protected internal override BoundingBoxXYZ ComputeBoundingBox(View view) => null;
     }
 }

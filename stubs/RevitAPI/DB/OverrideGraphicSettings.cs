@@ -17,8 +17,6 @@ namespace Autodesk.Revit.DB
         /// <summary>null — без переопределения (в Revit — недействительный цвет).</summary>
         public Color SurfaceForegroundPatternColor { get; private set; }
 
-        public bool IsValidObject => true;
-
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId)
         {
             SurfaceForegroundPatternId = fillPatternId ?? ElementId.InvalidElementId;

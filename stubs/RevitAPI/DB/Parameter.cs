@@ -20,19 +20,8 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; }
-        public bool UserModifiable => !IsReadOnly;
 
         public ElementId Id => (Definition as InternalDefinition)?.Id ?? ElementId.InvalidElementId;
-        public bool IsShared => Definition.SharedGuid.HasValue;
-
-        public Guid GUID
-        {
-            get
-            {
-                if (!Definition.SharedGuid.HasValue) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
-                return Definition.SharedGuid.Value;
-            }
-        }
 
         public bool HasValue => Element.GetParameterValue(Definition) != null;
 
@@ -74,7 +63,6 @@ namespace Autodesk.Revit.DB
         public bool Set(double value) => SetValue(StorageType.Double, value);
         public bool Set(int value) => SetValue(StorageType.Integer, value);
         public bool Set(string value) => SetValue(StorageType.String, value);
-        public bool Set(ElementId value) => SetValue(StorageType.ElementId, value ?? ElementId.InvalidElementId);
 
         /// <summary>Как в Revit: только для чтения — исключение, несовпадение типа хранения — false.</summary>
         private bool SetValue(StorageType type, object value)
@@ -85,32 +73,6 @@ namespace Autodesk.Revit.DB
             Element.SetParameterValue(Definition, value);
             return true;
         }
-
-        public bool SetValueString(string text)
-        {
-            if (StorageType != StorageType.Double && StorageType != StorageType.Integer) return false;
-            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out var v) &&
-                !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return false;
-            if (StorageType == StorageType.Integer) return Set((int)Math.Round(v));
-            if (Definition.DataType == SpecTypeId.Length) v = UnitUtils.ConvertToInternalUnits(v, UnitTypeId.Millimeters);
-            return Set(v);
-        }
-
-        public bool ClearValue()
-        {
-            Element.Document.CheckModifiable();
-            Element.SetParameterValue(Definition, null);
-            return true;
-        }
-
-        public ForgeTypeId GetUnitTypeId()
-        {
-            if (Definition.DataType == SpecTypeId.Length) return UnitTypeId.Millimeters;
-            if (Definition.DataType == SpecTypeId.Area) return UnitTypeId.SquareMeters;
-            if (Definition.DataType == SpecTypeId.Volume) return UnitTypeId.CubicMeters;
-            if (Definition.DataType == SpecTypeId.Angle) return UnitTypeId.Degrees;
-            return UnitTypeId.General;
-        }
     }
 
     public partial class ParameterSet : IEnumerable
@@ -118,21 +80,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> _items;
         public ParameterSet() { _items = new List<Parameter>(); }
         internal ParameterSet(IEnumerable<Parameter> items) { _items = new List<Parameter>(items); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Contains(Parameter item) => _items.Contains(item);
-        public bool Insert(Parameter item) { if (_items.Contains(item)) return false; _items.Add(item); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_items);
-    }
-
-    public partial class ParameterSetIterator : IEnumerator
-    {
-        private readonly List<Parameter> _items;
-        private int _index = -1;
-        internal ParameterSetIterator(List<Parameter> items) { _items = items; }
-        public object Current => _items[_index];
-        public bool MoveNext() => ++_index < _items.Count;
-        public void Reset() { _index = -1; }
     }
 }

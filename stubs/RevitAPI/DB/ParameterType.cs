@@ -12,16 +12,12 @@ namespace Autodesk.Revit.DB
         Area = 5,
         Volume = 6,
         Angle = 7,
-        URL = 8,
-        Material = 9,
         YesNo = 10
     }
 
     /// <summary>Группа параметра в свойствах (прежний API; в Revit 2022+ — GroupTypeId).</summary>
     public enum BuiltInParameterGroup
     {
-        INVALID = -1,
-        PG_DATA = -5000175
     }
 
     public static partial class GroupTypeId

@@ -37,16 +37,6 @@ namespace Autodesk.Revit.DB
             return new Plane(point1, x, n.CrossProduct(x), n);
         }
 
-        /// <summary>Проекция точки на плоскость: параметры UV и расстояние (по модулю).</summary>
-        public void Project(XYZ point, out UV uv, out double distance)
-        {
-            var d = point - Origin;
-            uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
-            distance = Math.Abs(d.DotProduct(Normal));
-        }
-
-        internal double SignedDistanceTo(XYZ point) => (point - Origin).DotProduct(Normal);
-
         internal override GeometryObject TransformedBy(Transform transform) =>
             CreateByOriginAndBasis(transform.OfPoint(Origin), transform.OfVector(XVec), transform.OfVector(YVec));
     }

@@ -40,33 +40,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double SurfaceArea => _loops.Sum(l => PlanarFace.NewellNormal(l).GetLength() / 2.0);
-
-        public XYZ ComputeCentroid()
-        {
-            double v = 0; var c = XYZ.Zero;
-            foreach (var loop in _loops)
-            {
-                for (var i = 1; i + 1 < loop.Count; i++)
-                {
-                    var tv = loop[0].DotProduct(loop[i].CrossProduct(loop[i + 1])) / 6.0;
-                    v += tv;
-                    c += (loop[0] + loop[i] + loop[i + 1]) * (tv / 4.0);
-                }
-            }
-            if (Math.Abs(v) < 1e-12) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to compute the centroid.");
-            return c / v;
-        }
-
-        /// <summary>Как в Revit: Transform — перенос в центр габарита, Min/Max — относительно него.</summary>
-        public BoundingBoxXYZ GetBoundingBox()
-        {
-            var b = BoundingBoxXYZ.FromPoints(_loops.SelectMany(l => l));
-            if (b == null) return null;
-            var center = (b.Min + b.Max) / 2.0;
-            return new BoundingBoxXYZ { Min = b.Min - center, Max = b.Max - center, Transform = Transform.CreateTranslation(center) };
-        }
-
         internal override GeometryObject TransformedBy(Transform transform)
         {
             var flip = transform.HasReflection;
@@ -125,9 +98,6 @@ namespace Autodesk.Revit.DB
         public abstract double Area { get; }
         public Reference Reference { get; protected set; }
         public EdgeArrayArray EdgeLoops { get; protected set; } = new EdgeArrayArray();
-        public bool IsTwoSided => false;
-        public bool OrientationMatchesSurfaceOrientation => true;
-        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
 
         public abstract XYZ Evaluate(UV params_);
         public abstract XYZ ComputeNormal(UV point);
@@ -135,19 +105,6 @@ namespace Autodesk.Revit.DB
         public abstract bool IsInside(UV point);
         public abstract BoundingBoxUV GetBoundingBox();
         public abstract Mesh Triangulate();
-        public Mesh Triangulate(double levelOfDetail) => Triangulate();
-
-        public IList<CurveLoop> GetEdgesAsCurveLoops()
-        {
-            var r = new List<CurveLoop>();
-            foreach (EdgeArray loop in EdgeLoops)
-            {
-                var cl = new CurveLoop();
-                foreach (Edge e in loop) cl.Append(e.AsCurve());
-                r.Add(cl);
-            }
-            return r;
-        }
     }
 
     public partial class PlanarFace : Face
@@ -197,8 +154,6 @@ namespace Autodesk.Revit.DB
         public XYZ XVector { get; }
         public XYZ YVector { get; }
         public override double Area => _area;
-
-        public Plane GetSurface() => Plane.CreateByOriginAndBasis(Origin, XVector, YVector);
 
         private UV ToUV(XYZ p) { var d = p - Origin; return new UV(d.DotProduct(XVector), d.DotProduct(YVector)); }
 
@@ -293,12 +248,8 @@ namespace Autodesk.Revit.DB
         internal void AddFace(Face f) { if (_faces.Count < 2) _faces.Add(f); }
 
         public Reference Reference { get; }
-        public double ApproximateLength => _a.DistanceTo(_b);
         public Curve AsCurve() => Line.CreateBound(_a, _b);
-        public Curve AsCurveFollowingFace(Face faceForDir) => faceForDir == null || _faces.Count == 0 || _faces[0] == faceForDir ? AsCurve() : AsCurve().CreateReversed();
         public XYZ Evaluate(double param) => _a + (_b - _a) * param;
-        public IList<XYZ> Tessellate() => new List<XYZ> { _a, _b };
-        public Face GetFace(int index) => index < _faces.Count ? _faces[index] : null;
 
         internal override GeometryObject TransformedBy(Transform transform) => new Edge(transform.OfPoint(_a), transform.OfPoint(_b), OwnerId, 0);
     }
@@ -325,8 +276,6 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Vertices => _vertices.ToList();
         public int NumTriangles => _triangles.Count;
         public MeshTriangle get_Triangle(int idx) => new MeshTriangle(this, _triangles[idx]);
-        public bool IsClosed => false;
-        public ElementId MaterialElementId => ElementId.InvalidElementId;
 
         internal XYZ Vertex(int i) => _vertices[i];
 
@@ -340,7 +289,6 @@ namespace Autodesk.Revit.DB
         private readonly int[] _idx;
         internal MeshTriangle(Mesh mesh, int[] idx) { _mesh = mesh; _idx = idx; }
         public XYZ get_Vertex(int idx) => _mesh.Vertex(_idx[idx]);
-        public uint get_Index(int idx) => (uint)_idx[idx];
     }
 
     public partial class EdgeArray : IEnumerable
@@ -348,10 +296,7 @@ namespace Autodesk.Revit.DB
         private readonly List<Edge> _items = new List<Edge>();
         public EdgeArray() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Edge this[int index] => _items[index];
         public void Append(Edge item) => _items.Add(item);
-        public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -359,9 +304,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<EdgeArray> _items = new List<EdgeArray>();
         public EdgeArrayArray() { }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public EdgeArray this[int index] => _items[index];
         public void Append(EdgeArray item) => _items.Add(item);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -371,8 +313,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _items = new List<Face>();
         public FaceArray() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Face this[int index] => _items[index];
         public void Append(Face item) => _items.Add(item);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -384,8 +324,6 @@ namespace Autodesk.Revit.DB
         public CurveLoop() { }
         public static CurveLoop Create(IList<Curve> curves) { var l = new CurveLoop(); foreach (var c in curves) l.Append(c); return l; }
         public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
-        public double GetExactLength() => _curves.Sum(c => c.Length);
         public bool IsOpen() => _curves.Count == 0 || !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -397,8 +335,6 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public static class HostGeometry
     {
-        /// <summary>Тело по граням: каждый контур — против часовой стрелки, если смотреть снаружи.</summary>
-        public static Solid Polyhedron(IEnumerable<IList<XYZ>> faceLoops) => new Solid(faceLoops);
 
         /// <summary>Прямоугольный параллелепипед по осям.</summary>
         public static Solid Box(XYZ min, XYZ max) =>

@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _objects;
         internal TessellatedShapeBuilderResult(TessellatedShapeBuilderOutcome outcome, List<GeometryObject> objects) { Outcome = outcome; _objects = objects; }
         public TessellatedShapeBuilderOutcome Outcome { get; }
-        public bool AreObjectsAvailable => _objects.Count > 0;
         public IList<GeometryObject> GetGeometricalObjects() => _objects.ToList();
     }
 

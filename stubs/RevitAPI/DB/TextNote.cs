@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
         public VerticalTextAlignment VerticalAlignment { get; set; } = VerticalTextAlignment.Top;
         public bool KeepRotatedTextReadable { get; set; }
         public double Rotation { get; set; }
-        public bool IsValidObject => true;
 
         public void Dispose() { }
     }
@@ -94,8 +93,6 @@ namespace Autodesk.Revit.DB
             get => _keepRotatedTextReadable;
             set { Document.CheckModifiable(); _keepRotatedTextReadable = value; }
         }
-
-        public TextNoteType TextNoteType => Document.GetElement(TypeId) as TextNoteType;
 
         protected internal override BoundingBoxXYZ ComputeBoundingBox(View view) => _coord == null ? null : BoundingBoxXYZ.FromPoints(new[] { _coord });
     }

@@ -18,20 +18,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-
-        public XYZ get_Basis(int dimension) => dimension switch { 0 => BasisX, 1 => BasisY, 2 => BasisZ, _ => throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(dimension)) };
-
-        public bool IsIdentity => IsTranslation && Origin.IsZeroLength();
-        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public bool IsConformal
-        {
-            get
-            {
-                var s = BasisX.GetLength();
-                return Math.Abs(BasisY.GetLength() - s) < 1e-9 && Math.Abs(BasisZ.GetLength() - s) < 1e-9
-                    && Math.Abs(BasisX.DotProduct(BasisY)) < 1e-9 && Math.Abs(BasisY.DotProduct(BasisZ)) < 1e-9 && Math.Abs(BasisX.DotProduct(BasisZ)) < 1e-9;
-            }
-        }
         public bool HasReflection => Determinant < 0;
         public double Scale => BasisX.GetLength();
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
@@ -42,8 +28,6 @@ namespace Autodesk.Revit.DB
         /// <summary>this * right: сначала right, затем this.</summary>
         public Transform Multiply(Transform right) =>
             new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
-
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
         public Transform Inverse
         {
@@ -64,11 +48,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public bool AlmostEqual(Transform right) =>
-            Origin.IsAlmostEqualTo(right.Origin) && BasisX.IsAlmostEqualTo(right.BasisX) && BasisY.IsAlmostEqualTo(right.BasisY) && BasisZ.IsAlmostEqualTo(right.BasisZ);
-
-        public Transform ScaleBasis(double scale) => new Transform(Origin, BasisX * scale, BasisY * scale, BasisZ * scale);
-
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
         /// <summary>Поворот вокруг оси через начало координат (правило правой руки).</summary>
@@ -81,15 +60,6 @@ namespace Autodesk.Revit.DB
             var bx = Rot(XYZ.BasisX); var by = Rot(XYZ.BasisY); var bz = Rot(XYZ.BasisZ);
             var t = new Transform(XYZ.Zero, bx, by, bz);
             t.Origin = origin - t.OfVector(origin);
-            return t;
-        }
-
-        public static Transform CreateReflection(Plane plane)
-        {
-            var n = plane.Normal.Normalize();
-            XYZ Ref(XYZ v) => v - n * (2 * n.DotProduct(v));
-            var t = new Transform(XYZ.Zero, Ref(XYZ.BasisX), Ref(XYZ.BasisY), Ref(XYZ.BasisZ));
-            t.Origin = plane.Origin - t.OfVector(plane.Origin);
             return t;
         }
 

@@ -8,12 +8,12 @@ namespace Autodesk.Revit.DB
     public enum ViewType
     {
         Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
-        ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115,
-        AreaPlan = 116, Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121,
-        ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemsAnalysisReport = 126, Internal = 214,
+        ProjectBrowser = 7, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115,
+        AreaPlan = 116, Section = 117, Detail = 118,
+        Internal = 214,
     }
 
-    public enum ViewDuplicateOption { Duplicate = 0, WithDetailing = 1, AsDependent = 2 }
+    public enum ViewDuplicateOption { Duplicate = 0 }
 
     /// <summary>
     /// Вид. Система координат вида — Transform его CropBox: BasisX = RightDirection, BasisY = UpDirection,
@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
     {
         private BoundingBoxXYZ _cropBox;
         private bool _cropBoxActive;
-        private bool _cropBoxVisible;
         private int _scale = 100;
         private ViewDetailLevel _detailLevel = ViewDetailLevel.Medium;
         private readonly HashSet<long> _hidden = new HashSet<long>();
@@ -43,7 +42,6 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; }
         public bool IsTemplate { get; }
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
-        public bool IsAssemblyView => false;
 
         public XYZ Origin => _cropBox.Transform.Origin;
         public XYZ RightDirection => _cropBox.Transform.BasisX;
@@ -66,12 +64,6 @@ namespace Autodesk.Revit.DB
         {
             get => _cropBoxActive;
             set { Document.CheckModifiable(); _cropBoxActive = value; }
-        }
-
-        public bool CropBoxVisible
-        {
-            get => _cropBoxVisible;
-            set { Document.CheckModifiable(); _cropBoxVisible = value; }
         }
 
         public int Scale
@@ -127,9 +119,6 @@ namespace Autodesk.Revit.DB
             Document.CheckModifiable();
             _overrides[elementId.Value] = new OverrideGraphicSettings(overrideGraphicSettings);
         }
-
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
-            elementId != null && _overrides.TryGetValue(elementId.Value, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
 
         /// <summary>Учитывать ли Z при проверке подрезки (у планов подрезка плоская).</summary>
         protected internal virtual bool CropUsesDepth => true;
@@ -260,21 +249,6 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsPerspective { get; }
-
-        public bool IsSectionBoxActive
-        {
-            get => _sectionBoxActive;
-            set { Document.CheckModifiable(); _sectionBoxActive = value; }
-        }
-
-        public BoundingBoxXYZ GetSectionBox() => (_sectionBox ?? new BoundingBoxXYZ()).Copy();
-
-        public void SetSectionBox(BoundingBoxXYZ boundingBoxXYZ)
-        {
-            Document.CheckModifiable();
-            _sectionBox = boundingBoxXYZ?.Copy();
-            _sectionBoxActive = _sectionBox != null;
-        }
 
         protected internal override bool ShowsElement(Element element)
         {

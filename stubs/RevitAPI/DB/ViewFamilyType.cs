@@ -3,10 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewFamily
     {
-        Invalid = 0, ThreeDimensional = 102, Walkthrough = 103, ImageView = 104, Schedule = 105, CostReport = 106,
-        LoadsReport = 107, PressureLossReport = 108, Legend = 109, PanelSchedule = 110, GraphicalColumnSchedule = 111,
+        Invalid = 0, ThreeDimensional = 102, Schedule = 105,
+        Legend = 109,
         StructuralPlan = 112, FloorPlan = 113, CeilingPlan = 114, AreaPlan = 115, Elevation = 116, Section = 117,
-        Detail = 118, Drafting = 119, Sheet = 120, SystemsAnalysisReport = 121,
+        Detail = 118, Drafting = 119, Sheet = 120,
     }
 
     public partial class ViewFamilyType : ElementType

@@ -74,9 +74,6 @@ namespace Autodesk.Revit.DB
         public ISet<ElementId> GetAllViewports() =>
             new HashSet<ElementId>(Document.AllElements.OfType<Viewport>().Where(v => v.IsValidObject && v.SheetId == Id).Select(v => v.Id));
 
-        public ISet<ElementId> GetAllPlacedViews() =>
-            new HashSet<ElementId>(Document.AllElements.OfType<Viewport>().Where(v => v.IsValidObject && v.SheetId == Id).Select(v => v.ViewId));
-
         /// <summary>Габарит листа от начала координат — по основной надписи (SHEET_WIDTH и SHEET_HEIGHT её типа).</summary>
         public override BoundingBoxUV Outline
         {

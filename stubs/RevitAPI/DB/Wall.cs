@@ -26,13 +26,6 @@ namespace Autodesk.Revit.DB
         }
 
         public double Width => _width;
-        public bool Flipped => _flipped;
-
-        public void Flip()
-        {
-            Document.CheckModifiable();
-            _flipped = !_flipped;
-        }
 
         /// <summary>Наружная сторона: слева от направления линии (как при обходе по часовой стрелке), либо наоборот, если стена развёрнута.</summary>
         public XYZ Orientation

@@ -14,8 +14,6 @@ namespace Autodesk.Revit.DB
         public double Y { get; }
         public double Z { get; }
 
-        public double this[int idx] => idx switch { 0 => X, 1 => Y, 2 => Z, _ => throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(idx)) };
-
         public static XYZ Zero => new XYZ(0, 0, 0);
         public static XYZ BasisX => new XYZ(1, 0, 0);
         public static XYZ BasisY => new XYZ(0, 1, 0);
@@ -33,12 +31,10 @@ namespace Autodesk.Revit.DB
 
         public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;
         public XYZ CrossProduct(XYZ source) => new XYZ(Y * source.Z - Z * source.Y, Z * source.X - X * source.Z, X * source.Y - Y * source.X);
-        public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
 
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ source) => Subtract(source).GetLength();
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) < 1e-9;
 
         /// <summary>Единичный вектор; нулевой вектор остаётся нулевым (как в Revit).</summary>
         public XYZ Normalize()
@@ -49,25 +45,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
         public bool IsAlmostEqualTo(XYZ source, double tolerance) => DistanceTo(source) <= tolerance;
-
-        /// <summary>Угол между векторами, 0..π.</summary>
-        public double AngleTo(XYZ source)
-        {
-            var l = GetLength() * source.GetLength();
-            if (l < 1e-15) return 0;
-            var c = Math.Max(-1.0, Math.Min(1.0, DotProduct(source) / l));
-            return Math.Acos(c);
-        }
-
-        /// <summary>Угол поворота от этого вектора к source вокруг normal, 0..2π.</summary>
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            var n = normal.Normalize();
-            var a = Subtract(n.Multiply(DotProduct(n)));
-            var b = right.Subtract(n.Multiply(right.DotProduct(n)));
-            var ang = Math.Atan2(n.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
-            return ang < 0 ? ang + 2 * Math.PI : ang;
-        }
 
         public static XYZ operator +(XYZ left, XYZ right) => left.Add(right);
         public static XYZ operator -(XYZ left, XYZ right) => left.Subtract(right);

@@ -7,13 +7,11 @@ namespace Autodesk.Revit.Exceptions
     {
         public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
-        public ApplicationException(string message, Exception inner) : base(message, inner) { }
     }
 
     public partial class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException() : base("The user aborted the pick operation.") { }
-        public OperationCanceledException(string message) : base(message) { }
     }
 
     public partial class InvalidOperationException : ApplicationException
@@ -51,10 +49,5 @@ namespace Autodesk.Revit.Exceptions
     public partial class ModificationOutsideTransactionException : InvalidOperationException
     {
         public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { }
-    }
-
-    public partial class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException() : base("The referenced object is not valid, possibly because it has been deleted from the database, or its creation was undone.") { }
     }
 }

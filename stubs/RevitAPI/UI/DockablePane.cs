@@ -61,10 +61,6 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Данные, заданные поставщиком (для хоста).</summary>
         public DockablePaneProviderData Data { get; }
-
-        public bool IsValidObject => true;
-
-        public string GetTitle() => _title;
         public bool IsShown() => Find(Id)._shown;
         public void Show() { Find(Id)._shown = true; }
         public void Hide() { Find(Id)._shown = false; }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.UI
 {
-    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2 }
 
     public interface IExternalEventHandler
     {
@@ -36,10 +36,6 @@ namespace Autodesk.Revit.UI
             if (handler == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(handler));
             return new ExternalEvent(handler);
         }
-
-        public static ExternalEvent CreateJournalable(IExternalEventHandler handler) => Create(handler);
-
-        public bool IsPending => _pending;
 
         public ExternalEventRequest Raise()
         {

@@ -24,7 +24,5 @@ namespace Autodesk.Revit.UI
 
         public UIApplication Application { get; set; }
         public View View => Application?.ActiveUIDocument?.ActiveView;
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
-        public bool IsValidObject => true;
     }
 }

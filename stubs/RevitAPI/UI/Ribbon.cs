@@ -6,7 +6,7 @@ using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.UI
 {
-    public enum RibbonItemType { PushButton = 0, PulldownButton = 1, SplitButton = 2, ToggleButton = 3, ComboBox = 4, TextBox = 5, RadioButtonGroup = 6, ComboBoxMember = 7, SearchButton = 8 }
+    public enum RibbonItemType { PushButton = 0, ToggleButton = 3, ComboBox = 4, TextBox = 5 }
 
     /// <summary>
     /// Лента Revit одна на процесс: вкладки и панели, созданные через любой UIControlledApplication, видны хосту
@@ -25,8 +25,6 @@ namespace Autodesk.Revit.UI
         }
 
         public ControlledApplication ControlledApplication { get; }
-        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
-        public bool IsLateAddinLoading => false;
 
         /// <summary>Созданные вкладки по порядку (для хоста; в Revit такого метода нет).</summary>
         public static IList<string> GetRibbonTabNames() { lock (Tabs) return Tabs.ToList(); }
@@ -45,8 +43,6 @@ namespace Autodesk.Revit.UI
                 Panels[tabName] = new List<RibbonPanel>();
             }
         }
-
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreatePanel(AddInsTab, panelName);
 
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => DockablePane.Register(id, title, provider);
 
@@ -71,8 +67,6 @@ namespace Autodesk.Revit.UI
                 return panel;
             }
         }
-
-        public List<RibbonPanel> GetRibbonPanels() => GetPanels(AddInsTab);
 
         public List<RibbonPanel> GetRibbonPanels(string tabName)
         {
@@ -99,11 +93,6 @@ namespace Autodesk.Revit.UI
         public string TabName { get; }
         public string Name { get; set; }
         public string Title { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
-
-        /// <summary>Сколько разделителей добавлено (для хоста).</summary>
-        public int SeparatorCount { get; private set; }
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -113,11 +102,6 @@ namespace Autodesk.Revit.UI
             _items.Add(item);
             return item;
         }
-
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2) => new List<RibbonItem> { AddItem(item1), AddItem(item2) };
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3) => new List<RibbonItem> { AddItem(item1), AddItem(item2), AddItem(item3) };
-
-        public void AddSeparator() { SeparatorCount++; }
 
         public IList<RibbonItem> GetItems() => _items.ToList();
     }
@@ -176,8 +160,6 @@ namespace Autodesk.Revit.UI
         public string ToolTip { get; set; }
         public object ToolTipImage { get; set; }
         public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public string ItemText { get; set; }
         public abstract RibbonItemType ItemType { get; }
 

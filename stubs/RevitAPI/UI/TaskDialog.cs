@@ -8,15 +8,10 @@ namespace Autodesk.Revit.UI
     public enum TaskDialogResult
     {
         None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8,
-        CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004,
     }
 
     [Flags]
     public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-
-    public enum TaskDialogIcon { TaskDialogIconNone = 0, TaskDialogIconWarning = 1, TaskDialogIconError = 2, TaskDialogIconInformation = 3, TaskDialogIconShield = 4 }
 
     public partial class TaskDialog : IDisposable
     {
@@ -26,35 +21,16 @@ namespace Autodesk.Revit.UI
         /// <summary>Все показанные диалоги: заголовок и текст (сторона хоста и тестов).</summary>
         public static List<string> Shown { get; } = new List<string>();
 
-        private readonly List<(TaskDialogCommandLinkId Id, string Main, string Supporting)> _links = new List<(TaskDialogCommandLinkId, string, string)>();
 
         public TaskDialog(string title) { Title = title ?? string.Empty; }
 
         public string Title { get; set; }
-        public bool TitleAutoPrefix { get; set; } = true;
         public string MainInstruction { get; set; } = string.Empty;
         public string MainContent { get; set; } = string.Empty;
         public string ExpandedContent { get; set; } = string.Empty;
         public string FooterText { get; set; } = string.Empty;
-        public string VerificationText { get; set; } = string.Empty;
-        public string ExtraCheckBoxText { get; set; } = string.Empty;
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.None;
         public TaskDialogResult DefaultButton { get; set; } = TaskDialogResult.None;
-        public TaskDialogIcon MainIcon { get; set; } = TaskDialogIcon.TaskDialogIconNone;
-        public bool AllowCancellation { get; set; } = true;
-        public bool EnableMarqueeProgressBar { get; set; }
-        public bool IsValidObject => true;
-
-        public bool WasVerificationChecked() => false;
-        public bool WasExtraCheckBoxChecked() => false;
-
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => AddCommandLink(id, mainContent, string.Empty);
-
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent)
-        {
-            _links.RemoveAll(l => l.Id == id);
-            _links.Add((id, mainContent ?? string.Empty, supportingContent ?? string.Empty));
-        }
 
         public static TaskDialogResult Show(string title, string mainInstruction) =>
             Show(title, mainInstruction, TaskDialogCommonButtons.Close);
@@ -62,15 +38,11 @@ namespace Autodesk.Revit.UI
         public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
             new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
 
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons, TaskDialogResult defaultButton) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons, DefaultButton = defaultButton }.Show();
-
         public TaskDialogResult Show()
         {
             var lines = new List<string> { "[TaskDialog] " + Title };
             if (!string.IsNullOrEmpty(MainInstruction)) lines.Add(MainInstruction);
             if (!string.IsNullOrEmpty(MainContent)) lines.Add(MainContent);
-            foreach (var l in _links.OrderBy(l => l.Id)) lines.Add("  [" + l.Id + "] " + l.Main + (string.IsNullOrEmpty(l.Supporting) ? string.Empty : " — " + l.Supporting));
             if (!string.IsNullOrEmpty(ExpandedContent)) lines.Add(ExpandedContent);
             if (!string.IsNullOrEmpty(FooterText)) lines.Add(FooterText);
             var text = string.Join(Environment.NewLine, lines);
@@ -83,11 +55,10 @@ namespace Autodesk.Revit.UI
             return answer;
         }
 
-        /// <summary>Кнопка по умолчанию: DefaultButton, иначе первая ссылка, иначе первая из кнопок (Ok, Yes, No, Cancel, Retry, Close), иначе Close.</summary>
+        /// <summary>Кнопка по умолчанию: DefaultButton, иначе первая из кнопок (Ok, Yes, No, Cancel, Retry, Close), иначе Close.</summary>
         private TaskDialogResult GetDefaultAnswer()
         {
             if (DefaultButton != TaskDialogResult.None) return DefaultButton;
-            if (_links.Count > 0) return (TaskDialogResult)(int)_links.Min(l => l.Id);
             var order = new[]
             {
                 (TaskDialogCommonButtons.Ok, TaskDialogResult.Ok), (TaskDialogCommonButtons.Yes, TaskDialogResult.Yes),

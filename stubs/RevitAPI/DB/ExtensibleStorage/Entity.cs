@@ -21,8 +21,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             Schema = schema ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(schema));
         }
 
-        public Entity(Guid guid) : this(Schema.Lookup(guid) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No schema with this GUID.", nameof(guid))) { }
-
         public Entity(Entity other)
         {
             Schema = other.Schema;
@@ -31,10 +29,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Schema Schema { get; }
         public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
-        public bool IsValidObject => true;
         public bool IsValid() => Schema != null && Schema.IsValidObject;
-        public bool ReadAccessGranted() => true;
-        public bool WriteAccessGranted() => true;
 
         internal Entity Copy() => new Entity(this);
 
@@ -144,14 +139,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public T Get<T>(Field field) => GetCore<T>(Resolve(field), null);
         public T Get<T>(string fieldName, ForgeTypeId unitTypeId) => GetCore<T>(Resolve(fieldName), unitTypeId);
         public T Get<T>(Field field, ForgeTypeId unitTypeId) => GetCore<T>(Resolve(field), unitTypeId);
-
-        public void Set<T>(string fieldName, T value) => SetCore(Resolve(fieldName), value, null);
         public void Set<T>(Field field, T value) => SetCore(Resolve(field), value, null);
-        public void Set<T>(string fieldName, T value, ForgeTypeId unitTypeId) => SetCore(Resolve(fieldName), value, unitTypeId);
         public void Set<T>(Field field, T value, ForgeTypeId unitTypeId) => SetCore(Resolve(field), value, unitTypeId);
-
-        public void Clear(string fieldName) => _values.Remove(Resolve(fieldName).FieldName);
-        public void Clear(Field field) => _values.Remove(Resolve(field).FieldName);
 
         public void Dispose() { }
     }

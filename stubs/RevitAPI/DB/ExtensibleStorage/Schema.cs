@@ -43,11 +43,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             lock (Registry) return Registry.TryGetValue(guid, out var s) ? s : null;
         }
 
-        public static IList<Schema> ListSchemas()
-        {
-            lock (Registry) return Registry.Values.ToList();
-        }
-
         internal static void Register(Schema schema)
         {
             lock (Registry)
@@ -58,16 +53,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             }
         }
 
-        /// <summary>Удаляет схему и её сущности у элементов всех документов, где она встречается.</summary>
-        public static void EraseSchemaAndAllEntities(Schema schema)
-        {
-            if (schema == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(schema));
-            lock (Registry) Registry.Remove(schema.GUID);
-            schema.IsValidObject = false;
-        }
-
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
-        public IList<Field> ListFields() => _fields.ToList();
 
         public bool ReadAccessGranted() => true;
         public bool WriteAccessGranted() => true;
@@ -93,11 +79,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Type ValueType { get; }
         public Schema Schema { get; internal set; }
         public string Documentation { get; internal set; } = string.Empty;
-        public Guid SubSchemaGUID { get; internal set; }
-        public Schema SubSchema => SubSchemaGUID == Guid.Empty ? null : Schema.Lookup(SubSchemaGUID);
         internal ForgeTypeId Spec { get; set; }
-        public ForgeTypeId GetSpecTypeId() => Spec ?? new ForgeTypeId();
-        public bool IsValidObject => true;
 
         /// <summary>Требует ли поле единиц при чтении/записи (дробные значения со спецификацией).</summary>
         internal bool NeedsUnits => ValueType == typeof(double) || ValueType == typeof(float) || ValueType == typeof(XYZ) || ValueType == typeof(UV);
@@ -117,8 +99,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public FieldBuilder SetDocumentation(string documentation) { Field.Documentation = documentation ?? string.Empty; return this; }
         public FieldBuilder SetSpec(ForgeTypeId specTypeId) { Field.Spec = specTypeId; return this; }
-        public FieldBuilder SetSubSchemaGUID(Guid guid) { Field.SubSchemaGUID = guid; return this; }
-        public bool NeedsUnits() => Field.NeedsUnits;
         public void Dispose() { }
     }
 
@@ -147,8 +127,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal AccessLevel ReadAccess { get; private set; } = AccessLevel.Public;
         internal AccessLevel WriteAccess { get; private set; } = AccessLevel.Vendor;
 
-        public bool Ready() => !_finished && AcceptableName(Name);
-
         public static bool AcceptableName(string name) => !string.IsNullOrEmpty(name) && Regex.IsMatch(name, "^[A-Za-z_][A-Za-z0-9_]*$");
         public static bool VendorIdIsValid(string vendorId) => !string.IsNullOrEmpty(vendorId) && Regex.IsMatch(vendorId, "^[A-Za-z0-9_.]+$");
 
@@ -158,9 +136,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             Name = schemaName;
             return this;
         }
-
-        public SchemaBuilder SetVendorId(string vendorId) { VendorId = vendorId; return this; }
-        public SchemaBuilder SetApplicationGUID(Guid applicationGUID) { ApplicationGuid = applicationGUID; return this; }
         public SchemaBuilder SetDocumentation(string documentation) { Documentation = documentation; return this; }
         public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) { ReadAccess = readAccessLevel; return this; }
         public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) { WriteAccess = writeAccessLevel; return this; }

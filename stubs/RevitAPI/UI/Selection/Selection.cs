@@ -7,16 +7,14 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
+    public enum ObjectType { Element = 1, Edge = 3, Face = 4 }
 
     [Flags]
     public enum ObjectSnapTypes
     {
-        None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32,
-        Perpendicular = 128, Tangents = 256, Quadrants = 512, Points = 1024, CodePoints = 2048,
+        None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, Intersections = 16, Centers = 32,
+        Quadrants = 512, Points = 1024,
     }
-
-    public enum PickBoxStyle { Crossing = 0, Enclosing = 1, Directional = 2 }
 
     public interface ISelectionFilter
     {
@@ -79,37 +77,11 @@ namespace Autodesk.Revit.UI.Selection
             if (answer is IEnumerable many && !(answer is string)) return many.Cast<object>().Select(ToReference).ToList();
             return new List<Reference> { ToReference(answer) };
         }
-
-        public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, null);
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter) => PickObject(objectType, selectionFilter, null);
-
-        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
-        {
-            var r = ToReference(Next());
-            if (!Allowed(r, selectionFilter)) throw new Autodesk.Revit.Exceptions.OperationCanceledException();
-            return r;
-        }
-
-        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, null, null);
-        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt, null);
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter) => PickObjects(objectType, selectionFilter, null, null);
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) => PickObjects(objectType, selectionFilter, statusPrompt, null);
 
         /// <summary>Предвыбор (pPreSelected) не добавляется: ответ очереди — весь итог выбора.</summary>
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt, IList<Reference> pPreSelected) =>
             ToReferences(Next()).Where(r => Allowed(r, selectionFilter)).ToList();
-
-        public IList<Element> PickElementsByRectangle() => PickElementsByRectangle(null, null);
-        public IList<Element> PickElementsByRectangle(string statusPrompt) => PickElementsByRectangle(null, statusPrompt);
-        public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter) => PickElementsByRectangle(selectionFilter, null);
-
-        public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter, string statusPrompt) =>
-            ToReferences(Next()).Where(r => Allowed(r, selectionFilter)).Select(r => _document.GetElement(r)).ToList();
-
-        public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
-        public XYZ PickPoint(string statusPrompt) => PickPoint(ObjectSnapTypes.None, statusPrompt);
-        public XYZ PickPoint(ObjectSnapTypes snapSettings) => PickPoint(snapSettings, null);
 
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt)
         {
