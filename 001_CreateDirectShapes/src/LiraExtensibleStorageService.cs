@@ -17,19 +17,19 @@ namespace CreateDirectShapes
         private const string ElementKindField = "ElementKind";
         private const string SourceFileField = "SourceFile";
         private const string UpdatedUtcField = "UpdatedUtc";
-        private const string ValuesField = "Values";
-        private const string NumericValuesField = "NumericValues";
-        private const string TextValuesField = "TextValues";
-        private const string LoadCasesField = "LoadCases";
+        internal const string ValuesField = "Values";
+        internal const string NumericValuesField = "NumericValues";
+        internal const string TextValuesField = "TextValues";
+        internal const string LoadCasesField = "LoadCases";
 
-        private static readonly Guid ReinforcementSchemaGuid = new Guid("337E9871-84CD-4FD3-90BF-E7A4DAA2534C");
+        internal static readonly Guid ReinforcementSchemaGuid = new Guid("337E9871-84CD-4FD3-90BF-E7A4DAA2534C");
         private static readonly Guid SectionsSchemaGuid = new Guid("421BBFFF-539D-4E5A-A468-637E681DBE11");
-        private static readonly Guid ForcesSchemaGuid = new Guid("D947D8CB-F5E4-4231-9DBC-AC49C0C1A693");
+        internal static readonly Guid ForcesSchemaGuid = new Guid("D947D8CB-F5E4-4231-9DBC-AC49C0C1A693");
         private static readonly Guid ForceExtremaSchemaGuid = new Guid("2D96E78B-641D-459E-BC56-0AE806CE8AB9");
-        private static readonly Guid RsuSchemaGuid = new Guid("35F37273-0AED-43BD-B94B-541203B7016A");
+        internal static readonly Guid RsuSchemaGuid = new Guid("35F37273-0AED-43BD-B94B-541203B7016A");
         private static readonly Guid RsuExtremaSchemaGuid = new Guid("33E7870D-4112-4A65-B524-A2838D522045");
-        private static readonly Guid RsnSchemaGuid = new Guid("FE599088-4026-45E7-9E02-A9EDE64D7A24");
-        private static readonly Guid RsnExtremaSchemaGuid = new Guid("9E68992C-D62C-44A0-B613-8EEB32CF5D78");
+        internal static readonly Guid RsnSchemaGuid = new Guid("FE599088-4026-45E7-9E02-A9EDE64D7A24");
+        internal static readonly Guid RsnExtremaSchemaGuid = new Guid("9E68992C-D62C-44A0-B613-8EEB32CF5D78");
 
         public static bool ReplaceReinforcement(
             Element element,

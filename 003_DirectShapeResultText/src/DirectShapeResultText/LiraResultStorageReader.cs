@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
+using static CreateDirectShapes.LiraExtensibleStorageService;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,14 +13,7 @@ namespace DirectShapeResultText
     /// </summary>
     internal static class LiraResultStorageReader
     {
-        // Схемы и поля LiraExtensibleStorageService: усилия по загружениям, РСУ, РСН и РСН max/min.
-        private static readonly Guid ForcesSchemaGuid = new Guid("D947D8CB-F5E4-4231-9DBC-AC49C0C1A693");
-        private static readonly Guid RsuSchemaGuid = new Guid("35F37273-0AED-43BD-B94B-541203B7016A");
-        private static readonly Guid RsnSchemaGuid = new Guid("FE599088-4026-45E7-9E02-A9EDE64D7A24");
-        private static readonly Guid RsnExtremaSchemaGuid = new Guid("9E68992C-D62C-44A0-B613-8EEB32CF5D78");
-        private const string NumericValuesField = "NumericValues";
-        private const string TextValuesField = "TextValues";
-        private const string LoadCasesField = "LoadCases";
+        // Схемы и поля — из LiraExtensibleStorageService (CreateDirectShapes): усилия по загружениям, РСУ, РСН и РСН max/min.
         private const string LoadCaseColumn = "Загружение";
         private const string RowPrefix = "Row.";
 

@@ -12,12 +12,6 @@ namespace LiraResultsViewer
     /// </summary>
     internal static class ReinforcementValueAccessor
     {
-        /// <summary>
-        /// Схема «Lira_Reinforcement», которую пишет LiraExtensibleStorageService (CreateDirectShapes).
-        /// </summary>
-        private static readonly Guid ReinforcementSchemaGuid = new Guid("337E9871-84CD-4FD3-90BF-E7A4DAA2534C");
-        private const string ValuesField = "Values";
-
         public static double? GetValue(Revit.Element element, string parameterName)
         {
             if (element == null || string.IsNullOrWhiteSpace(parameterName))
@@ -29,7 +23,7 @@ namespace LiraResultsViewer
 
             // «Lira.AS1.Полная» хранится под ключом «Total.AS1», «Lira.AS1.Прочность» — под «Strength.AS1».
             int index = Array.IndexOf(LiraResultParameterNames.PlateReinforcementValues, parameterName);
-            Schema schema = index < 0 ? null : Schema.Lookup(ReinforcementSchemaGuid);
+            Schema schema = index < 0 ? null : Schema.Lookup(LiraExtensibleStorageService.ReinforcementSchemaGuid);
             if (schema == null)
                 return null;
 
@@ -39,7 +33,7 @@ namespace LiraResultsViewer
 
             string key = (index % 2 == 0 ? "Total." : "Strength.") + parameterName.Split('.')[1];
             IDictionary<string, double> values = entity.Get<IDictionary<string, double>>(
-                schema.GetField(ValuesField), Revit.UnitTypeId.General);
+                schema.GetField(LiraExtensibleStorageService.ValuesField), Revit.UnitTypeId.General);
             return values != null && values.TryGetValue(key, out double value) ? value : (double?)null;
         }
     }
