@@ -14,7 +14,7 @@ namespace CreateDirectShapes
 
         private const string VersionField = "FormatVersion";
         private const string ElementNumberField = "ElementNumber";
-        private const string ElementKindField = "ElementKind";
+        internal const string ElementKindField = "ElementKind";
         private const string SourceFileField = "SourceFile";
         private const string UpdatedUtcField = "UpdatedUtc";
         internal const string ValuesField = "Values";

@@ -72,6 +72,12 @@ namespace DirectShapeResultText
             value = 0;
             string component = selection.Component.StorageKey;
 
+            // Mx, My и Qy есть и у стержней, и у пластин: компонента одного семейства не подписывает элементы другого.
+            if (IsOtherFamily(source, selection.Component.Family))
+            {
+                return false;
+            }
+
             if (!selection.UsesCombination)
             {
                 var loadCases = selection.UsesSelectedLoadCaseExtrema
@@ -108,6 +114,16 @@ namespace DirectShapeResultText
             return new FilteredElementCollector(document, view.Id)
                 .OfClass(typeof(DirectShape))
                 .Cast<DirectShape>();
+        }
+
+        private static bool IsOtherFamily(Element element, LiraResultFamily family)
+        {
+            string kind = new[] { ForcesSchemaGuid, RsnSchemaGuid, RsnExtremaSchemaGuid, RsuSchemaGuid }
+                .Select(schemaGuid => GetEntity(element, schemaGuid))
+                .Where(entity => entity != null)
+                .Select(entity => entity.Get<string>(ElementKindField))
+                .FirstOrDefault();
+            return string.Equals(kind, family == LiraResultFamily.BarForces ? "Plate" : "Bar", StringComparison.Ordinal);
         }
 
         private static Entity GetEntity(Element element, Guid schemaGuid)

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 
 namespace RevitDirectShape
 {
@@ -46,7 +45,7 @@ namespace RevitDirectShape
             foreach (var row in elements.Rows)
             {
                 if (!TryReadInt(Cell(row, elemCol), out int num)) continue;
-                var numbers = Regex.Matches(Cell(row, nodesCol), @"\d+").Select(m => int.Parse(m.Value, CultureInfo.InvariantCulture)).ToList();
+                var numbers = LiraExportFolderModelReader.ReadNumberList(Cell(row, nodesCol));
                 var missing = numbers.Where(n => !nodes.ContainsKey(n)).ToList();
                 if (missing.Count > 0)
                     warnings.Add($"Элемент {num}: нет координат узлов {string.Join(", ", missing)} — пропущен.");

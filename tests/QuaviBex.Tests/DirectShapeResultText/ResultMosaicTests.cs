@@ -59,6 +59,15 @@ namespace QuaviBex.Tests.DirectShapeResultText
         }
 
         [Fact]
+        public void BarComponent_DoesNotLabelPlates()
+        {
+            var doc = Model(out var view, out _, out _, out _);
+            var barMx = new LiraMosaicSelection(LiraResultComponentOption.BarComponents[1], LiraResultStorageReader.ReadCatalog(doc, view).LoadCases[0]);
+
+            Assert.Empty(LiraResultStorageReader.CollectVisibleValues(doc, view, barMx));
+        }
+
+        [Fact]
         public void SecondRun_UpdatesNotes_InsteadOfDuplicating()
         {
             var doc = Model(out var view, out var textType, out _, out _);

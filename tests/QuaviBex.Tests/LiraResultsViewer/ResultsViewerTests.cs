@@ -94,7 +94,7 @@ namespace QuaviBex.Tests.LiraResultsViewer
 
             Assert.Equal(new double?[] { 1.5, 0.5, 7 }, new[]
             {
-                Value(stored), ReinforcementValueAccessor.GetValue(stored, "Lira.AS1.Прочность"), Value(withParameter)
+                Value(stored), new ReinforcementValueResolver(_store).GetValue(_doc, stored, "Lira.AS1.Прочность"), Value(withParameter)
             });
         }
 

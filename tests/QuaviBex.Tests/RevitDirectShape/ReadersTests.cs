@@ -24,7 +24,7 @@ namespace QuaviBex.Tests.RevitDirectShape
         public void BuildPolygonsMeters_TakesNodesInOrder_AndSkipsElementWithMissingNode()
         {
             string elements = Write("1_Пластины_Элементы_1.csv",
-                "Элемент;Тип КЭ;Узлы", "1;44;1, 2, 3, 4", "2;42;2, 5, 3", "3;44;1, 2, 9, 4");
+                "Элемент;Тип КЭ;Узлы", "1;44;1, 2, 3, 4", "2;42;2, 5, 3, 0", "3;44;1, 2, 9, 4");
             string coords = Write("2_Пластины_Узлы_1.csv",
                 "Узел;X, м;Y, м;Z, м", "1;0;0;3", "2;6;0;3", "3;6;4,5;3", "4;0;4.5;3", "5;9;2;3");
 
@@ -34,7 +34,7 @@ namespace QuaviBex.Tests.RevitDirectShape
             Assert.Equal(new[] { 0.0, 6, 6, 0 }, shapes[1].Select(p => p.X));
             Assert.Equal(new[] { 0.0, 0, 4.5, 4.5 }, shapes[1].Select(p => p.Y));
             Assert.All(shapes[1], p => Assert.Equal(3.0, p.Z));
-            Assert.Equal(9.0, shapes[2][1].X);
+            Assert.Equal(new[] { 6.0, 9, 6 }, shapes[2].Select(p => p.X)); // пустой слот узла 0 не считается узлом
             Assert.Contains(warnings, w => w.Contains("Элемент 3") && w.Contains("9"));
         }
 

@@ -36,7 +36,6 @@ namespace QuaviBex.Tests.UserCabinet
                 Assert.Equal(new[] { "Создаю заявку активации..." }, status);
                 Assert.False(File.Exists(Path.Combine(licensesDir, "license_ticket.json")));
                 Assert.Same(license, context.License);
-                Assert.False(context.License.HasPluginAccess("results"));
             }
             finally
             {

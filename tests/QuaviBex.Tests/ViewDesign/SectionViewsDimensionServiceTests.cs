@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using QuaviBex.Dimensions;
 using QuaviBex.Geometry;
@@ -128,6 +129,33 @@ namespace QuaviBex.Tests.ViewDesign
             var dimensions = scene.Dimensions();
             Assert.Equal(2, dimensions.Count);
             Assert.All(dimensions.SelectMany(d => d.References.Cast<Reference>()), r => Assert.Equal(scene.Beam.Id, r.ElementId));
+        }
+
+        [Fact]
+        public void Run_RebarTagsSkipShapesNamedInFilter_BreakLinesAlongCropSides()
+        {
+            var scene = new Scene();
+            var tagType = new FamilySymbol(scene.Doc, new Family(scene.Doc, "Марка арматуры", BuiltInCategory.OST_RebarTags), "Тип 1");
+            var breakLine = new FamilySymbol(scene.Doc, new Family(scene.Doc, "Линия обрыва", BuiltInCategory.OST_DetailComponents), "Тип 1");
+            new Rebar(scene.Doc, new[] { Line.CreateBound(new XYZ(1, 0, 1), new XYZ(1, 0, 9)) }, 1, 0.04, new RebarShape(scene.Doc, "01"));
+            new Rebar(scene.Doc, new[] { Line.CreateBound(new XYZ(1, 0.2, 1), new XYZ(1, 0.2, 9)) }, 1, 0.04, new RebarShape(scene.Doc, "21"));
+            var service = scene.Service();
+            service.AddRebarTags = true;
+            service.RebarTagType = tagType;
+            service.RebarShapeIgnoreFilters = new List<string> { "21" };
+            service.AddBreakLines = true;
+            service.BreakLineFamilyName = "линия обрыва";
+
+            service.Run(null);
+
+            var tag = Assert.Single(new FilteredElementCollector(scene.Doc, scene.View.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>());
+            Assert.True(tag.TagHeadPosition.IsAlmostEqualTo(new XYZ(1, 0, 5)));
+            var lines = new FilteredElementCollector(scene.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                .Where(i => i.Symbol.Id == breakLine.Id).Select(i => ((LocationCurve)i.Location).Curve).ToList();
+            // Стороны рамки подрезки (y −3…11, z −1…11 в плоскости x = 3): замкнутый контур из четырёх линий.
+            Assert.Equal(new[] { 14.0, 12.0, 14.0, 12.0 }, lines.Select(l => Math.Round(l.Length, 6)));
+            Assert.All(lines, l => Assert.Equal(3.0, l.GetEndPoint(0).X, 6));
+            Assert.Equal((1, 4), (service.RebarTagCount, service.BreakLineCount));
         }
 
         [Fact]

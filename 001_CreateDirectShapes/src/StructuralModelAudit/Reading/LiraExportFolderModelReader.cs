@@ -456,7 +456,7 @@ namespace CreateDirectShapes
             return column >= 0 && column < row.Count ? row[column] : string.Empty;
         }
 
-        private static List<int> ReadNumberList(string value)
+        internal static List<int> ReadNumberList(string value)
         {
             var result = new List<int>();
             var digits = new StringBuilder();
