@@ -36,17 +36,17 @@ namespace RevitDirectShape
             using (var reader = new TabularFileReader(new[] { path }))
                 table = reader.Read(path);
 
-            int elemCol = CoordsFromCSV.RequireColumn(table, path, "Элемент");
-            int errCol = CoordsFromCSV.FindColumn(table, "Ошибки армирования");
+            int elemCol = LiraExportFolderModelReader.RequireColumn(table, path, "Элемент");
+            int errCol = LiraExportFolderModelReader.FindColumn(table, "Ошибки армирования");
             var result = new Dictionary<int, RcPair>();
             foreach (var row in table.Rows)
             {
-                if (!CoordsFromCSV.TryReadInt(CoordsFromCSV.Cell(row, elemCol), out int num)) continue;
+                if (!LiraExportFolderModelReader.TryReadPositiveInt(LiraExportFolderModelReader.GetCell(row, elemCol), out int num)) continue;
                 var pair = new RcPair { Full = new RcValues(), Strength = new RcValues() };
 
                 // ошибки: «Полное AS1=404|…»; код 200 — значения нет, прочие — сообщение
                 var failed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var item in CoordsFromCSV.Cell(row, errCol).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var item in LiraExportFolderModelReader.GetCell(row, errCol).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     int eq = item.LastIndexOf('=');
                     if (eq <= 0) continue;
@@ -64,7 +64,7 @@ namespace RevitDirectShape
                     string header = (table.Header[col] ?? string.Empty).Trim();
                     var target = Target(pair, header);
                     if (col == elemCol || target == null || failed.Contains(header)
-                        || !CoordsFromCSV.TryReadDouble(CoordsFromCSV.Cell(row, col), out double v))
+                        || !LiraExportFolderModelReader.TryReadDouble(LiraExportFolderModelReader.GetCell(row, col), out double v))
                         continue;
                     switch (header.Split(' ').Last().ToUpperInvariant())
                     {

@@ -127,7 +127,7 @@ namespace CreateDirectShapes
                 model.Messages);
         }
 
-        private static void ReadElementTable(
+        internal static void ReadElementTable(
             TabularData table,
             string filePath,
             IReadOnlyDictionary<int, IReadOnlyList<int>> nodesByElement,
@@ -183,7 +183,7 @@ namespace CreateDirectShapes
             }
         }
 
-        private static void ReadNodeTable(
+        internal static void ReadNodeTable(
             TabularData table,
             string filePath,
             IDictionary<int, NodeCoordinateMeters> coordinates,
@@ -411,7 +411,7 @@ namespace CreateDirectShapes
             return value;
         }
 
-        private static int RequireColumn(TabularData table, string path, string name)
+        internal static int RequireColumn(TabularData table, string path, string name)
         {
             int column = FindColumn(table, name);
             if (column < 0)
@@ -422,7 +422,7 @@ namespace CreateDirectShapes
             return column;
         }
 
-        private static int FindColumn(TabularData table, string name)
+        internal static int FindColumn(TabularData table, string name)
         {
             string expected = NormalizeHeader(name);
             for (int i = 0; i < table.Header.Count; i++)
@@ -449,7 +449,7 @@ namespace CreateDirectShapes
                 char.IsLetterOrDigit(character)).ToArray());
         }
 
-        private static string GetCell(
+        internal static string GetCell(
             IReadOnlyList<string> row,
             int column)
         {
@@ -490,7 +490,7 @@ namespace CreateDirectShapes
             return result.Where(item => item > 0).ToList();
         }
 
-        private static bool TryReadPositiveInt(string value, out int result)
+        internal static bool TryReadPositiveInt(string value, out int result)
         {
             return TryReadInt(value, out result) && result > 0;
         }
@@ -516,7 +516,7 @@ namespace CreateDirectShapes
             return false;
         }
 
-        private static bool TryReadDouble(string value, out double result)
+        internal static bool TryReadDouble(string value, out double result)
         {
             string text = (value ?? string.Empty).Trim();
             if (double.TryParse(
@@ -580,7 +580,7 @@ namespace CreateDirectShapes
                 Path.AltDirectorySeparatorChar);
         }
 
-        private sealed class NodeCoordinateMeters
+        internal sealed class NodeCoordinateMeters
         {
             public NodeCoordinateMeters(double x, double y, double z)
             {
