@@ -51,8 +51,7 @@ namespace CreateSections
 
                     case GeometryInstance gi:
                         {
-                            var childAcc = acc.Multiply(gi.Transform);
-                            Collect(gi.GetInstanceGeometry(), childAcc, dst);
+                            Collect(gi.GetInstanceGeometry(), acc, dst);
                         }
                         break;
 

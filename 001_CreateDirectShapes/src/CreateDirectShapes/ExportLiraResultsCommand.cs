@@ -34,17 +34,15 @@ namespace CreateDirectShapes
                 return Result.Cancelled;
             }
 
-            LiraCsvExportWindow window = new LiraCsvExportWindow();
-            WindowInteropHelper helper = new WindowInteropHelper(window);
-            helper.Owner = commandData.Application.MainWindowHandle;
-            if (window.ShowDialog() != true || window.Options == null)
+            LiraCsvExportOptions options = ShowExportWindow(commandData.Application.MainWindowHandle);
+            if (options == null)
             {
                 return Result.Cancelled;
             }
 
             try
             {
-                LiraCsvExportReport report = LiraCsvExporter.Export(window.Options);
+                LiraCsvExportReport report = LiraCsvExporter.Export(options);
                 ShowReport(commandTitle, report);
                 return Result.Succeeded;
             }
@@ -60,6 +58,14 @@ namespace CreateDirectShapes
                 TaskDialog.Show(commandTitle, "Выгрузка не выполнена: " + ex.Message);
                 return Result.Failed;
             }
+        }
+
+        private static LiraCsvExportOptions ShowExportWindow(IntPtr ownerHandle)
+        {
+            LiraCsvExportWindow window = new LiraCsvExportWindow();
+            WindowInteropHelper helper = new WindowInteropHelper(window);
+            helper.Owner = ownerHandle;
+            return window.ShowDialog() == true ? window.Options : null;
         }
 
         private static void ShowReport(string title, LiraCsvExportReport report)

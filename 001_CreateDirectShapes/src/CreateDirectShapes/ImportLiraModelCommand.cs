@@ -98,10 +98,7 @@ namespace CreateDirectShapes
                 }
                 else if (importOptions.Action == LiraImportWindowAction.DeleteElements)
                 {
-                    if (_alignmentWindow != null && _alignmentWindow.IsVisible)
-                    {
-                        _alignmentWindow.Close();
-                    }
+                    CloseAlignmentWindow();
                     int deletedCount = DeleteCreatedDirectShapes(uiDocument.Document);
                     TaskDialog.Show(
                         "LIRA DirectShape",
@@ -608,6 +605,14 @@ namespace CreateDirectShapes
                 }
                 transaction.Commit();
                 return report;
+            }
+        }
+
+        private static void CloseAlignmentWindow()
+        {
+            if (_alignmentWindow != null && _alignmentWindow.IsVisible)
+            {
+                _alignmentWindow.Close();
             }
         }
 

@@ -46,6 +46,25 @@ namespace QuaviBex.Tests.CreateDirectShapes
         }
 
         [Fact]
+        public void Commands_CheckAccessBeforeOpeningTheirWindow()
+        {
+            var data = new ExternalCommandData(new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(new Document("Модель")) });
+            foreach (var command in new IExternalCommand[] { new ImportLiraModelCommand(), new ExportLiraResultsCommand() })
+            {
+                QuaviBex.Abstractions.QuaviBexRuntime.ClearContext(typeof(CreateDirectShapesApp).Assembly);
+                string message = null;
+                Assert.Equal(Result.Cancelled, command.Execute(data, ref message, new ElementSet()));
+                Assert.Contains("не запущен загрузчиком QuaviBex", message);
+
+                // С доступом команда доходит до своего окна, которое здесь (без WPF) не открывается.
+                TestPluginContext.Register(typeof(CreateDirectShapesApp), "create-direct-shapes", "create-direct-shapes");
+                message = null;
+                var error = Record.Exception(() => command.Execute(data, ref message, new ElementSet()));
+                Assert.Contains("PresentationFramework", error?.Message ?? message);
+            }
+        }
+
+        [Fact]
         public void FolderReader_ReadsCp1251Export()
         {
             var folder = LiraTestFolder.Create();

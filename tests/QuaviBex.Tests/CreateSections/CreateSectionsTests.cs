@@ -140,6 +140,23 @@ namespace QuaviBex.Tests.CreateSections
         }
 
         [Fact]
+        public void RunCreation_ColumnWithSymbolGeometryOffOriginAndRotated_SectionFramesColumn()
+        {
+            // Геометрия обычного семейства — в его символе: экземпляр отдаёт её как GeometryInstance.
+            var symbol = Symbol(BuiltInCategory.OST_StructuralColumns);
+            symbol.SetGeometry(HostGeometry.Box(new XYZ(-200 * Mm, -200 * Mm, 0), new XYZ(200 * Mm, 200 * Mm, 3000 * Mm)));
+            var column = new FamilyInstance(_doc, symbol, new XYZ(10000 * Mm, 5000 * Mm, 0), StructuralType.Column, level: _level, rotation: System.Math.PI / 6);
+            column.AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, "К-2");
+            _app.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { column.Id });
+
+            Assert.Equal(Result.Succeeded, CreateSectionsCommand.RunCreation(_app, Options(sheets: false), out _));
+
+            var box = Named<ViewSection>("К-2_Вдоль").CropBox;
+            var center = box.Transform.OfPoint((box.Min + box.Max) / 2);
+            Assert.True(center.DistanceTo(new XYZ(10000 * Mm, 5000 * Mm, center.Z)) < 500 * Mm, $"{box.Min.X / Mm}..{box.Max.X / Mm} мм, центр {center.X / Mm}; {center.Y / Mm}");
+        }
+
+        [Fact]
         public void RunCreation_NameTemplateWithMissingParameter_FallsBackToDefaultName()
         {
             _app.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { _wall.Id });

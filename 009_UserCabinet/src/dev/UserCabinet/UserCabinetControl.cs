@@ -5,11 +5,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using QuaviBex.Abstractions;
+using QuaviBex.Licensing;
 using QuaviBex.RevitCommon;
 
 namespace UserCabinet
 {
-    // Вид личного кабинета: состояние лицензии и данные билета, канал обновления, версия сборки
+    // Вид личного кабинета: состояние лицензии и данные билета, устройство, канал обновления, версия сборки
     // и вход через браузер (BrowserActivationClient) с его строками статуса и ошибкой.
     internal sealed class UserCabinetControl : UserControl
     {
@@ -46,6 +47,7 @@ namespace UserCabinet
 
             AddLine(panel, "Канал обновления", host?.Channel);
             AddLine(panel, "Версия Revit", host?.RevitYear.ToString(CultureInfo.InvariantCulture));
+            AddLine(panel, "Устройство", DeviceFingerprintProvider.BuildDisplayName());
             AddLine(panel, "Установленная сборка", PluginVersionInfo.GetDisplayVersion(typeof(UserCabinetControl).Assembly));
 
             _activateButton.Click += OnActivateClick;
