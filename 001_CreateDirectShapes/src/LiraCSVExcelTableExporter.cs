@@ -30,15 +30,18 @@ namespace CreateDirectShapes
                         continue;
                     }
 
+                    dynamic columns = null;
                     dynamic column = null;
                     try
                     {
-                        column = writableRange.Columns[colIndex + 1];
+                        columns = writableRange.Columns;
+                        column = columns[colIndex + 1];
                         column.NumberFormat = "@";
                     }
                     finally
                     {
                         ReleaseComObject(column);
+                        ReleaseComObject(columns);
                     }
                 }
 

@@ -14,13 +14,15 @@ namespace CreateDirectShapes
             bool includeBars,
             bool includePlates)
         {
-            ForceComponent[] components = includeBars
-                ? BarComponents
-                : PlateComponents;
+            ForceComponent[] components = includeBars && includePlates
+                ? BarComponents.Concat(PlateComponents).ToArray()
+                : includeBars
+                    ? BarComponents
+                    : PlateComponents;
             var data = new LiraForcesExportData(CommonColumns
-                .Concat(components.Select(component => component.Name))
+                .Concat(components.Select(component => component.Name).Distinct())
                 .Concat(new[] { "Ошибки усилий" }),
-                components.Select(component => component.Name));
+                components.Select(component => component.Name).Distinct());
 
             if ((!includeBars && !includePlates) ||
                 selectedElementNumbers == null ||
@@ -99,10 +101,10 @@ namespace CreateDirectShapes
                         LiraElementFamilyEnum elementType = GetFamilySafe(
                             items,
                             elementNumber);
-                        if ((includeBars &&
-                             elementType != LiraElementFamilyEnum.kLiraFamily_Bar) ||
-                            (includePlates &&
-                             elementType != LiraElementFamilyEnum.kLiraFamily_Plate))
+                        if (!((includeBars &&
+                               elementType == LiraElementFamilyEnum.kLiraFamily_Bar) ||
+                              (includePlates &&
+                               elementType == LiraElementFamilyEnum.kLiraFamily_Plate)))
                         {
                             continue;
                         }
@@ -132,7 +134,10 @@ namespace CreateDirectShapes
                                                 historyNumber,
                                                 sectionNumber);
                                         var forceErrors = new List<string>();
-                                        foreach (ForceComponent component in components)
+                                        foreach (ForceComponent component in components.Intersect(
+                                            elementType == LiraElementFamilyEnum.kLiraFamily_Plate
+                                                ? PlateComponents
+                                                : BarComponents))
                                         {
                                             baseValues[component.Name] =
                                                 FormatForce(GetForceValue(

@@ -133,8 +133,8 @@ namespace CreateSections
                 ? inv.OfPoint(frame.Origin)
                 : new XYZ(0.5 * (minX + maxX), 0.5 * (minY + maxY), 0);
 
-            double halfX = Math.Max((maxX - minX) * 0.5 + padX, MinHalfSizes.X);
-            double halfY = Math.Max((maxY - minY) * 0.5 + padY, MinHalfSizes.Y);
+            double halfX = Math.Max(Math.Max(maxX - cutCenter.X, cutCenter.X - minX) + padX, MinHalfSizes.X);
+            double halfY = Math.Max(Math.Max(maxY - cutCenter.Y, cutCenter.Y - minY) + padY, MinHalfSizes.Y);
 
             var minPt = new XYZ(-halfX, -halfY, 0);
             var maxPt = new XYZ(halfX, halfY, 0);
@@ -144,7 +144,7 @@ namespace CreateSections
                 maxPt = new XYZ(maxX - cutCenter.X + offsets.Right, maxY - cutCenter.Y + offsets.Top, 0);
             }
 
-            var halfZ = Math.Max(totalZDepth * 0.5, MinHalfSizes.Z);
+            var halfZ = totalZDepth * 0.5;
 
             var newFrame = Transform.Identity;
             newFrame.BasisX = frame.BasisX;

@@ -12,7 +12,9 @@ namespace CreateDirectShapes
             bool includeBars,
             bool includePlates)
         {
-            ForceComponent[] willBeUsed = includeBars ? BarComponents : PlateComponents;
+            ForceComponent[] willBeUsed = includeBars && includePlates
+                ? BarComponents.Concat(PlateComponents).ToArray()
+                : includeBars ? BarComponents : PlateComponents;
             LiraForcesExportData result = CreateResult(
                 new[] { "Таблица сочетаний", "Предельное состояние", "Сочетание РСУ", "Расчетное сечение", "Определяющие загружения", "Критерий", "Столбец", "Внутренняя группа" },
                 willBeUsed);
@@ -39,12 +41,15 @@ namespace CreateDirectShapes
                         if (!MatchesFamily(family, includeBars, includePlates))
                             continue;
 
+                        ForceComponent[] familyComponents = willBeUsed
+                            .Intersect(family == LiraElementFamilyEnum.kLiraFamily_Plate ? PlateComponents : BarComponents)
+                            .ToArray();
                         int sectionCount = GetSectionCountSafe(response, elementNumber);
                         for (int section = 1; section <= sectionCount; section++)
                         {
                             int dclCount = GetDclCountSafe(response, elementNumber, section, limitState.Value);
                             for (int internalGroup = 1; internalGroup <= dclCount; internalGroup++)
-                                AddRsuRow(result, response, willBeUsed, elementNumber, section, internalGroup, limitState);
+                                AddRsuRow(result, response, familyComponents, elementNumber, section, internalGroup, limitState);
                         }
                     }
                 }
@@ -60,9 +65,9 @@ namespace CreateDirectShapes
             ForceComponent[] columns = components.ToArray();
             return new LiraForcesExportData(
                 metadataColumns
-                    .Concat(columns.Select(component => component.Name))
+                    .Concat(columns.Select(component => component.Name).Distinct())
                     .Concat(new[] { "Ошибки усилий" }),
-                columns.Select(component => component.Name));
+                columns.Select(component => component.Name).Distinct());
         }
 
         private static bool CanRead(

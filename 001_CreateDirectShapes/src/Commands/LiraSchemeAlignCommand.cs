@@ -198,10 +198,9 @@ namespace CreateDirectShapes
 
             if (geometryObject is GeometryInstance instance)
             {
-                Transform combinedTransform = transform.Multiply(instance.Transform);
                 GeometryElement? instanceGeometry = instance.GetInstanceGeometry();
                 if (instanceGeometry is not null)
-                    CollectGeometryPoints(instanceGeometry, combinedTransform, points);
+                    CollectGeometryPoints(instanceGeometry, transform, points);
 
                 return;
             }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace CreateDirectShapes
 {
@@ -16,7 +17,9 @@ namespace CreateDirectShapes
             bool includeBars,
             bool includePlates)
         {
-            ForceComponent[] components = includeBars ? BarComponents : PlateComponents;
+            ForceComponent[] components = includeBars && includePlates
+                ? BarComponents.Concat(PlateComponents).ToArray()
+                : includeBars ? BarComponents : PlateComponents;
             LiraForcesExportData result = CreateResult(
                 new[] { "Таблица сочетаний", "Сочетание", "Наименование", "Номер формулы", "Предельное состояние", "Расчетное сечение" },
                 components);

@@ -206,7 +206,7 @@ namespace LiraResultsViewer
         }
 
         /// <summary>
-        /// Checks that a dot product is finite and within [0, 1].
+        /// Checks that a dot product is finite and within [0, 1], up to rounding of unit vectors.
         /// </summary>
         /// <param name="value">Absolute vector dot product.</param>
         /// <returns><c>true</c> when the value is valid.</returns>
@@ -215,7 +215,7 @@ namespace LiraResultsViewer
             return !double.IsNaN(value)
                 && !double.IsInfinity(value)
                 && value >= 0.0
-                && value <= 1.0;
+                && value <= 1.0 + 1e-9;
         }
     }
 }

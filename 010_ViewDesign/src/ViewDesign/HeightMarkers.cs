@@ -129,17 +129,14 @@ namespace QuaviBex.Dimensions
             }
 
             XYZ rn = view.RightDirection.Normalize();
-            XYZ vn = view.UpDirection.Normalize();
             double markerLen = UnitUtils.ConvertToInternalUnits(300.0, UnitTypeId.Millimeters);
-            double markerMove = UnitUtils.ConvertToInternalUnits(150.0, UnitTypeId.Millimeters);
             XYZ spot = markerPoint + rn.Multiply(markerLen * 0.5);
             XYZ origin = markerPoint + rn.Multiply(markerLen);
-            XYZ horizontalEnd = markerPoint + vn.Multiply(markerMove);
 
             SpotDimension spotDim;
             try
             {
-                spotDim = doc.Create.NewSpotElevation(view, face.Reference, markerPoint, spot, origin, horizontalEnd, true);
+                spotDim = doc.Create.NewSpotElevation(view, face.Reference, markerPoint, spot, origin, markerPoint, true);
             }
             catch (Exception ex)
             {
@@ -173,7 +170,12 @@ namespace QuaviBex.Dimensions
             XYZ direction = faceNormal.CrossProduct(viewNormal);
             double denom = direction.DotProduct(direction);
             if (denom < 1e-12)
-                return false;
+            {
+                // Грань параллельна плоскости вида (план): точка — центр грани.
+                BoundingBoxUV faceBox = face.GetBoundingBox();
+                point = face.Evaluate(new UV(0.5 * (faceBox.Min.U + faceBox.Max.U), 0.5 * (faceBox.Min.V + faceBox.Max.V)));
+                return IsPointInsideCropBox(view, point);
+            }
 
             double cFace = faceNormal.DotProduct(face.Origin);
             double cView = viewNormal.DotProduct(viewPlane.Origin);

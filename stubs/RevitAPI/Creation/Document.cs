@@ -1,4 +1,5 @@
 // Замена Revit API (хост недоступен): Autodesk.Revit.Creation.Document — создание элементов документа (Document.Create)
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -40,6 +41,12 @@ namespace Autodesk.Revit.Creation
                 throw new Autodesk.Revit.Exceptions.ArgumentNullException(view == null ? nameof(view) : reference == null ? nameof(reference) : nameof(origin));
             if (_document.GetElement(reference) == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not valid for a spot elevation.", nameof(reference));
+            // Точка refPt, по которой берётся отметка, должна лежать на грани ссылки.
+            var face = _document.GetElement(reference).get_Geometry(new Options { ComputeReferences = true })?.OfType<Solid>()
+                .SelectMany(s => s.Faces.Cast<Face>()).OfType<PlanarFace>()
+                .FirstOrDefault(f => reference.ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_SURFACE && f.Reference.Index == reference.Index);
+            if (face != null && (refPt == null || Math.Abs((refPt - face.Origin).DotProduct(face.FaceNormal)) > 1e-6))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The point cannot be projected to the reference.", nameof(refPt));
             _document.CheckModifiable();
             var typeId = _document.AllElements.OfType<SpotDimensionType>().FirstOrDefault()?.Id;
             return new SpotDimension(_document, view, reference, origin, hasLeader ? end : origin, typeId);

@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB
         private readonly int _index;
 
         public ElementId ElementId { get; }
+        internal int Index => _index;
         public ElementReferenceType ElementReferenceType { get; }
     }
 }

@@ -157,6 +157,24 @@ namespace QuaviBex.Tests.CreateSections
         }
 
         [Fact]
+        public void RunCreation_WallWithPilasterOnOneSide_PlanCoversPilasterAtGivenDepth()
+        {
+            var wall = new Wall(_doc, Line.CreateBound(new XYZ(0, 10000 * Mm, 0), new XYZ(6000 * Mm, 10000 * Mm, 0)), 200 * Mm, 3000 * Mm, _level);
+            wall.SetGeometry(HostGeometry.Box(new XYZ(5000 * Mm, 10100 * Mm, 0), new XYZ(6000 * Mm, 11500 * Mm, 3000 * Mm)));
+            wall.AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, "СТ-2");
+            _app.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { wall.Id });
+            var options = Options(sheets: false);
+            options.Common.FW.Plan.Offsets = null;
+
+            Assert.Equal(Result.Succeeded, CreateSectionsCommand.RunCreation(_app, options, out _));
+
+            // Горизонтальный разрез: секущая плоскость — на оси стены, пилястра (до 1500 мм от оси) в рамке; глубина — 50 мм.
+            var box = Named<ViewSection>("СТ-2_Горизонт").CropBox;
+            Near(1500, box.Max.Y);
+            Near(50, box.Max.Z - box.Min.Z);
+        }
+
+        [Fact]
         public void RunCreation_NameTemplateWithMissingParameter_FallsBackToDefaultName()
         {
             _app.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { _wall.Id });

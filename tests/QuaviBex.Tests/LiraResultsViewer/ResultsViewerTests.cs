@@ -99,6 +99,30 @@ namespace QuaviBex.Tests.LiraResultsViewer
         }
 
         [Fact]
+        public void Notes_PlateFacingARotatedSection_IsLabelled()
+        {
+            // Разрез, повёрнутый на 4°, и пластина точно в его плоскости: скалярное произведение единичных векторов округляется выше 1.
+            var direction = new XYZ(System.Math.Cos(System.Math.PI / 45), System.Math.Sin(System.Math.PI / 45), 0);
+            var along = new XYZ(-direction.Y, direction.X, 0);
+            var frame = Transform.Identity;
+            frame.BasisX = along;
+            frame.BasisY = XYZ.BasisZ;
+            frame.BasisZ = direction;
+            var section = new ViewSection(_doc, "Разрез", new BoundingBoxXYZ { Transform = frame, Min = new XYZ(-10, -10, -10), Max = new XYZ(10, 10, 10) });
+            var plate = new DirectShape(_doc, BuiltInCategory.OST_Entourage);
+            plate.AddParameter(Param, StorageType.Double, 2);
+            var p = new[] { XYZ.Zero, along, along + XYZ.BasisZ, XYZ.BasisZ };
+            var loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(p[i], p[(i + 1) % 4])).ToList());
+            plate.SetGeometry(GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, direction, 0.1));
+            var textType = new TextNoteType(_doc, "2.5 мм");
+            ResultsTextNoteReport report = null;
+
+            InTransaction(() => report = new ResultsTextNoteService(_doc, section, new ReinforcementValueResolver(_store)).Synchronize(Param, null, textType.Id));
+
+            Assert.Equal((1, 0), (report.Created, report.SkippedNotParallel));
+        }
+
+        [Fact]
         public void Average_SetsTheMeanAsTemporaryValueAndUpdatesNotes_ClearingRestoresValues()
         {
             var a = Shape(2);

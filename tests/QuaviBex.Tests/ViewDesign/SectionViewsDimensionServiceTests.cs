@@ -116,6 +116,20 @@ namespace QuaviBex.Tests.ViewDesign
         }
 
         [Fact]
+        public void Run_HeightMarkersOnPlan_PlacedAtFloorFaces()
+        {
+            var scene = new Scene();
+            new SpotDimensionType(scene.Doc, "Отметка");
+            var service = scene.Service();
+            service.Views = new List<View> { new ViewPlan(scene.Doc, "План", new Level(scene.Doc, "Уровень 1", 0)) };
+            service.AddHeightMarkers = true;
+
+            service.Run(null);
+
+            Assert.Equal(2, service.HeightMarkerCount);
+        }
+
+        [Fact]
         public void Run_BeamsCheckBoxTag_DimensionsBeams()
         {
             var xaml = File.ReadAllText(Path.Combine(RepoPaths.Root, "010_ViewDesign", "src", "SectionViewsWindow.xaml"));
@@ -169,6 +183,25 @@ namespace QuaviBex.Tests.ViewDesign
             Assert.Equal(new[] { scene.Wall.Id, scene.Wall.Id, scene.Floor.Id, scene.Floor.Id, scene.Beam.Id, scene.Beam.Id },
                 lines.Select(l => l.ElementId).OrderBy(id => id.Value));
             Assert.All(lines, l => Assert.True(l.Line.Length >= 400 * Mm));
+        }
+
+        [Fact]
+        public void Collect_CoarseViewOnlyRebarAllowed_SkipsRebarInSystem()
+        {
+            var scene = new Scene();
+            var rebar = new Rebar(scene.Doc, new[] { Line.CreateBound(new XYZ(1, 0, 1), new XYZ(1, 0, 9)) }, 1, 0.04);
+            new RebarInSystem(scene.Doc, new[] { Line.CreateBound(new XYZ(1, 0.2, 1), new XYZ(1, 0.2, 9)) }, 1);
+            using (var t = new Transaction(scene.Doc, "detail"))
+            {
+                t.Start();
+                scene.View.DetailLevel = ViewDetailLevel.Coarse;
+                t.Commit();
+            }
+
+            var lines = CollectLines.Collect(scene.Doc, scene.View, 30 * Mm, new HashSet<LineSourceKind> { LineSourceKind.Rebar }, null);
+
+            Assert.NotEmpty(lines);
+            Assert.All(lines, l => Assert.Equal(rebar.Id, l.ElementId));
         }
 
         [Fact]

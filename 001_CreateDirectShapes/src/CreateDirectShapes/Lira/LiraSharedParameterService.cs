@@ -310,7 +310,12 @@ namespace CreateDirectShapes
                             needsBindingUpdate = !existingBinding.Categories.Contains(category);
                         }
 
-                        if (needsBindingUpdate)
+                        if (needsBindingUpdate && instanceBinding != null && existingBinding.Categories != null)
+                        {
+                            existingBinding.Categories.Insert(category);
+                            bindingMap.ReInsert(projectDefinition, existingBinding, GroupTypeId.Data);
+                        }
+                        else if (needsBindingUpdate)
                         {
                             bindingMap.ReInsert(projectDefinition, binding, GroupTypeId.Data);
                         }

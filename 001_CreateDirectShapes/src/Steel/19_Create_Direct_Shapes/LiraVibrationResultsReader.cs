@@ -620,6 +620,8 @@ namespace CreateDirectShapes
                                         : string.Empty);
                             }
                             result.Rows.Add(row);
+                            if (errors.Count > 0)
+                                result.Warnings.Add("ЗАГР " + row[0] + ", узел " + row[1] + ": " + string.Join("|", errors));
                         }
                     }
                 }

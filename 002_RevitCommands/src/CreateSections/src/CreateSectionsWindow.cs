@@ -181,9 +181,7 @@ namespace CreateSections
             if (type.Category != null && type.Category.Id.ValueToLong() == (long)BuiltInCategory.OST_Viewports)
                 return true;
 
-            if (type.get_Parameter(BuiltInParameter.SYMBOL_DISPLAY_NUMBER_DEFAULT) != null ||
-                type.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM) != null ||
-                type.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM) != null)
+            if (type.get_Parameter(BuiltInParameter.SYMBOL_DISPLAY_NUMBER_DEFAULT) != null)
             {
                 return true;
             }

@@ -137,6 +137,9 @@ namespace QuaviBex.Geometry
                 .Cast<RebarInSystem>()
                 .ToList();
 
+            if (!IsKindAllowed(LineSourceKind.Rebar, allowedKinds)) rebars.Clear();
+            if (!IsKindAllowed(LineSourceKind.RebarInSystem, allowedKinds)) rebarsSystem.Clear();
+
             log?.Invoke($"CollectRebarLines: Rebar = {rebars.Count}, RebarInSystem = {rebarsSystem.Count}, Detail = {view.DetailLevel}");
 
             bool useMediumFine =
@@ -307,7 +310,7 @@ namespace QuaviBex.Geometry
                 double unx = dx / dlen;
                 double uny = dy / dlen;
 
-                cacheList.Add((it, L, sx, sy, unx, uny));
+                cacheList.Add((it, dlen, sx, sy, unx, uny));
             }
 
             // 2. Сортировка по убыванию длины: длинные линии идут первыми и могут дать большее покрытие

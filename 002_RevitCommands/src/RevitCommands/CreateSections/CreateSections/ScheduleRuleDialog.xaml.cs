@@ -28,10 +28,13 @@ namespace CreateSections
             FilterValueBox.Text = string.IsNullOrWhiteSpace(filterValue) ? "<Марка>" : filterValue;
         }
 
+        private string _syncedScheduleName = string.Empty;
+
         private void ScheduleNameBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(ViewNameTemplateBox.Text))
+            if (string.IsNullOrWhiteSpace(ViewNameTemplateBox.Text) || ViewNameTemplateBox.Text == _syncedScheduleName)
                 ViewNameTemplateBox.Text = ScheduleNameBox.Text;
+            _syncedScheduleName = ScheduleNameBox.Text;
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)

@@ -51,14 +51,14 @@ namespace CreateDirectShapes
                 response.DesignOption = DefaultDesignOption;
 
                 if (DefaultSuperElement >= 0) response.SuperElement = DefaultSuperElement;
-                if (requestElements != null && requestElements.Count > 0) response.Elements.AddFromString(ToLiraNumberList(requestElements));
-                response.ReinforcementData.AddFromString(ToLiraNumberList(ReinforcementDataKinds.Select(data => (int)data)));
-                if (includeBars) response.ReinforcementInBars.AddFromString("1 2 3 4 5 6 7 8 9 10 11 12 13");
-                if (includePlates) response.ReinforcementInPlates.AddFromString("1 2 3 4 5 6 7 8 9 10 11");
-                if (DefaultStage > 0) response.AssemblageStages.AddFromString(DefaultStage.ToString(CultureInfo.InvariantCulture));
+                if (requestElements != null && requestElements.Count > 0) ((dynamic)scope.Track((object)response.Elements)).AddFromString(ToLiraNumberList(requestElements));
+                ((dynamic)scope.Track((object)response.ReinforcementData)).AddFromString(ToLiraNumberList(ReinforcementDataKinds.Select(data => (int)data)));
+                if (includeBars) ((dynamic)scope.Track((object)response.ReinforcementInBars)).AddFromString("1 2 3 4 5 6 7 8 9 10 11 12 13");
+                if (includePlates) ((dynamic)scope.Track((object)response.ReinforcementInPlates)).AddFromString("1 2 3 4 5 6 7 8 9 10 11");
+                if (DefaultStage > 0) ((dynamic)scope.Track((object)response.AssemblageStages)).AddFromString(DefaultStage.ToString(CultureInfo.InvariantCulture));
 
                 dynamic values = scope.Track((object)resultsAccess.SelectedReinforcement(response));
-                List<int> responseElements = ReadLongs(values.ElementNumbers);
+                List<int> responseElements = ReadLongs(scope.Track((object)values.ElementNumbers));
 
                 foreach (var elementNumber in responseElements)
                 {

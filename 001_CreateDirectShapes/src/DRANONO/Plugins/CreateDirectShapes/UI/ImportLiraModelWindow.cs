@@ -342,6 +342,7 @@ namespace CreateDirectShapes
                 catch (Exception ex)
                 {
                     MessageBox.Show(this, "Не удалось прочитать файлы выгрузки: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    UpdateDataSourceState();
                 }
                 finally
                 {

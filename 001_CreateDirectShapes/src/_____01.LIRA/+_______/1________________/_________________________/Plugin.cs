@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CreateDirectShapes
 {
@@ -30,7 +31,9 @@ namespace CreateDirectShapes
                         ["Расчетное сечение"] = FormatInt(section)
                     };
 
-                    FillForceValues(values, lira, components, element, section, combination,
+                    FillForceValues(values, lira,
+                        components.Intersect(family == LiraElementFamilyEnum.kLiraFamily_Plate ? PlateComponents : BarComponents),
+                        element, section, combination,
                         limitState.Value, isRsu);
                     result.AddRow(element, values);
                 }

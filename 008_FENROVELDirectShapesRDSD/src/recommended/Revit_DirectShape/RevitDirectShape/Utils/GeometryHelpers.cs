@@ -464,27 +464,21 @@ namespace RevitDirectShape
 
             tb.OpenConnectedFaceSet(true);
 
-            for (int i = 1; i < polygonPtsFeet.Count - 1; ++i)
-            {
-                var p0 = polygonPtsFeet[0];
-                var p1 = polygonPtsFeet[i];
-                var p2 = polygonPtsFeet[i + 1];
+            // Весь контур — одна грань (Revit сам разбивает её, в том числе невыпуклую), обход — против часовой вокруг n.
+            var outline = polygonPtsFeet.ToList();
+            XYZ doubledArea = XYZ.Zero;
+            for (int i = 0; i < outline.Count; ++i)
+                doubledArea += outline[i].CrossProduct(outline[(i + 1) % outline.Count]);
 
-                if ((p1 - p0).CrossProduct(p2 - p0).DotProduct(n) < 0.0)
-                {
-                    var tmp = p1;
-                    p1 = p2;
-                    p2 = tmp;
-                }
+            if (doubledArea.DotProduct(n) < 0.0)
+                outline.Reverse();
 
-                var tri = new List<XYZ> { p0, p1, p2 };
-                var tf = new TessellatedFace(tri, ElementId.InvalidElementId);
+            var tf = new TessellatedFace(outline, ElementId.InvalidElementId);
 
-                if (!tf.IsValidObject)
-                    throw new InvalidOperationException("Невалидный TessellatedFace.");
+            if (!tf.IsValidObject)
+                throw new InvalidOperationException("Невалидный TessellatedFace.");
 
-                tb.AddFace(tf);
-            }
+            tb.AddFace(tf);
 
             tb.CloseConnectedFaceSet();
             tb.Build();

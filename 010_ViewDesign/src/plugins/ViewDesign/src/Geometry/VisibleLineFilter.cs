@@ -487,10 +487,8 @@ namespace QuaviBex.Geometry
 
             public RenderNodeAction OnFaceEdge2D(FaceEdgeNode node)
             {
-                Edge edge = node?.GetFaceEdge();
-                AddCurve(edge?.AsCurve());
-
-                return RenderNodeAction.Skip;
+                // Видимые участки ребра приходят в OnLineSegment/OnPolylineSegments.
+                return RenderNodeAction.Proceed;
             }
 
             public RenderNodeAction OnFaceSilhouette2D(FaceSilhouetteNode node)
