@@ -121,6 +121,11 @@ namespace Intersection
                     return Result.Succeeded;
                 }
 
+                // DS without usable geometry stay unassigned
+                foreach (var ds in directShapes)
+                    if (!dsInfos.Any(info => info.Element.Id == ds.Id))
+                        unassignedDs.Add(ds.Id);
+
                 // Host info (bbox + solids + normals) cache by ElementId
                 var hostInfos = new Dictionary<ElementId, HostGeomInfo>();
 
@@ -367,7 +372,15 @@ namespace Intersection
                 sbErr.AppendLine("# ERROR");
                 sbErr.AppendLine("# " + ex.ToString());
 
-                var csvPath = SaveCsvToFile(doc, sbErr.ToString());
+                string csvPath;
+                try
+                {
+                    csvPath = SaveCsvToFile(doc, sbErr.ToString());
+                }
+                catch (Exception saveEx)
+                {
+                    csvPath = "(не записан: " + saveEx.Message + ")";
+                }
 
                 var text =
                     "ОШИБКА во время работы." + Environment.NewLine +

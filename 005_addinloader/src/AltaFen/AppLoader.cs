@@ -286,7 +286,18 @@ namespace QuaviBex
 
                         var pluginContext = new PluginRuntimeContext(descriptor.PluginId, dir, _host);
                         QuaviBexRuntime.RegisterContext(asm, pluginContext);
-                        var startupResult = descriptor.Start(app, pluginContext);
+                        Result startupResult;
+                        try
+                        {
+                            startupResult = descriptor.Start(app, pluginContext);
+                        }
+                        catch (Exception ex)
+                        {
+                            QuaviBexRuntime.ClearContext(asm);
+                            TaskDialog.Show("QuaviBex Loader", "Ошибка в " + dllPath + ":\n" + ex.Message);
+                            continue;
+                        }
+
                         if (startupResult == Result.Succeeded)
                         {
                             _loadedPlugins.Add(new LoadedPlugin(asm, descriptor, pluginContext));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -13,6 +14,7 @@ namespace DirectShapeResultText
     internal sealed class ResultScaleWindow : Window
     {
         private readonly TextBlock _text;
+        private bool _released;
 
         public ResultScaleWindow()
         {
@@ -36,6 +38,24 @@ namespace DirectShapeResultText
             {
                 Show();
             }
+        }
+
+        /// <summary>Закрывает шкалу вместе с окном мозаики; закрытая пользователем шкала только скрывается.</summary>
+        public void Release()
+        {
+            _released = true;
+            Close();
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            if (!_released)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+
+            base.OnClosing(e);
         }
     }
 }
