@@ -109,6 +109,11 @@ namespace CreateDirectShapes
                             continue;
                         }
 
+                        ForceComponent[] familyComponents = components
+                            .Intersect(elementType == LiraElementFamilyEnum.kLiraFamily_Plate
+                                ? PlateComponents
+                                : BarComponents)
+                            .ToArray();
                         int sectionCount = GetSectionCountSafe(
                             items,
                             elementNumber);
@@ -134,10 +139,7 @@ namespace CreateDirectShapes
                                                 historyNumber,
                                                 sectionNumber);
                                         var forceErrors = new List<string>();
-                                        foreach (ForceComponent component in components.Intersect(
-                                            elementType == LiraElementFamilyEnum.kLiraFamily_Plate
-                                                ? PlateComponents
-                                                : BarComponents))
+                                        foreach (ForceComponent component in familyComponents)
                                         {
                                             baseValues[component.Name] =
                                                 FormatForce(GetForceValue(

@@ -122,8 +122,9 @@ namespace Intersection
                 }
 
                 // DS without usable geometry stay unassigned
+                var dsWithGeometry = new HashSet<ElementId>(dsInfos.Select(info => info.Element.Id));
                 foreach (var ds in directShapes)
-                    if (!dsInfos.Any(info => info.Element.Id == ds.Id))
+                    if (!dsWithGeometry.Contains(ds.Id))
                         unassignedDs.Add(ds.Id);
 
                 // Host info (bbox + solids + normals) cache by ElementId

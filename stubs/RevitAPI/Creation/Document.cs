@@ -39,12 +39,14 @@ namespace Autodesk.Revit.Creation
         {
             if (view == null || reference == null || origin == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentNullException(view == null ? nameof(view) : reference == null ? nameof(reference) : nameof(origin));
-            if (_document.GetElement(reference) == null)
+            var element = _document.GetElement(reference);
+            if (element == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not valid for a spot elevation.", nameof(reference));
             // Точка refPt, по которой берётся отметка, должна лежать на грани ссылки.
-            var face = _document.GetElement(reference).get_Geometry(new Options { ComputeReferences = true })?.OfType<Solid>()
-                .SelectMany(s => s.Faces.Cast<Face>()).OfType<PlanarFace>()
-                .FirstOrDefault(f => reference.ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_SURFACE && f.Reference.Index == reference.Index);
+            var face = reference.ElementReferenceType != ElementReferenceType.REFERENCE_TYPE_SURFACE ? null
+                : element.get_Geometry(new Options { ComputeReferences = true })?.OfType<Solid>()
+                    .SelectMany(s => s.Faces.Cast<Face>()).OfType<PlanarFace>()
+                    .FirstOrDefault(f => f.Reference.Index == reference.Index);
             if (face != null && (refPt == null || Math.Abs((refPt - face.Origin).DotProduct(face.FaceNormal)) > 1e-6))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The point cannot be projected to the reference.", nameof(refPt));
             _document.CheckModifiable();

@@ -18,6 +18,9 @@ namespace CreateDirectShapes
                 if (!MatchesFamily(family, includeBars, includePlates))
                     continue;
 
+                ForceComponent[] familyComponents = components
+                    .Intersect(family == LiraElementFamilyEnum.kLiraFamily_Plate ? PlateComponents : BarComponents)
+                    .ToArray();
                 int sectionCount = GetSectionCountSafe(lira, element);
                 for (int section = 1; section <= sectionCount; section++)
                 {
@@ -31,9 +34,7 @@ namespace CreateDirectShapes
                         ["Расчетное сечение"] = FormatInt(section)
                     };
 
-                    FillForceValues(values, lira,
-                        components.Intersect(family == LiraElementFamilyEnum.kLiraFamily_Plate ? PlateComponents : BarComponents),
-                        element, section, combination,
+                    FillForceValues(values, lira, familyComponents, element, section, combination,
                         limitState.Value, isRsu);
                     result.AddRow(element, values);
                 }
