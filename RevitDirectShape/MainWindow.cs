@@ -274,7 +274,7 @@ namespace RevitDirectShape
                     {
                         AddOrUpdateProjectParameters(doc, ParamNames);
 
-                        foreach (var (num, ptsM) in shapes)
+                        foreach (var (elemNo, ptsM) in shapes)
                         {
                             var ptsFt = ptsM
                                 .Select(p => new XYZ(p.X * FeetPerMeter,
@@ -286,7 +286,7 @@ namespace RevitDirectShape
                             {
                                 TaskDialog.Show(
                                     "Неплоский контур",
-                                    $"Элемент {num}: пропущен — {err}");
+                                    $"Элемент {elemNo}: пропущен — {err}");
                                 continue;
                             }
 
@@ -299,10 +299,10 @@ namespace RevitDirectShape
                             // Параметры
                             var pNum = ds.LookupParameter(ParamElemNo);
                             if (pNum != null && !pNum.IsReadOnly && pNum.StorageType == StorageType.Double)
-                                pNum.Set((double)num);
+                                pNum.Set((double)elemNo);
 
                             ds.ApplicationId = "RevitDirectShape";
-                            ds.ApplicationDataId = num.ToString(CultureInfo.InvariantCulture);
+                            ds.ApplicationDataId = elemNo.ToString(CultureInfo.InvariantCulture);
 
                             var coordsJoined = string.Join("\n",
                                 ptsM.Select(p => string.Format(
@@ -315,7 +315,7 @@ namespace RevitDirectShape
                                 pCoords.Set(coordsJoined);
 
                             // подстановка «Результаты ЖБ»
-                            if (map != null && map.TryGetValue(num, out var rr))
+                            if (map != null && map.TryGetValue(elemNo, out var rr))
                             {
                                 // Full
                                 if (rr.Full != null)

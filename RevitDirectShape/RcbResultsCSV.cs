@@ -41,7 +41,7 @@ namespace RevitDirectShape
             var result = new Dictionary<int, RcPair>();
             foreach (var row in table.Rows)
             {
-                if (!LiraExportFolderModelReader.TryReadPositiveInt(LiraExportFolderModelReader.GetCell(row, elemCol), out int num)) continue;
+                if (!LiraExportFolderModelReader.TryReadPositiveInt(LiraExportFolderModelReader.GetCell(row, elemCol), out int elemNo)) continue;
                 var pair = new RcPair { Full = new RcValues(), Strength = new RcValues() };
 
                 // ошибки: «Полное AS1=404|…»; код 200 — значения нет, прочие — сообщение
@@ -56,7 +56,7 @@ namespace RevitDirectShape
                     var target = Target(pair, column);
                     if (target == null || code == "200") continue;
                     target.Message = string.IsNullOrEmpty(target.Message) ? item.Trim() : target.Message + "; " + item.Trim();
-                    warnings.Add($"Элемент {num}: {column} — ошибка {code}.");
+                    warnings.Add($"Элемент {elemNo}: {column} — ошибка {code}.");
                 }
 
                 for (int col = 0; col < table.Header.Count; col++)
@@ -76,7 +76,7 @@ namespace RevitDirectShape
                         case "ASW2": target.ASW2 = v; break;
                     }
                 }
-                result[num] = pair;
+                result[elemNo] = pair;
             }
             return result;
         }
