@@ -106,7 +106,7 @@ namespace RevitDirectShape
 
             try
             {
-                // загрузка данных из CSV/XLSX (используем ваш существующий метод)
+                // загрузка данных из CSV/XLSX
                 Dictionary<int, RcbResultsCSV.RcPair> map = RcbResultsCSV.Load(rcbPath, out var rcbWarn);
                 if (rcbWarn.Count > 0)
                     MessageBox.Show(string.Join(Environment.NewLine, rcbWarn), "Предупреждения CSV/XLSX");
