@@ -297,8 +297,8 @@ namespace Intersection
                     }
 
                     // Not vertical DS -> any element by bbox intersection, best by planarity and category.
-                    ElementId bestHostId2 = null;
-                    double bestScore2 = 0.0;
+                    ElementId bestNonVerticalHostId = null;
+                    double bestNonVerticalScore = 0.0;
 
                     foreach (var kv in hostInfos)
                     {
@@ -323,15 +323,15 @@ namespace Intersection
                         var weight = GetCategoryWeight(hostInfo.HostElement, dsIsVertical: false);
                         var score = bestAligned * weight;
 
-                        if (score > bestScore2)
+                        if (score > bestNonVerticalScore)
                         {
-                            bestScore2 = score;
-                            bestHostId2 = hostId;
+                            bestNonVerticalScore = score;
+                            bestNonVerticalHostId = hostId;
                         }
                     }
 
-                    if (bestHostId2 != null)
-                        pairs.Add(Tuple.Create(dsInfo.Element.Id, bestHostId2));
+                    if (bestNonVerticalHostId != null)
+                        pairs.Add(Tuple.Create(dsInfo.Element.Id, bestNonVerticalHostId));
                     else
                         unassignedDs.Add(dsInfo.Element.Id);
                 }
@@ -994,12 +994,12 @@ namespace Intersection
 
             if (gObj is GeometryInstance gi)
             {
-                var combinedTransform = transform; // GetInstanceGeometry() уже в координатах модели
+                // GetInstanceGeometry() уже в координатах модели
                 var instGeom = gi.GetInstanceGeometry();
                 if (instGeom != null)
                 {
                     foreach (GeometryObject inner in instGeom)
-                        CollectDirectShapeGeometryRecursive(inner, combinedTransform, acc);
+                        CollectDirectShapeGeometryRecursive(inner, transform, acc);
                 }
 
                 return;
