@@ -7,7 +7,7 @@ using Autodesk.Revit.UI;
 namespace LiraResultsViewer
 {
     /// <summary>
-    /// Removes the temporary values used by ChangeSurfaceColor while preserving
+    /// Removes the temporary values used by ApplyColorsHandler while preserving
     /// the original values returned by the Lira API.
     /// </summary>
     internal sealed class ResetResultsHandler : IExternalEventHandler
@@ -20,13 +20,13 @@ namespace LiraResultsViewer
         private readonly ReinforcementValueResolver _valueResolver;
 
         /// <summary>
-        /// Scale loaded from ChangeSurfaceColor through the shared scale store.
+        /// Scale taken from the results pane.
         /// If it is empty, the reset is not performed.
         /// </summary>
         public List<ScaleRowSnapshot> Scale { get; set; } = new List<ScaleRowSnapshot>();
 
         /// <summary>
-        /// Color returned by ChangeSurfaceColor for values above the scale
+        /// Color taken from the results pane for values above the scale
         /// maximum. Defaults to black when the plugin is used without its UI.
         /// </summary>
         public Color OverflowDbColor { get; set; } = new Color(0, 0, 0);
@@ -82,7 +82,7 @@ namespace LiraResultsViewer
                     .ToElements();
 
 
-                List<DirectShape> annotationShapes = new FilteredElementCollector(doc, activeView.Id)
+                List<DirectShape> shapesWithTemporaryValues = new FilteredElementCollector(doc, activeView.Id)
                     .OfClass(typeof(DirectShape))
                     .Cast<DirectShape>()
                     .Where(shape => _temporaryValues.HasTemporaryValue(
@@ -106,19 +106,19 @@ namespace LiraResultsViewer
                         doc, activeView, _valueResolver);
                     textNoteReport = textNoteService
                         .UpdateExistingNotes(
-                            annotationShapes, ParamName, ExtraParamName);
+                            shapesWithTemporaryValues, ParamName, ExtraParamName);
 
                     if (solidFillId != ElementId.InvalidElementId)
                     {
-                        foreach (Element te in modelElements)
+                        foreach (Element element in modelElements)
                         {
                             double? value = _valueResolver.GetMaximum(
-                                doc, te, ParamName, ExtraParamName);
+                                doc, element, ParamName, ExtraParamName);
                             if (!value.HasValue)
                                 continue;
 
                             ResultsGraphics.ApplySurfaceColor(
-                                activeView, te.Id, solidFillId,
+                                activeView, element.Id, solidFillId,
                                 colorResolver.Resolve(value.Value));
                             recolored++;
                         }

@@ -52,7 +52,7 @@ namespace LiraResultsViewer
         /// </summary>
         /// <param name="note">TextNote to mark as managed by the plugin.</param>
         /// <param name="source">Source packet containing result values.</param>
-        /// <param name="selection">Explicit Mx, My, Nx, or Ny selection key.</param>
+        /// <param name="selection">Key of the displayed parameters, "primary|extra".</param>
         /// <param name="schema">Registered plugin schema.</param>
         public static void Write(TextNote note, DirectShape source, string selection, Schema schema)
         {

@@ -11,7 +11,7 @@ namespace LiraResultsViewer
     ///   SCombo, DCombo, AddBtn, DeleteBtn, SaveBtn, LoadBtn,
     ///   ScaleList, ModeCombo, SaveScaleBtn, ParamCombo, AverageBtn,
     ///   UseExtraParamCheck, ExtraParamCombo, UseValueTextCheck,
-    ///   TextNoteTypeCombo, HideSelectedBtn, UnhideAllBtn, ApplyBtn, ResetBtn.
+    ///   TextNoteTypeCombo, HideSelectedBtn, ShowSelectedBtn, ApplyBtn, ResetBtn.
     /// </summary>
     public partial class ResultsViewControl
     {
