@@ -606,8 +606,8 @@ namespace DirectShapeResultText
             try
             {
                 SetExecutionBusy(true);
-                bool completedSynchronously = _applyAction(SelectedSelection, SelectedTextType);
-                if (!completedSynchronously)
+                bool requestAccepted = _applyAction(SelectedSelection, SelectedTextType);
+                if (!requestAccepted)
                 {
                     SetExecutionBusy(false);
                 }
@@ -650,8 +650,8 @@ namespace DirectShapeResultText
             try
             {
                 SetExecutionBusy(true);
-                bool completedSynchronously = _deleteTextNotesAction();
-                if (!completedSynchronously)
+                bool requestAccepted = _deleteTextNotesAction();
+                if (!requestAccepted)
                 {
                     SetExecutionBusy(false);
                 }
