@@ -57,7 +57,7 @@ namespace DirectShapeResultText
         /// Выбирает экстремум среди числовых кандидатов выбранного режима фильтра.
         /// </summary>
         /// <param name="candidates">Числа для сравнения.</param>
-        /// <param name="mode">Режим экстремума результата из REST.</param>
+        /// <param name="mode">Режим экстремума: MAX, MIN или ABS.</param>
         /// <param name="value">Выбранный экстремум.</param>
         public static bool TrySelectExtremum(
             IEnumerable<double> candidates,
@@ -94,7 +94,7 @@ namespace DirectShapeResultText
         /// </summary>
         /// <param name="candidate">Новое значение для сравнения.</param>
         /// <param name="current">Текущий выбранный экстремум.</param>
-        /// <param name="mode">Режим экстремума результата из REST.</param>
+        /// <param name="mode">Режим экстремума: MAX, MIN или ABS.</param>
         private static bool IsBetterExtremum(double candidate, double current, LiraLoadCaseExtremumMode mode)
         {
             switch (mode)

@@ -15,7 +15,7 @@ namespace DirectShapeResultText
         public string ResultFamily { get; set; }
 
         /// <summary>
-        /// Получает или задаёт выбранный элемент конструкции.
+        /// Получает или задаёт ключ выбранной компоненты результата.
         /// </summary>
         [DataMember(Order = 2)]
         public string ComponentKey { get; set; }
@@ -39,31 +39,31 @@ namespace DirectShapeResultText
         public string TextTypeName { get; set; }
 
         /// <summary>
-        /// Получает или задаёт признак постоянного режима по экстремуму загружений REST.
+        /// Получает или задаёт признак режима экстремума по выбранным загружениям.
         /// </summary>
         [DataMember(Order = 6, EmitDefaultValue = false)]
         public bool UseLoadCaseExtrema { get; set; }
 
         /// <summary>
-        /// Получает или задаёт режим экстремума загружений REST.
+        /// Получает или задаёт режим экстремума по загружениям.
         /// </summary>
         [DataMember(Order = 7, EmitDefaultValue = false)]
         public string LoadCaseExtremumMode { get; set; }
 
         /// <summary>
-        /// Получает или задаёт отмеченные загружения для режима постоянного обновления.
+        /// Получает или задаёт отмеченные загружения для режима экстремума.
         /// </summary>
         [DataMember(Order = 8, EmitDefaultValue = false)]
         public string[] SelectedLoadCaseValues { get; set; }
 
         /// <summary>
-        /// Получает или задаёт источник: ПК или ПК с REST.
+        /// Получает или задаёт источник значений: загружения, РСН или РСУ.
         /// </summary>
         [DataMember(Order = 9, EmitDefaultValue = false)]
         public string ResultSource { get; set; }
 
         /// <summary>
-        /// Получает или задаёт ИД сочетания REST.
+        /// Получает или задаёт ИД сочетания РСН или РСУ.
         /// </summary>
         [DataMember(Order = 10, EmitDefaultValue = false)]
         public string CombinationOptionId { get; set; }
