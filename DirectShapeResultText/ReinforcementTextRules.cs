@@ -11,7 +11,7 @@ namespace DirectShapeResultText
         /// <summary>
         /// Максимально допустимое отклонение от параллельности в радианах.
         /// </summary>
-        private const double MaximumAngularDeviationRadians = 0.017453292519943295;
+        private const double MaximumAngularDeviationRadians = Math.PI / 180.0;
 
         /// <summary>
         /// Минимальный модуль скалярного произведения для параллельных направлений.
