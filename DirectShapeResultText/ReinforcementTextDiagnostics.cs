@@ -7,7 +7,7 @@ namespace DirectShapeResultText
     using Autodesk.Revit.UI;
     using QuaviBex.RevitCommon;
 
-    // RUS: Жёстко вынесенная диагностика исключает скрытые фоллбэки для ошибки разных .NET-обёрток API одного Document.
+    // Жёстко вынесенная диагностика исключает скрытые фоллбэки для ошибки разных .NET-обёрток API одного Document.
     internal static class ReinforcementTextDiagnostics
     {
         private static readonly object LogSync = new object();

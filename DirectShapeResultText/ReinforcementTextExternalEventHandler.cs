@@ -127,7 +127,7 @@ namespace DirectShapeResultText
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
-                // RUS: Пользователь отменил транзакцию; состояние документа возвращено Revit, повторная ошибка не нужна.
+                // Пользователь отменил транзакцию; состояние документа возвращено Revit, повторная ошибка не нужна.
             }
             catch (Exception exception)
             {
