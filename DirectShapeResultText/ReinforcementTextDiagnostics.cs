@@ -65,10 +65,9 @@ namespace DirectShapeResultText
                 return DocumentSnapshot.Missing;
             }
 
-            bool isValid = TryGetIsValidObject(document);
             return new DocumentSnapshot(
                 true,
-                isValid,
+                TryGetIsValidObject(document),
                 TryGetDocumentTitle(document),
                 TryGetDocumentPath(document),
                 RuntimeHelpers.GetHashCode(document));

@@ -122,8 +122,7 @@ namespace DirectShapeResultText
                 return 0;
             }
 
-            var notes = CollectManagedNotes(schema);
-            var noteIds = notes.Select(note => note.Note.Id).ToList();
+            var noteIds = CollectManagedNotes(schema).Select(note => note.Note.Id).ToList();
             if (noteIds.Count == 0)
             {
                 return 0;
