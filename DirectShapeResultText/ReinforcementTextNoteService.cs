@@ -26,7 +26,7 @@ namespace DirectShapeResultText
         /// Создаёт сервис синхронизации TextNote с DirectShape арматуры.
         /// </summary>
         /// <param name="document">Документ Revit, в котором выполняется чтение и изменение элементов.</param>
-        /// <param name="view">Архитектурный вид, в котором создаются или обновляются арматурные TextNote.</param>
+        /// <param name="view">План или разрез, в котором создаются или обновляются арматурные TextNote.</param>
         public ReinforcementTextNoteService(Document document, View view)
         {
             _document = document ?? throw new ArgumentNullException(nameof(document));
