@@ -21,14 +21,14 @@ namespace CreateSections
         public UserSelection Result { get; private set; }
 
         private readonly Document _doc;
-        private readonly List<CreateSectionsWindow.ConfigItem> _configs = new List<ConfigItem>();
-        private readonly List<CreateSectionsWindow.TemplateItem> _templates;
-        private readonly List<CreateSectionsWindow.ViewFamilyTypeItem> _viewFamilyTypes;
-        private readonly List<CreateSectionsWindow.ViewportTypeItem> _viewportTypes;
+        private readonly List<ConfigItem> _configs = new List<ConfigItem>();
+        private readonly List<TemplateItem> _templates;
+        private readonly List<ViewFamilyTypeItem> _viewFamilyTypes;
+        private readonly List<ViewportTypeItem> _viewportTypes;
         private readonly string _configDir;
         private readonly ObservableCollection<ScheduleRule> _scheduleRules = new ObservableCollection<ScheduleRule>();
-        private readonly List<CreateSectionsWindow.SheetParameterItem> _sheetParameters;
-        private readonly List<CreateSectionsWindow.ScheduleParameterItem> _scheduleParameters;
+        private readonly List<SheetParameterItem> _sheetParameters;
+        private readonly List<ScheduleParameterItem> _scheduleParameters;
         private readonly Func<UserSelection, bool> _createRequested;
 
         private static readonly PropertyInfo DefinitionParameterTypeProperty = typeof(Definition).GetProperty("ParameterType", BindingFlags.Instance | BindingFlags.Public);
@@ -118,7 +118,7 @@ namespace CreateSections
 
         // --- Helpers ---
 
-        private static List<CreateSectionsWindow.TemplateItem> LoadTemplates(Document doc)
+        private static List<TemplateItem> LoadTemplates(Document doc)
         {
             return new FilteredElementCollector(doc)
                 .OfClass(typeof(View))
@@ -126,22 +126,22 @@ namespace CreateSections
                 .Where(v => v.IsTemplate && (v.ViewType == ViewType.Section || v.ViewType == ViewType.Elevation || v.ViewType == ViewType.Detail))
                 .OrderBy(v => v.ViewType.ToString())
                 .ThenBy(v => v.Name)
-                .Select(v => new CreateSectionsWindow.TemplateItem { Id = v.Id, Name = v.Name, VType = v.ViewType })
+                .Select(v => new TemplateItem { Id = v.Id, Name = v.Name, VType = v.ViewType })
                 .ToList();
         }
 
-        private static List<CreateSectionsWindow.ViewFamilyTypeItem> LoadSectionViewFamilyTypes(Document doc)
+        private static List<ViewFamilyTypeItem> LoadSectionViewFamilyTypes(Document doc)
         {
             return new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewFamilyType))
                 .Cast<ViewFamilyType>()
                 .Where(t => t.ViewFamily == ViewFamily.Section)
                 .OrderBy(t => t.Name)
-                .Select(t => new CreateSectionsWindow.ViewFamilyTypeItem { Id = t.Id, Name = t.Name })
+                .Select(t => new ViewFamilyTypeItem { Id = t.Id, Name = t.Name })
                 .ToList();
         }
 
-        private static List<CreateSectionsWindow.ViewportTypeItem> LoadViewportTypes(Document doc)
+        private static List<ViewportTypeItem> LoadViewportTypes(Document doc)
         {
             Dictionary<long, ElementId> dictionary = new Dictionary<long, ElementId>();
             foreach (Viewport viewport in new FilteredElementCollector(doc)
@@ -166,10 +166,10 @@ namespace CreateSections
                 .Select(id => doc.GetElement(id) as ElementType)
                 .Where(t => t != null)
                 .OrderBy(t => t.Name)
-                .Select(t => new CreateSectionsWindow.ViewportTypeItem { Id = t.Id, Name = t.Name })
+                .Select(t => new ViewportTypeItem { Id = t.Id, Name = t.Name })
                 .ToList();
 
-            list.Insert(0, new CreateSectionsWindow.ViewportTypeItem { Id = ElementId.InvalidElementId, Name = "(тип по умолчанию)" });
+            list.Insert(0, new ViewportTypeItem { Id = ElementId.InvalidElementId, Name = "(тип по умолчанию)" });
             return list;
         }
 
@@ -394,25 +394,25 @@ namespace CreateSections
             foreach (string file in Directory.GetFiles(_configDir, "*.xml"))
             {
                 string name = Path.GetFileNameWithoutExtension(file);
-                _configs.Add(new CreateSectionsWindow.ConfigItem { Name = name, Path = file });
+                _configs.Add(new ConfigItem { Name = name, Path = file });
             }
 
             ConfigCombo.ItemsSource = _configs.OrderBy(c => c.Name).ToList();
-            ConfigCombo.DisplayMemberPath = nameof(CreateSectionsWindow.ConfigItem.Name);
-            ConfigCombo.SelectedValuePath = nameof(CreateSectionsWindow.ConfigItem.Path);
+            ConfigCombo.DisplayMemberPath = nameof(ConfigItem.Name);
+            ConfigCombo.SelectedValuePath = nameof(ConfigItem.Path);
         }
 
         private void ConfigCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            CreateSectionsWindow.ConfigItem item = ConfigCombo.SelectedItem as CreateSectionsWindow.ConfigItem;
+            ConfigItem item = ConfigCombo.SelectedItem as ConfigItem;
             if (item == null || !File.Exists(item.Path))
                 return;
 
             try
             {
-                XmlSerializer serializer = new XmlSerializer(typeof(CreateSectionsWindow.ConfigData));
+                XmlSerializer serializer = new XmlSerializer(typeof(ConfigData));
                 using FileStream stream = File.OpenRead(item.Path);
-                CreateSectionsWindow.ConfigData data = (CreateSectionsWindow.ConfigData)serializer.Deserialize(stream);
+                ConfigData data = (ConfigData)serializer.Deserialize(stream);
                 ApplyConfig(data);
             }
             catch
@@ -421,7 +421,7 @@ namespace CreateSections
             }
         }
 
-        private void ApplyConfig(CreateSectionsWindow.ConfigData data)
+        private void ApplyConfig(ConfigData data)
         {
             Universal_FormworkCheck.IsChecked = data.DoFormwork;
             FormworkAlongCheck.IsChecked = data.FormworkAlongEnabled;
@@ -564,7 +564,7 @@ namespace CreateSections
             if (!TryBuildSelection(out var selection, true))
                 return;
 
-            CreateSectionsWindow.ConfigItem item = ConfigCombo.SelectedItem as CreateSectionsWindow.ConfigItem;
+            ConfigItem item = ConfigCombo.SelectedItem as ConfigItem;
             if (item == null)
             {
                 MessageBox.Show("Выберите конфигурацию для обновления.", "Конфигурации", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -577,7 +577,7 @@ namespace CreateSections
 
         private void DeleteConfig_Click(object sender, RoutedEventArgs e)
         {
-            CreateSectionsWindow.ConfigItem item = ConfigCombo.SelectedItem as CreateSectionsWindow.ConfigItem;
+            ConfigItem item = ConfigCombo.SelectedItem as ConfigItem;
             if (item == null)
             {
                 MessageBox.Show("Выберите конфигурацию для удаления.", "Конфигурации", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -603,7 +603,7 @@ namespace CreateSections
 
         private void SaveConfig(UserSelection selection, string path)
         {
-            CreateSectionsWindow.ConfigData data = new ConfigData
+            ConfigData data = new ConfigData
             {
                 DoFormwork = selection.Common.DoFormwork,
                 FormworkAlongEnabled = selection.Common.FW.Along.Enabled,
@@ -659,7 +659,7 @@ namespace CreateSections
             };
 
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            XmlSerializer serializer = new XmlSerializer(typeof(CreateSectionsWindow.ConfigData));
+            XmlSerializer serializer = new XmlSerializer(typeof(ConfigData));
             using FileStream stream = File.Create(path);
             serializer.Serialize(stream, data);
         }
@@ -672,9 +672,9 @@ namespace CreateSections
             ConfigCombo.SelectedValue = path;
         }
 
-        private List<CreateSectionsWindow.SheetParameterItem> LoadSheetParameters(Document doc)
+        private List<SheetParameterItem> LoadSheetParameters(Document doc)
         {
-            List<CreateSectionsWindow.SheetParameterItem> list = new List<SheetParameterItem>();
+            List<SheetParameterItem> list = new List<SheetParameterItem>();
             HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { string.Empty };
             foreach (ViewSheet item in new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewSheet))
@@ -719,9 +719,9 @@ namespace CreateSections
             return list.OrderBy(p => p.Name).Prepend(new SheetParameterItem { Name = string.Empty }).ToList();
         }
 
-        private List<CreateSectionsWindow.ScheduleParameterItem> LoadScheduleParameters(Document doc)
+        private List<ScheduleParameterItem> LoadScheduleParameters(Document doc)
         {
-            List<CreateSectionsWindow.ScheduleParameterItem> list = new List<ScheduleParameterItem>();
+            List<ScheduleParameterItem> list = new List<ScheduleParameterItem>();
             HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { string.Empty };
             foreach (ViewSchedule item in new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewSchedule))
