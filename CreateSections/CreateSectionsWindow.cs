@@ -50,14 +50,14 @@ namespace CreateSections
             var withEmpty = _templates.ToList();
             withEmpty.Insert(0, new TemplateItem { Id = ElementId.InvalidElementId, Name = "(без шаблона)", VType = ViewType.Undefined });
 
-            Universal_FormworkAlong.ItemsSource = withEmpty;
-            Universal_FormworkAlong.SelectedIndex = 0;
+            FormworkAlongTemplate.ItemsSource = withEmpty;
+            FormworkAlongTemplate.SelectedIndex = 0;
 
-            Universal_FormworkAcross.ItemsSource = withEmpty;
-            Universal_FormworkAcross.SelectedIndex = 0;
+            FormworkAcrossTemplate.ItemsSource = withEmpty;
+            FormworkAcrossTemplate.SelectedIndex = 0;
 
-            Universal_FormworkPlan.ItemsSource = withEmpty;
-            Universal_FormworkPlan.SelectedIndex = 0;
+            FormworkPlanTemplate.ItemsSource = withEmpty;
+            FormworkPlanTemplate.SelectedIndex = 0;
 
             FormworkAlongViewType.ItemsSource = _viewFamilyTypes;
             FormworkAcrossViewType.ItemsSource = _viewFamilyTypes;
@@ -273,23 +273,23 @@ namespace CreateSections
         private bool TryBuildSelection(out UserSelection res, bool validate)
         {
             res = new UserSelection();
-            res.Common.DoFormwork = Universal_FormworkCheck.IsChecked == true;
+            res.Common.DoFormwork = FormworkCheck.IsChecked == true;
 
             res.Common.FW.Along = BuildTemplateWithOffsets(
                 FormworkAlongCheck,
-                Universal_FormworkAlong,
+                FormworkAlongTemplate,
                 FormworkAlongTop, FormworkAlongBottom, FormworkAlongLeft, FormworkAlongRight,
                 FormworkAlongName, FormworkAlongViewType, FormworkAlongViewportType);
 
             res.Common.FW.Across = BuildTemplateWithOffsets(
                 FormworkAcrossCheck,
-                Universal_FormworkAcross,
+                FormworkAcrossTemplate,
                 FormworkAcrossTop, FormworkAcrossBottom, FormworkAcrossLeft, FormworkAcrossRight,
                 FormworkAcrossName, FormworkAcrossViewType, FormworkAcrossViewportType);
 
             res.Common.FW.Plan = BuildTemplateWithOffsets(
                 FormworkPlanCheck,
-                Universal_FormworkPlan,
+                FormworkPlanTemplate,
                 FormworkPlanTop, FormworkPlanBottom, FormworkPlanLeft, FormworkPlanRight,
                 FormworkPlanName, FormworkPlanViewType, FormworkPlanViewportType);
 
@@ -423,21 +423,21 @@ namespace CreateSections
 
         private void ApplyConfig(ConfigData data)
         {
-            Universal_FormworkCheck.IsChecked = data.DoFormwork;
+            FormworkCheck.IsChecked = data.DoFormwork;
             FormworkAlongCheck.IsChecked = data.FormworkAlongEnabled;
-            SetComboValue(Universal_FormworkAlong, CreateElementId(data.FormworkAlong));
+            SetComboValue(FormworkAlongTemplate, CreateElementId(data.FormworkAlong));
             FormworkAlongName.Text = data.FormworkAlongNameTemplate ?? string.Empty;
             SetComboValue(FormworkAlongViewType, CreateElementId(data.FormworkAlongViewType));
             SetComboValue(FormworkAlongViewportType, CreateElementId(data.FormworkAlongViewportType));
 
             FormworkAcrossCheck.IsChecked = data.FormworkAcrossEnabled;
-            SetComboValue(Universal_FormworkAcross, CreateElementId(data.FormworkAcross));
+            SetComboValue(FormworkAcrossTemplate, CreateElementId(data.FormworkAcross));
             FormworkAcrossName.Text = data.FormworkAcrossNameTemplate ?? string.Empty;
             SetComboValue(FormworkAcrossViewType, CreateElementId(data.FormworkAcrossViewType));
             SetComboValue(FormworkAcrossViewportType, CreateElementId(data.FormworkAcrossViewportType));
 
             FormworkPlanCheck.IsChecked = data.FormworkPlanEnabled;
-            SetComboValue(Universal_FormworkPlan, CreateElementId(data.FormworkPlan));
+            SetComboValue(FormworkPlanTemplate, CreateElementId(data.FormworkPlan));
             FormworkPlanName.Text = data.FormworkPlanNameTemplate ?? string.Empty;
             SetComboValue(FormworkPlanViewType, CreateElementId(data.FormworkPlanViewType));
             SetComboValue(FormworkPlanViewportType, CreateElementId(data.FormworkPlanViewportType));
