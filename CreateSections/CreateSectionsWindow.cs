@@ -213,13 +213,13 @@ namespace CreateSections
         private double ReadOffset(TextBox box)
         {
             if (box == null)
-                return 300.0;
+                return SectionOffsetSettings.DefaultOffsetMm;
 
             string source = (box.Text ?? string.Empty).Replace(',', '.');
             if (double.TryParse(source, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && value >= 0.0)
                 return value;
 
-            return 300.0;
+            return SectionOffsetSettings.DefaultOffsetMm;
         }
 
         private void SetOffsets(SectionOffsetSettings offsets, TextBox top, TextBox bottom, TextBox left, TextBox right)
@@ -993,18 +993,18 @@ namespace CreateSections
             public string FormworkPlanNameTemplate { get; set; }
             public int FormworkPlanViewType { get; set; }
             public int FormworkPlanViewportType { get; set; }
-            public double FormworkAlongTop { get; set; } = 300.0;
-            public double FormworkAlongBottom { get; set; } = 300.0;
-            public double FormworkAlongLeft { get; set; } = 300.0;
-            public double FormworkAlongRight { get; set; } = 300.0;
-            public double FormworkAcrossTop { get; set; } = 300.0;
-            public double FormworkAcrossBottom { get; set; } = 300.0;
-            public double FormworkAcrossLeft { get; set; } = 300.0;
-            public double FormworkAcrossRight { get; set; } = 300.0;
-            public double FormworkPlanTop { get; set; } = 300.0;
-            public double FormworkPlanBottom { get; set; } = 300.0;
-            public double FormworkPlanLeft { get; set; } = 300.0;
-            public double FormworkPlanRight { get; set; } = 300.0;
+            public double FormworkAlongTop { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkAlongBottom { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkAlongLeft { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkAlongRight { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkAcrossTop { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkAcrossBottom { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkAcrossLeft { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkAcrossRight { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkPlanTop { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkPlanBottom { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkPlanLeft { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
+            public double FormworkPlanRight { get; set; } = SectionOffsetSettings.DefaultOffsetMm;
             public bool CreateSheets { get; set; }
             public int TitleblockTypeId { get; set; }
             public string SheetNameTemplate { get; set; }
