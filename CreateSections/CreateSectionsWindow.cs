@@ -143,14 +143,14 @@ namespace CreateSections
 
         private static List<ViewportTypeItem> LoadViewportTypes(Document doc)
         {
-            Dictionary<long, ElementId> dictionary = new Dictionary<long, ElementId>();
+            Dictionary<long, ElementId> typeIds = new Dictionary<long, ElementId>();
             foreach (Viewport viewport in new FilteredElementCollector(doc)
                 .OfClass(typeof(Viewport))
                 .Cast<Viewport>())
             {
                 foreach (ElementId validType in viewport.GetValidTypes())
                 {
-                    dictionary[validType.ValueToLong()] = validType;
+                    typeIds[validType.ValueToLong()] = validType;
                 }
             }
 
@@ -159,10 +159,10 @@ namespace CreateSections
                 .Cast<ElementType>())
             {
                 if (IsViewportType(elementType))
-                    dictionary[elementType.Id.ValueToLong()] = elementType.Id;
+                    typeIds[elementType.Id.ValueToLong()] = elementType.Id;
             }
 
-            var list = dictionary.Values
+            var list = typeIds.Values
                 .Select(id => doc.GetElement(id) as ElementType)
                 .Where(t => t != null)
                 .OrderBy(t => t.Name)
@@ -675,18 +675,18 @@ namespace CreateSections
         private List<SheetParameterItem> LoadSheetParameters(Document doc)
         {
             List<SheetParameterItem> list = new List<SheetParameterItem>();
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { string.Empty };
-            foreach (ViewSheet item in new FilteredElementCollector(doc)
+            HashSet<string> seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { string.Empty };
+            foreach (ViewSheet sheet in new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewSheet))
                 .Cast<ViewSheet>())
             {
-                foreach (Parameter p in item.Parameters)
+                foreach (Parameter p in sheet.Parameters)
                 {
                     string definitionName = p.Definition?.Name;
                     if (string.IsNullOrWhiteSpace(definitionName) || p.IsReadOnly || p.StorageType != StorageType.String)
                         continue;
 
-                    if (hashSet.Add(definitionName))
+                    if (seenNames.Add(definitionName))
                     {
                         list.Add(new SheetParameterItem
                         {
@@ -707,7 +707,7 @@ namespace CreateSections
                     continue;
 
                 string name = definition.Name;
-                if (string.IsNullOrWhiteSpace(name) || !hashSet.Add(name))
+                if (string.IsNullOrWhiteSpace(name) || !seenNames.Add(name))
                     continue;
 
                 list.Add(new SheetParameterItem
@@ -722,18 +722,18 @@ namespace CreateSections
         private List<ScheduleParameterItem> LoadScheduleParameters(Document doc)
         {
             List<ScheduleParameterItem> list = new List<ScheduleParameterItem>();
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { string.Empty };
-            foreach (ViewSchedule item in new FilteredElementCollector(doc)
+            HashSet<string> seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { string.Empty };
+            foreach (ViewSchedule schedule in new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewSchedule))
                 .Cast<ViewSchedule>())
             {
-                foreach (Parameter p in item.Parameters)
+                foreach (Parameter p in schedule.Parameters)
                 {
                     string definitionName = p.Definition?.Name;
                     if (string.IsNullOrWhiteSpace(definitionName) || p.IsReadOnly || p.StorageType != StorageType.String)
                         continue;
 
-                    if (hashSet.Add(definitionName))
+                    if (seenNames.Add(definitionName))
                     {
                         list.Add(new ScheduleParameterItem
                         {
@@ -754,7 +754,7 @@ namespace CreateSections
                     continue;
 
                 string name = definition.Name;
-                if (string.IsNullOrWhiteSpace(name) || !hashSet.Add(name))
+                if (string.IsNullOrWhiteSpace(name) || !seenNames.Add(name))
                     continue;
 
                 list.Add(new ScheduleParameterItem
