@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using static CreateSections.CreateSectionsWindow;
 
 namespace CreateSections
 {
@@ -129,7 +128,7 @@ namespace CreateSections
             if (source == null)
                 return null;
 
-            var clone = new UserSelection
+            return new UserSelection
             {
                 Common = new ElementMode
                 {
@@ -161,7 +160,6 @@ namespace CreateSections
                     .Select(item => new ScheduleParameterValue { Name = item.Name, Value = item.Value })
                     .ToList() ?? new System.Collections.Generic.List<ScheduleParameterValue>()
             };
-            return clone;
         }
 
         private static TemplateWithOffsets CloneTemplate(TemplateWithOffsets source)

@@ -102,14 +102,12 @@ namespace CreateSections
             newFrame.BasisZ = sectionFrame.BasisZ;
             newFrame.Origin = lockCutAtOrigin ? sectionFrame.Origin : sectionFrame.OfPoint(cutCenter);
 
-            var bbox = new BoundingBoxXYZ
+            return new BoundingBoxXYZ
             {
                 Transform = newFrame,
                 Min = new XYZ(minPt.X, minPt.Y, -backAlongView),
                 Max = new XYZ(maxPt.X, maxPt.Y, frontAlongView)
             };
-
-            return bbox;
         }
 
         public static BoundingBoxXYZ BuildHorizontalBoxFromVertices(IList<XYZ> worldVerts, Transform frame, double padX, double padY, double totalZDepth, bool lockCutAtOrigin = true, SectionOffsetSettings offsets = null)
