@@ -123,22 +123,22 @@ namespace CreateSections
             Document doc = uidoc.Document;
 
             // Сбор элементов
-            var lastIds = uidoc.Selection.GetElementIds();
-            if (lastIds == null || lastIds.Count == 0)
+            var selectedIds = uidoc.Selection.GetElementIds();
+            if (selectedIds == null || selectedIds.Count == 0)
             {
                 try
                 {
-                    lastIds = new HashSet<ElementId>(
+                    selectedIds = new HashSet<ElementId>(
                         uidoc.Selection.PickObjects(
                             ObjectType.Element,
-                            new CatFilterWallsColumnsBeams(), // <<< ФИЛЬТР
+                            new CatFilterWallsColumnsBeams(),
                             "Выберите стены/колонны/балки"
                         ).Select(p => p.ElementId)
                     );
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
             }
-            if (lastIds == null || lastIds.Count == 0)
+            if (selectedIds == null || selectedIds.Count == 0)
             {
                 message = "Не выбрано ни одного подходящего элемента.";
                 return Result.Cancelled;
@@ -161,7 +161,7 @@ namespace CreateSections
             {
                 tx.Start();
 
-                foreach (var id in lastIds)
+                foreach (var id in selectedIds)
                 {
                     var e = doc.GetElement(id);
                     if (e is Wall wall)
