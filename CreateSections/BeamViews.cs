@@ -119,13 +119,13 @@ namespace CreateSections
                 return null;
 
             var zUp = XYZ.BasisZ;
-            var view = dir.CrossProduct(zUp).Normalize();
+            var right = dir.CrossProduct(zUp).Normalize();
 
             var T = Transform.Identity;
             T.Origin = origin;
-            T.BasisX = view;
+            T.BasisX = right;
             T.BasisY = zUp;
-            T.BasisZ = view.CrossProduct(zUp).Normalize();
+            T.BasisZ = right.CrossProduct(zUp).Normalize();
 
             var axis = (beam.Location as LocationCurve)!.Curve;
             var inv = T.Inverse;

@@ -132,16 +132,16 @@ namespace CreateSections
                 return null;
 
             var zUp = XYZ.BasisZ;
-            var view = dir.CrossProduct(zUp).Normalize();
+            var right = dir.CrossProduct(zUp).Normalize();
 
             double midZ = GetWallMidZ(doc, wall);
             var origin = new XYZ(mid.X, mid.Y, midZ);
 
             var T = Transform.Identity;
             T.Origin = origin;
-            T.BasisX = view;
+            T.BasisX = right;
             T.BasisY = zUp;
-            T.BasisZ = view.CrossProduct(zUp).Normalize();
+            T.BasisZ = right.CrossProduct(zUp).Normalize();
 
             var axis = (wall.Location as LocationCurve)!.Curve;
             double halfAlong = HalfAlongFromMid(axis, T);
@@ -149,14 +149,14 @@ namespace CreateSections
 
             verts ??= GeomVerts.GetWorldVertices(wall);
 
-            var overrideOffU = new XYZ(SectionBoxFitter.DefaultPadding.X, SectionBoxFitter.DefaultPadding.Y, 0);
-            var overrideMinHalfS = new XYZ(0, SectionBoxFitter.MinHalfSizes.Y, 0);
+            var paddingOverride = new XYZ(SectionBoxFitter.DefaultPadding.X, SectionBoxFitter.DefaultPadding.Y, 0);
+            var minHalfSizesOverride = new XYZ(0, SectionBoxFitter.MinHalfSizes.Y, 0);
 
             var bb = SectionBoxFitter.BuildBoxFromVertices(
                 verts,
                 T,
-                paddingOverride: overrideOffU,
-                minHalfSizesOverride: overrideMinHalfS,
+                paddingOverride: paddingOverride,
+                minHalfSizesOverride: minHalfSizesOverride,
                 lockCutAtOrigin: true,
                 overrideHalfAlongView: null,
                 overrideFrontAlongView: 0.0,
@@ -179,13 +179,13 @@ namespace CreateSections
             double totalZDepthMm = 50.0,
             IList<XYZ> verts = null)
         {
-            if (!TryGetAxisMidAndTangentWall(wall, out var mid2, out var dirW))
+            if (!TryGetAxisMidAndTangentWall(wall, out var mid, out var dir))
                 return null;
 
             double midZ = GetWallMidZ(doc, wall);
-            var origin = new XYZ(mid2.X, mid2.Y, midZ);
+            var origin = new XYZ(mid.X, mid.Y, midZ);
 
-            var viewDir = -dirW;
+            var viewDir = -dir;
             var T = Utilits.BuildPlanFrame(origin, viewDir, true);
 
             verts ??= GeomVerts.GetWorldVertices(wall);
