@@ -132,7 +132,7 @@ namespace QuaviBex.Tests.ViewDesign
         [Fact]
         public void Run_BeamsCheckBoxTag_DimensionsBeams()
         {
-            var xaml = File.ReadAllText(Path.Combine(RepoPaths.Root, "ViewDesign", "src", "SectionViewsWindow.xaml"));
+            var xaml = File.ReadAllText(Path.Combine(RepoPaths.Root, "ViewDesign", "SectionViewsWindow.xaml"));
             var tag = Regex.Match(xaml, "Content=\"Балки\" Tag=\"(\\w+)\"").Groups[1].Value;
             // Окно разбирает Tag так же: Enum.TryParse<LineSourceKind>(tag, true, ...).
             Assert.True(Enum.TryParse<LineSourceKind>(tag, true, out var kind));
