@@ -113,8 +113,6 @@ namespace QuaviBex.Geometry
     {
       if (geom == null) return;
 
-      view.ViewDirection.Normalize();
-
       foreach (GeometryObject go in geom)
       {
         // Instanced geometry (family instance)
@@ -189,8 +187,7 @@ namespace QuaviBex.Geometry
             if (e == null)
               continue;
 
-            Curve curveBase = e.AsCurve();
-            Line line = curveBase as Line;
+            Line line = e.AsCurve() as Line;
             if (line == null)
               continue;
 
@@ -257,11 +254,11 @@ namespace QuaviBex.Geometry
 
         // dot >= 0.999 -> normal almost parallel to up/down -> top or bottom face
         // dot <= 0.01  -> normal almost perpendicular to up -> side face
-        bool isTop = dotUp >= 0.999;
-        bool isBottom = dotUp <= 0.01;
+        bool isTopOrBottom = dotUp >= 0.999;
+        bool isSide = dotUp <= 0.01;
 
         // Skip sloped faces
-        if (!isTop && !isBottom)
+        if (!isTopOrBottom && !isSide)
           continue;
 
         foreach (EdgeArray eLoop in planar.EdgeLoops)
@@ -271,8 +268,7 @@ namespace QuaviBex.Geometry
             if (e == null)
               continue;
 
-            Curve curveBase = e.AsCurve();
-            Line line = curveBase as Line;
+            Line line = e.AsCurve() as Line;
             if (line == null)
               continue;
 
