@@ -73,17 +73,17 @@ namespace QuaviBex.Geometry
 
             foreach (var item in items)
             {
-                var line = (Autodesk.Revit.DB.Curve)item.Line;
+                var line = item.Line;
                 var s = line.GetEndPoint(0);
                 var e = line.GetEndPoint(1);
                 var dir = (e - s).Normalize();
 
                 var ddx = (e - s).DotProduct(R);
                 var ddy = (e - s).DotProduct(U);
-                var len2 = Math.Sqrt(ddx * ddx + ddy * ddy);
-                if (len2 < 1e-9) continue;
-                ddx /= len2;
-                ddy /= len2;
+                var dlen = Math.Sqrt(ddx * ddx + ddy * ddy);
+                if (dlen < 1e-9) continue;
+                ddx /= dlen;
+                ddy /= dlen;
 
                 DirectionGroup? found = null;
                 foreach (var g in groups)
@@ -160,8 +160,8 @@ namespace QuaviBex.Geometry
                     ProcessRebarElement(bar, LineSourceKind.RebarInSystem, geomOpt, viewDir, minLengthFeet, acc);
                 }
 
-                var iterRebarSystem = acc.Count - beforeCount;
-                log?.Invoke($"CollectRebarLines (Coarse): добавлено линий от арматуры: {iterRebarSystem}");
+                var added = acc.Count - beforeCount;
+                log?.Invoke($"CollectRebarLines (Coarse): добавлено линий от арматуры: {added}");
             }
             else
             {
@@ -177,8 +177,8 @@ namespace QuaviBex.Geometry
                     ProcessRebarElement_MediumFine(bar, LineSourceKind.RebarInSystem, view, minLengthFeet, acc, log);
                 }
 
-                var iterRebarSystem = acc.Count - beforeCount;
-                log?.Invoke($"CollectRebarLines (Medium/Fine): добавлено линий от арматуры: {iterRebarSystem}");
+                var added = acc.Count - beforeCount;
+                log?.Invoke($"CollectRebarLines (Medium/Fine): добавлено линий от арматуры: {added}");
             }
         }
 
@@ -346,8 +346,8 @@ namespace QuaviBex.Geometry
                     if (it.SourceKind != k.Item.SourceKind) continue; // категория
 
                     // 2. Параллельность: косинус близок к ±1
-                    double dot2 = dx * k.Dx + dy * k.Dy;
-                    if (Math.Abs(dot2) < 0.9999) continue;
+                    double dot = dx * k.Dx + dy * k.Dy;
+                    if (Math.Abs(dot) < 0.9999) continue;
 
                     // 3. Расстояние между параллельными осями
                     double diffX = sx - k.Sx;
@@ -497,8 +497,8 @@ namespace QuaviBex.Geometry
             kept.Sort((a, b) => a.Index.CompareTo(b.Index));
 
             var result = new List<LineItem>(kept.Count);
-            foreach (var boundaryLine in kept)
-                result.Add(boundaryLine.Item);
+            foreach (var k in kept)
+                result.Add(k.Item);
 
             log?.Invoke($"MergeNearbyLines: слито линий = {removed}, осталось = {result.Count}, порог = {mergeDistanceMm} мм.");
 
@@ -590,9 +590,9 @@ namespace QuaviBex.Geometry
 
             double groupTol = stackStepFeet + 2.0 / 304.8;
 
-            XYZ anyDir = longLines[0].GetEndPoint(0);
-            XYZ anyDirEnd = longLines[0].GetEndPoint(1);
-            XYZ longDir = (anyDirEnd - anyDir).Normalize();
+            XYZ longStart = longLines[0].GetEndPoint(0);
+            XYZ longEnd = longLines[0].GetEndPoint(1);
+            XYZ longDir = (longEnd - longStart).Normalize();
 
             XYZ viewNormal = view.ViewDirection.Normalize();
             XYZ groupDir = viewNormal.CrossProduct(longDir);
@@ -621,7 +621,7 @@ namespace QuaviBex.Geometry
                 return;
             }
 
-            lineData.Sort((x, y2) => x.W.CompareTo(y2.W));
+            lineData.Sort((a, b) => a.W.CompareTo(b.W));
 
             var currentGroup = new List<(Autodesk.Revit.DB.Line Line, double W)>();
             double? groupCenter = null;
