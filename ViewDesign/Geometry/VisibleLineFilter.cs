@@ -345,12 +345,12 @@ namespace QuaviBex.Geometry
                         (candidate.StartU + candidate.DirU * candidate.Length) * closer.DirU +
                         (candidate.StartV + candidate.DirV * candidate.Length) * closer.DirV;
 
-                    double closerMinOffset = Math.Min(candidateStartOffset, candidateEndOffset);
-                    double closerMaxOffset = Math.Max(candidateStartOffset, candidateEndOffset);
+                    double candidateMinOffset = Math.Min(candidateStartOffset, candidateEndOffset);
+                    double candidateMaxOffset = Math.Max(candidateStartOffset, candidateEndOffset);
 
                     double coveredOffset =
-                        Math.Min(closerMaxOffset, closer.MaxAlong) -
-                        Math.Max(closerMinOffset, closer.MinAlong);
+                        Math.Min(candidateMaxOffset, closer.MaxAlong) -
+                        Math.Max(candidateMinOffset, closer.MinAlong);
 
                     double adaptiveMinVisibleFeet = Math.Min(
                         minVisibleFeet,
