@@ -125,7 +125,7 @@ namespace QuaviBex.Dimensions
             LoadSettings();
         }
 
-        private IEnumerable<CheckBox> GetAllCheckBoxes()
+        private IEnumerable<CheckBox> GetViewCheckBoxes()
         {
             return _viewCheckBoxes;
         }
@@ -438,7 +438,7 @@ namespace QuaviBex.Dimensions
         private void SelectAll_Click(object sender, RoutedEventArgs e)
         {
             _updatingViewSelection = true;
-            foreach (var checkBox in GetAllCheckBoxes())
+            foreach (var checkBox in GetViewCheckBoxes())
             {
                 checkBox.IsChecked = true;
             }
@@ -450,7 +450,7 @@ namespace QuaviBex.Dimensions
         private void DeselectAll_Click(object sender, RoutedEventArgs e)
         {
             _updatingViewSelection = true;
-            foreach (var checkBox in GetAllCheckBoxes())
+            foreach (var checkBox in GetViewCheckBoxes())
             {
                 checkBox.IsChecked = false;
             }
@@ -461,11 +461,10 @@ namespace QuaviBex.Dimensions
 
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
-            SelectedViews = GetAllCheckBoxes()
+            SelectedViews = GetViewCheckBoxes()
                 .Where(cb => cb.IsChecked ?? false)
                 .Select(cb => cb.Tag as View)
                 .Where(v => v != null)
-                .Cast<View>()
                 .ToList();
 
             if (!SelectedViews.Any())
@@ -950,8 +949,8 @@ namespace QuaviBex.Dimensions
                         continue;
                     }
 
-                    var start = ix;
-                    var other = iy;
+                    var xStart = ix;
+                    var yStart = iy;
                     while (ix < x.Length && !char.IsDigit(x[ix]))
                     {
                         ix++;
@@ -962,8 +961,8 @@ namespace QuaviBex.Dimensions
                         iy++;
                     }
 
-                    var xSegment = x.Substring(start, ix - start);
-                    var ySegment = y.Substring(other, iy - other);
+                    var xSegment = x.Substring(xStart, ix - xStart);
+                    var ySegment = y.Substring(yStart, iy - yStart);
                     var textCompare = StringComparer.CurrentCultureIgnoreCase.Compare(xSegment, ySegment);
                     if (textCompare != 0)
                     {
