@@ -19,15 +19,6 @@ namespace QuaviBex.Dimensions
         private readonly IList<SpotDimensionType> _spotDimensionTypes;
         private bool _updatingViewSelection;
 
-        private ComboBox? SetDimensionStyleDropdown => FindName("SetDimensionStyleComboBox") as ComboBox;
-        private CheckBox? AddSetDimensionsToggle => FindName("AddSetDimensionsCheckBox") as CheckBox;
-        private ComboBox? RebarTagDropdown => FindName("RebarTagComboBox") as ComboBox;
-        private CheckBox? AddRebarTagsToggle => FindName("AddRebarTagsCheckBox") as CheckBox;
-        private CheckBox? AddBreakLinesToggle => FindName("AddBreakLinesCheckBox") as CheckBox;
-        private ComboBox? HeightMarkerTypeDropdown => FindName("HeightMarkerTypeComboBox") as ComboBox;
-        private CheckBox? AddHeightMarkersToggle => FindName("AddHeightMarkersCheckBox") as CheckBox;
-        private CheckBox? MergeLinesToggle => FindName("MergeLinesCheckBox") as CheckBox;
-
         public IList<View> SelectedViews { get; private set; }
         public ISet<LineSourceKind> SelectedCategories { get; private set; }
         public double MinLengthMm { get; private set; }
@@ -89,17 +80,17 @@ namespace QuaviBex.Dimensions
             foreach (var dimensionType in _dimensionTypes.OrderBy(dt => dt.Name))
             {
                 DimensionStyleComboBox.Items.Add(dimensionType);
-                SetDimensionStyleDropdown?.Items.Add(dimensionType);
+                SetDimensionStyleComboBox?.Items.Add(dimensionType);
             }
 
             foreach (var rebarTagType in _rebarTagTypes.OrderBy(tt => tt.Name))
             {
-                RebarTagDropdown?.Items.Add(rebarTagType);
+                RebarTagComboBox?.Items.Add(rebarTagType);
             }
 
             foreach (var heightMarkerType in _spotDimensionTypes.OrderBy(st => st.Name))
             {
-                HeightMarkerTypeDropdown?.Items.Add(heightMarkerType);
+                HeightMarkerTypeComboBox?.Items.Add(heightMarkerType);
             }
 
             if (DimensionStyleComboBox.Items.Count > 0)
@@ -107,19 +98,19 @@ namespace QuaviBex.Dimensions
                 DimensionStyleComboBox.SelectedIndex = 0;
             }
 
-            if (SetDimensionStyleDropdown != null && SetDimensionStyleDropdown.Items.Count > 0)
+            if (SetDimensionStyleComboBox != null && SetDimensionStyleComboBox.Items.Count > 0)
             {
-                SetDimensionStyleDropdown.SelectedIndex = 0;
+                SetDimensionStyleComboBox.SelectedIndex = 0;
             }
 
-            if (RebarTagDropdown != null && RebarTagDropdown.Items.Count > 0)
+            if (RebarTagComboBox != null && RebarTagComboBox.Items.Count > 0)
             {
-                RebarTagDropdown.SelectedIndex = 0;
+                RebarTagComboBox.SelectedIndex = 0;
             }
 
-            if (HeightMarkerTypeDropdown != null && HeightMarkerTypeDropdown.Items.Count > 0)
+            if (HeightMarkerTypeComboBox != null && HeightMarkerTypeComboBox.Items.Count > 0)
             {
-                HeightMarkerTypeDropdown.SelectedIndex = 0;
+                HeightMarkerTypeComboBox.SelectedIndex = 0;
             }
 
             LoadSettings();
@@ -497,7 +488,7 @@ namespace QuaviBex.Dimensions
             }
 
             MinLengthMm = minLength;
-            MergeLines = MergeLinesToggle?.IsChecked ?? false;
+            MergeLines = MergeLinesCheckBox?.IsChecked ?? false;
 
             if (!TryParseMergeDistance(out var mergeDist))
             {
@@ -527,7 +518,7 @@ namespace QuaviBex.Dimensions
 
             if (AddSetDimensions)
             {
-                var setDimensionType = SetDimensionStyleDropdown?.SelectedItem as DimensionType;
+                var setDimensionType = SetDimensionStyleComboBox?.SelectedItem as DimensionType;
                 if (setDimensionType == null)
                 {
                     MessageBox.Show(this, "Не выбран стиль размера для наборов.", "Оформление видов",
@@ -540,7 +531,7 @@ namespace QuaviBex.Dimensions
 
             if (AddRebarTags)
             {
-                var rebarTagType = RebarTagDropdown?.SelectedItem as FamilySymbol;
+                var rebarTagType = RebarTagComboBox?.SelectedItem as FamilySymbol;
                 if (rebarTagType == null)
                 {
                     MessageBox.Show(this, "Не выбрана марка несущей арматуры.", "Оформление видов",
@@ -566,7 +557,7 @@ namespace QuaviBex.Dimensions
 
             if (AddHeightMarkers)
             {
-                var heightMarkerType = HeightMarkerTypeDropdown?.SelectedItem as SpotDimensionType;
+                var heightMarkerType = HeightMarkerTypeComboBox?.SelectedItem as SpotDimensionType;
                 if (heightMarkerType == null)
                 {
                     MessageBox.Show(this, "Не выбран тип высотной отметки.", "Оформление видов",
@@ -666,25 +657,25 @@ namespace QuaviBex.Dimensions
 
         private void AddSetDimensionsCheckBox_OnChecked(object sender, RoutedEventArgs e)
         {
-            AddSetDimensions = AddSetDimensionsToggle?.IsChecked ?? false;
-            if (SetDimensionStyleDropdown != null)
+            AddSetDimensions = AddSetDimensionsCheckBox?.IsChecked ?? false;
+            if (SetDimensionStyleComboBox != null)
             {
-                SetDimensionStyleDropdown.IsEnabled = AddSetDimensions;
+                SetDimensionStyleComboBox.IsEnabled = AddSetDimensions;
             }
         }
 
         private void AddRebarTagsCheckBox_OnChecked(object sender, RoutedEventArgs e)
         {
-            AddRebarTags = AddRebarTagsToggle?.IsChecked ?? false;
-            if (RebarTagDropdown != null)
+            AddRebarTags = AddRebarTagsCheckBox?.IsChecked ?? false;
+            if (RebarTagComboBox != null)
             {
-                RebarTagDropdown.IsEnabled = AddRebarTags;
+                RebarTagComboBox.IsEnabled = AddRebarTags;
             }
         }
 
         private void AddBreakLinesCheckBox_OnChecked(object sender, RoutedEventArgs e)
         {
-            AddBreakLines = AddBreakLinesToggle?.IsChecked ?? false;
+            AddBreakLines = AddBreakLinesCheckBox?.IsChecked ?? false;
             if (BreakLineFamilyTextBox != null)
             {
                 BreakLineFamilyTextBox.IsEnabled = AddBreakLines;
@@ -693,16 +684,16 @@ namespace QuaviBex.Dimensions
 
         private void AddHeightMarkersCheckBox_OnChecked(object sender, RoutedEventArgs e)
         {
-            AddHeightMarkers = AddHeightMarkersToggle?.IsChecked ?? false;
-            if (HeightMarkerTypeDropdown != null)
+            AddHeightMarkers = AddHeightMarkersCheckBox?.IsChecked ?? false;
+            if (HeightMarkerTypeComboBox != null)
             {
-                HeightMarkerTypeDropdown.IsEnabled = AddHeightMarkers;
+                HeightMarkerTypeComboBox.IsEnabled = AddHeightMarkers;
             }
         }
 
         private void MergeLinesCheckBox_OnChecked(object sender, RoutedEventArgs e)
         {
-            MergeLines = MergeLinesToggle?.IsChecked ?? false;
+            MergeLines = MergeLinesCheckBox?.IsChecked ?? false;
             if (MergeDistanceTextBox != null)
             {
                 MergeDistanceTextBox.IsEnabled = MergeLines;
@@ -734,15 +725,15 @@ namespace QuaviBex.Dimensions
                     MinLengthMm = TryParseMinLength(out var minLength) ? minLength : (double?)null,
                     DimensionTypeName = (DimensionStyleComboBox?.SelectedItem as DimensionType)?.Name,
                     AddSetDimensions = AddSetDimensions,
-                    SetDimensionTypeName = (SetDimensionStyleDropdown?.SelectedItem as DimensionType)?.Name,
+                    SetDimensionTypeName = (SetDimensionStyleComboBox?.SelectedItem as DimensionType)?.Name,
                     AddRebarTags = AddRebarTags,
-                    RebarTagTypeName = (RebarTagDropdown?.SelectedItem as FamilySymbol)?.Name,
+                    RebarTagTypeName = (RebarTagComboBox?.SelectedItem as FamilySymbol)?.Name,
                     AddBreakLines = AddBreakLines,
                     BreakLineFamilyName = BreakLineFamilyTextBox?.Text,
                     RebarShapeIgnoreText = RebarShapeIgnoreTextBox?.Text,
                     AddHeightMarkers = AddHeightMarkers,
-                    HeightMarkerTypeName = (HeightMarkerTypeDropdown?.SelectedItem as SpotDimensionType)?.Name,
-                    MergeLines = MergeLinesToggle?.IsChecked ?? false,
+                    HeightMarkerTypeName = (HeightMarkerTypeComboBox?.SelectedItem as SpotDimensionType)?.Name,
+                    MergeLines = MergeLinesCheckBox?.IsChecked ?? false,
                     MergeDistanceMm = TryParseMergeDistance(out var mergeDist) ? mergeDist : (double?)null
                 };
 
@@ -820,13 +811,13 @@ namespace QuaviBex.Dimensions
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(settings.SetDimensionTypeName) && SetDimensionStyleDropdown != null)
+            if (!string.IsNullOrWhiteSpace(settings.SetDimensionTypeName) && SetDimensionStyleComboBox != null)
             {
                 var match = _dimensionTypes.FirstOrDefault(d =>
                     d.Name.Equals(settings.SetDimensionTypeName, StringComparison.OrdinalIgnoreCase));
                 if (match != null)
                 {
-                    SetDimensionStyleDropdown.SelectedItem = match;
+                    SetDimensionStyleComboBox.SelectedItem = match;
                 }
             }
         }
@@ -835,13 +826,13 @@ namespace QuaviBex.Dimensions
         {
             AddRebarTagsCheckBox.IsChecked = settings.AddRebarTags;
 
-            if (!string.IsNullOrWhiteSpace(settings.RebarTagTypeName) && RebarTagDropdown != null)
+            if (!string.IsNullOrWhiteSpace(settings.RebarTagTypeName) && RebarTagComboBox != null)
             {
                 var match = _rebarTagTypes.FirstOrDefault(r =>
                     r.Name.Equals(settings.RebarTagTypeName, StringComparison.OrdinalIgnoreCase));
                 if (match != null)
                 {
-                    RebarTagDropdown.SelectedItem = match;
+                    RebarTagComboBox.SelectedItem = match;
                 }
             }
         }
@@ -855,13 +846,13 @@ namespace QuaviBex.Dimensions
         {
             AddHeightMarkersCheckBox.IsChecked = settings.AddHeightMarkers;
 
-            if (!string.IsNullOrWhiteSpace(settings.HeightMarkerTypeName) && HeightMarkerTypeDropdown != null)
+            if (!string.IsNullOrWhiteSpace(settings.HeightMarkerTypeName) && HeightMarkerTypeComboBox != null)
             {
                 var match = _spotDimensionTypes.FirstOrDefault(s =>
                     s.Name.Equals(settings.HeightMarkerTypeName, StringComparison.OrdinalIgnoreCase));
                 if (match != null)
                 {
-                    HeightMarkerTypeDropdown.SelectedItem = match;
+                    HeightMarkerTypeComboBox.SelectedItem = match;
                 }
             }
         }
