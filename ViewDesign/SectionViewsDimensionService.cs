@@ -9,7 +9,7 @@ using QuaviBex.RevitCommon;
 namespace QuaviBex.Dimensions
 {
     /// <summary>
-    /// Настройки для копирования видов разрезов: какие размеры ставить.
+    /// Настройки оформления видов разрезов: какие размеры ставить.
     /// </summary>
     [Serializable]
     public class SectionViewsSettings
@@ -79,7 +79,7 @@ namespace QuaviBex.Dimensions
         /// </summary>
         public double? MergeDistanceMm { get; set; }
 
-        /// <summary>Категории Мультивыбор.</summary>
+        /// <summary>Теги выбранных категорий.</summary>
         public List<string> SelectedCategoryTags { get; set; } = new List<string>();
 
         private static string SettingsFilePath
