@@ -1,12 +1,8 @@
-using Autodesk.Revit.DB;
 using System;
-using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Windows;
 
 namespace CreateDirectShapes;
 

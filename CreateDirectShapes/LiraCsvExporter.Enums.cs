@@ -1,5 +1,3 @@
-using Autodesk.Revit.DB;
-
 namespace CreateDirectShapes
 {
     internal static partial class LiraCsvExporter

@@ -1,8 +1,3 @@
-using System.Timers;
-using System.Windows.Forms;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
-
 namespace CreateDirectShapes
 {
     internal static partial class LiraLoadCaseForcesReader

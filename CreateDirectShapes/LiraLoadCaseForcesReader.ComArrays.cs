@@ -1,13 +1,5 @@
 namespace CreateDirectShapes {
-    using System;
     using System.Collections.Generic;
-    using System.Linq;
-    using System.Windows.Forms;
-    using Autodesk.Revit.Attributes;
-    using Autodesk.Revit.DB;
-    using Autodesk.Revit.DB.Structure;
-    using Autodesk.Revit.UI;
-    using Autodesk.Revit.UI.Selection;
     
     internal static partial class LiraLoadCaseForcesReader {
         private static List<int> ReadHistoryNumbers(dynamic valuesObject) {

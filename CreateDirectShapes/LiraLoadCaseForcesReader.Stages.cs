@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using QuaviBex.Abstractions;
 
 namespace CreateDirectShapes
 {

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Microsoft.Win32;
 
 namespace CreateDirectShapes
 {
