@@ -402,7 +402,7 @@ namespace CreateDirectShapes
                 var row = new ForceExtremaElementRow(elementRow.Key, string.Empty);
                 foreach (var component in forcesData.ForceComponents)
                 {
-                    var component_extrema = new ForceComponentExtrema();
+                    var componentExtrema = new ForceComponentExtrema();
                     foreach (var values in elementRow.Value)
                     {
                         if (!values.TryGetValue(component, out var text) ||
@@ -413,10 +413,10 @@ namespace CreateDirectShapes
                             continue;
                         }
 
-                        component_extrema.Consider(value, text, values);
+                        componentExtrema.Consider(value, text, values);
                     }
 
-                    row.Components[component] = component_extrema;
+                    row.Components[component] = componentExtrema;
                 }
 
                 result.Add(row);
@@ -552,7 +552,7 @@ namespace CreateDirectShapes
                     var row = new ForceExtremaElementRow(elementRows.Key, sectionRow.Key);
                     foreach (var component in forcesData.ForceComponents)
                     {
-                        var component_extrema = new ForceComponentExtrema();
+                        var componentExtrema = new ForceComponentExtrema();
                         foreach (var values in sectionRow)
                         {
                             if (!values.TryGetValue(component, out var text) ||
@@ -563,10 +563,10 @@ namespace CreateDirectShapes
                                 continue;
                             }
 
-                            component_extrema.Consider(value, text, values);
+                            componentExtrema.Consider(value, text, values);
                         }
 
-                        row.Components[component] = component_extrema;
+                        row.Components[component] = componentExtrema;
                     }
 
                     result.Add(row);
@@ -619,7 +619,7 @@ namespace CreateDirectShapes
             string component,
             ForceExtremumKind kind)
         {
-            if (!row.Components.TryGetValue(component, out var component_extrema))
+            if (!row.Components.TryGetValue(component, out var componentExtrema))
             {
                 return null;
             }
@@ -627,11 +627,11 @@ namespace CreateDirectShapes
             switch (kind)
             {
                 case ForceExtremumKind.Maximum:
-                    return component_extrema.Maximum;
+                    return componentExtrema.Maximum;
                 case ForceExtremumKind.Minimum:
-                    return component_extrema.Minimum;
+                    return componentExtrema.Minimum;
                 default:
-                    return component_extrema.AbsoluteMaximum;
+                    return componentExtrema.AbsoluteMaximum;
             }
         }
 

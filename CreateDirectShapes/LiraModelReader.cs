@@ -864,7 +864,7 @@ namespace CreateDirectShapes
 
             public T Track<T>(T value) where T : class
             {
-                if ((object)value != null)
+                if (value != null)
                 {
                     _objects.Add(value);
                 }

@@ -45,7 +45,7 @@ namespace CreateDirectShapes
         {
             using (var scope = new ComScope())
             {
-                dynamic resultsAccess = scope.Track((object)LiraComApi.CreateResultsAccess());
+                dynamic resultsAccess = scope.Track(LiraComApi.CreateResultsAccess());
                 dynamic response = scope.Track((object)resultsAccess.CreateNewRequest(9));
                 response.DocumentName = Path.GetFileNameWithoutExtension(modelPath);
                 response.DesignOption = DefaultDesignOption;
