@@ -7,13 +7,13 @@ namespace CreateDirectShapes
 {
     internal static partial class LiraCombinationForcesReader
     {
-        // Повертає родину елемента; у разі помилки — kLiraFamily_Undefined.
+        // Возвращает семейство элемента; при ошибке — kLiraFamily_Undefined.
         private static LiraElementFamilyEnum GetFamilySafe(dynamic response, int element)
         {
             try
             {
                 return (LiraElementFamilyEnum)System.Convert.ToInt32(
-                    (dynamic)response.GetFamily(element),
+                    response.GetFamily(element),
                     CultureInfo.InvariantCulture);
             }
             catch
@@ -22,7 +22,7 @@ namespace CreateDirectShapes
             }
         }
 
-        // Перевіряє, чи потрібно включати елемент у фінальну вибірку.
+        // Проверяет, нужно ли включать элемент в итоговую выборку.
         private static bool MatchesFamily(
             LiraElementFamilyEnum family,
             bool includeBars,
@@ -32,13 +32,13 @@ namespace CreateDirectShapes
                 || (includePlates && family == LiraElementFamilyEnum.kLiraFamily_Plate);
         }
 
-        // Кількість перерізів елемента; щонайменше 1.
+        // Количество сечений элемента; не меньше 1.
         private static int GetSectionCountSafe(dynamic response, int element)
         {
             try
             {
                 int count = System.Convert.ToInt32(
-                    (dynamic)response.GetSectionCount(element),
+                    response.GetSectionCount(element),
                     CultureInfo.InvariantCulture);
 
                 return count > 0 ? count : 1;
@@ -49,13 +49,13 @@ namespace CreateDirectShapes
             }
         }
 
-        // Повертає Total Dcl. ML повертає LONG, тому значення читаємо безпечно з dynamic.
+        // Возвращает Total Dcl. ML возвращает LONG, поэтому значение читаем безопасно из dynamic.
         private static int GetDclCountSafe(dynamic response, int element, int section, int limitState)
         {
             try
             {
                 int count = System.Convert.ToInt32(
-                    (dynamic)response.GetDCLCount(element, section, limitState),
+                    response.GetDCLCount(element, section, limitState),
                     CultureInfo.InvariantCulture);
 
                 return Math.Max(0, count);
@@ -66,7 +66,7 @@ namespace CreateDirectShapes
             }
         }
 
-        // Повертає номери завантажень, задіяних для DCL, через пробіл.
+        // Возвращает номера загружений, задействованных для DCL, через пробел.
         private static string GetLoadCasesSafe(
             dynamic response,
             int element,
@@ -91,7 +91,7 @@ namespace CreateDirectShapes
             }
         }
 
-        // Безпечні обгортки для властивостей Lira COM-об'єкта.
+        // Безопасные обёртки для свойств COM-объекта Lira.
         private static string GetIntSafe(Func<object> getter)
         {
             try
@@ -116,7 +116,7 @@ namespace CreateDirectShapes
             }
         }
 
-        // Читає масив LONG: спершу з індексами від 0, а якщо не вдалося — від 1.
+        // Читает массив LONG: сначала с индексами от 0, а если не удалось — от 1.
         private static List<int> ReadLongs(object valuesObject)
         {
             dynamic values = valuesObject;
