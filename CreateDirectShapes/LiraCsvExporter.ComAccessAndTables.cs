@@ -78,10 +78,9 @@ internal static partial class LiraCsvExporter
 
     private static void AddLongArrayFromString(dynamic targetObject, IEnumerable<int> values)
     {
-        dynamic localTargetObject = targetObject;
         try
         {
-            localTargetObject.AddFromString(string.Join(",", values.Select(value => value.ToString(CultureInfo.InvariantCulture))));
+            targetObject.AddFromString(string.Join(",", values.Select(value => value.ToString(CultureInfo.InvariantCulture))));
         }
         finally
         {
