@@ -26,7 +26,7 @@ namespace CreateDirectShapes
                 {
                     var values = new Dictionary<string, string>(StringComparer.Ordinal)
                     {
-                        ["Таблица сочетаний"] = FormatInt(1),
+                        ["Таблица сочетаний"] = FormatInt(DefaultCombinationTable),
                         ["Сочетание"] = FormatInt(combination),
                         ["Наименование"] = combinationName ?? string.Empty,
                         ["Номер формулы"] = FormatInt(formulaNumber),
@@ -47,7 +47,7 @@ namespace CreateDirectShapes
             dynamic lira = response;
             var values = new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["Таблица сочетаний"] = FormatInt(1),
+                ["Таблица сочетаний"] = FormatInt(DefaultCombinationTable),
                 ["Предельное состояние"] = limitState.Code,
                 ["Сочетание РСУ"] = FormatInt(combination),
                 ["Расчетное сечение"] = FormatInt(section)

@@ -12,25 +12,25 @@ namespace CreateDirectShapes
             bool includeBars,
             bool includePlates)
         {
-            ForceComponent[] willBeUsed = includeBars && includePlates
+            ForceComponent[] components = includeBars && includePlates
                 ? BarComponents.Concat(PlateComponents).ToArray()
                 : includeBars ? BarComponents : PlateComponents;
             LiraForcesExportData result = CreateResult(
                 new[] { "Таблица сочетаний", "Предельное состояние", "Сочетание РСУ", "Расчетное сечение", "Определяющие загружения", "Критерий", "Столбец", "Внутренняя группа" },
-                willBeUsed);
+                components);
             if (!CanRead(selectedElementNumbers, includeBars, includePlates))
                 return result;
 
             using (ComScope scope = new ComScope())
             {
                 dynamic results = scope.Track(LiraComApi.CreateResultsAccess());
-                dynamic analysis = scope.Track<object>(results.CreateNewRequest(7));
-                analysis.DocumentName = Path.GetFileNameWithoutExtension(modelPath);
-                analysis.DesignCombinationTable = 1;
-                analysis.Elements.AddFromString(ToLiraNumberList(selectedElementNumbers));
-                FillLimitStates(analysis.DesignCombinationLimitState);
+                dynamic request = scope.Track<object>(results.CreateNewRequest(7));
+                request.DocumentName = Path.GetFileNameWithoutExtension(modelPath);
+                request.DesignCombinationTable = DefaultCombinationTable;
+                request.Elements.AddFromString(ToLiraNumberList(selectedElementNumbers));
+                FillLimitStates(request.DesignCombinationLimitState);
 
-                dynamic response = scope.Track<object>(results.DesignCombinationForces(analysis));
+                dynamic response = scope.Track<object>(results.DesignCombinationForces(request));
                 List<int> responseElements = ReadResponseElements(response, selectedElementNumbers);
 
                 foreach (LimitStateInfo limitState in LimitStates)
@@ -41,15 +41,15 @@ namespace CreateDirectShapes
                         if (!MatchesFamily(family, includeBars, includePlates))
                             continue;
 
-                        ForceComponent[] familyComponents = willBeUsed
+                        ForceComponent[] familyComponents = components
                             .Intersect(family == LiraElementFamilyEnum.kLiraFamily_Plate ? PlateComponents : BarComponents)
                             .ToArray();
                         int sectionCount = GetSectionCountSafe(response, elementNumber);
                         for (int section = 1; section <= sectionCount; section++)
                         {
                             int dclCount = GetDclCountSafe(response, elementNumber, section, limitState.Value);
-                            for (int internalGroup = 1; internalGroup <= dclCount; internalGroup++)
-                                AddRsuRow(result, response, familyComponents, elementNumber, section, internalGroup, limitState);
+                            for (int combination = 1; combination <= dclCount; combination++)
+                                AddRsuRow(result, response, familyComponents, elementNumber, section, combination, limitState);
                         }
                     }
                 }

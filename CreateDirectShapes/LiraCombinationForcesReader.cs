@@ -32,13 +32,13 @@ namespace CreateDirectShapes
             using (var scope = new ComScope())
             {
                 dynamic resultsAccess = scope.Track<object>(LiraComApi.CreateResultsAccess());
-                dynamic model = scope.Track<object>((object)resultsAccess.CreateNewRequest(5));
-                model.DocumentName = Path.GetFileNameWithoutExtension(modelPath);
-                model.LoadCombinationTable = DefaultCombinationTable;
-                model.Elements.AddFromString(ToLiraNumberList(selectedElementNumbers));
-                FillLimitStates((object)model.LoadCombinationLimitState);
+                dynamic request = scope.Track<object>((object)resultsAccess.CreateNewRequest(5));
+                request.DocumentName = Path.GetFileNameWithoutExtension(modelPath);
+                request.LoadCombinationTable = DefaultCombinationTable;
+                request.Elements.AddFromString(ToLiraNumberList(selectedElementNumbers));
+                FillLimitStates((object)request.LoadCombinationLimitState);
 
-                dynamic response = scope.Track<object>((object)resultsAccess.LoadCombinationForces(model));
+                dynamic response = scope.Track<object>((object)resultsAccess.LoadCombinationForces(request));
                 List<int> loadedElements = ReadResponseElements(response, selectedElementNumbers);
                 List<CombinationInfo> combinations = ReadCombinationInfos((object)response.LoadCombinations);
                 result.LoadCaseCount = combinations.Count;
