@@ -64,10 +64,10 @@ namespace CreateDirectShapes
                     access = scope.Track<dynamic>(RunStage(
                         "создание экземпляра LIRA RES API для усилий",
                         () => LiraComApi.CreateResultsAccess()));
-                    dynamic requestFactory = RunStage(
+                    dynamic createdRequest = RunStage(
                         "создание запроса LIRA LoadCaseForces",
                         () => access.CreateNewRequest(2));
-                    request = scope.Track<dynamic>(requestFactory);
+                    request = scope.Track<dynamic>(createdRequest);
                     documentName = Path.GetFileNameWithoutExtension(modelPath);
                     RunStage(
                         "настройка запроса LIRA LoadCaseForces (DocumentName=" +

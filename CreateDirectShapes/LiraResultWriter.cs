@@ -621,11 +621,11 @@ namespace CreateDirectShapes
             if (!TryReadElementNumber(shape, out elementNumber))
                 return false;
 
-            info = new LiraDirectShapeInfo(shape.Id, TryReadShapeKind(shape), elementNumber);
+            info = new LiraDirectShapeInfo(shape.Id, ReadShapeKind(shape), elementNumber);
             return true;
         }
 
-        private static LiraDirectShapeKind TryReadShapeKind(DirectShape shape)
+        private static LiraDirectShapeKind ReadShapeKind(DirectShape shape)
         {
             string applicationDataId = shape.ApplicationDataId;
             if (!string.IsNullOrWhiteSpace(applicationDataId))
